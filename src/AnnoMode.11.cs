@@ -262,7 +262,5 @@ namespace ValheimAnno
             public int Parts { get { return Items.Sum(i => i.Plan.Parts.Count); } }
         }
 
-        enum Tool { None, Place, Road, Demolish, Paste, CopyArea, Wall }
-
     }
 }

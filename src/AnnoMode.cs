@@ -82,8 +82,7 @@ namespace ValheimAnno
 
         void Awake() => Instance = this;
 
-        enum Clip { None, Copy }
-        Clip clip = Clip.None, lastClip = Clip.None;
+        Clip clip, lastClip;
         float pasteYaw;
         GameObject pasteGhost;
         float pasteRecheck;
