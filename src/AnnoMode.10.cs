@@ -116,7 +116,7 @@ public partial class AnnoMode : MonoBehaviour
             Rect srb = new Rect(x + cw - 180, y - 10, 180, 24);
             // Prefers a merchant-class ship, else the first ship of any class; null when there are
             // no ships, which disables the button.
-            ShipData shipRoute = Ships.All.FirstOrDefault(sh => sh.Class == Ships.Merchant) ?? Ships.All.FirstOrDefault();
+            ShipData shipRoute = Ships.All.FirstOrDefault(sh => sh.Kind == Ships.Merchant) ?? Ships.All.FirstOrDefault();
             if (UI.Button(srb, "Trade route by ship", false, shipRoute != null))
             {
                 // A ship already on a route is opened as it is, without being moved to this
@@ -299,7 +299,7 @@ public partial class AnnoMode : MonoBehaviour
                 tip = "<b>Sail</b>\nThe soldiers board the " + sk.Name + " '" + seaShip.Name + "' at your harbor, land near " + s.Name + " and sail home after the battle.\n\nRoom for " + sk.Troops + " soldiers" + (waiting > sk.Troops ? "  ·  <color=#ff7a62>" + (waiting - sk.Troops) + " stay home</color>" : "") + (water > 40f ? "\n<color=#f5d07a>The direct way crosses " + Mathf.RoundToInt(water) + " m of water – better go by ship.</color>" : "");
         }
         else if (water > 40f)
-            UI.Text(new Rect(x, y + 8, cw - 210, 20f), "<color=#b3b0a3>" + Mathf.RoundToInt(water) + " m of water on the way" + (Ships.All.Any(sh => sh.Class >= Ships.Karve) ? " – no war ship free right now" : " – a Karve or Longship could carry the army") + "</color>", UI.Tiny);
+            UI.Text(new Rect(x, y + 8, cw - 210, 20f), "<color=#b3b0a3>" + Mathf.RoundToInt(water) + " m of water on the way" + (Ships.All.Any(sh => sh.Kind >= Ships.Karve) ? " – no war ship free right now" : " – a Karve or Longship could carry the army") + "</color>", UI.Tiny);
 
         // March is highlighted when no ship is available or the water stretch is 40 m or less, so
         // only one of Sail and March stands out at a time.
