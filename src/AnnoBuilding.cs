@@ -35,6 +35,8 @@ namespace ValheimAnno
         public BDef Def => Defs.Get(Type);
         public int Group => NV.GetZDO().GetInt("anno_grp", 0);
         public bool Foreign => Col.Foreign(NV);
+        /// <summary>The colony the building belongs to.</summary>
+        public long Colony => Col.Of(NV);
 
         /// <summary>The building's id; a building without one takes its group as id.</summary>
         public int Bid
@@ -83,7 +85,7 @@ namespace ValheimAnno
             if (staffT > 0f || !Roster.Ready) return;
             staffT = 3f;
             var d = Def;
-            if (d.Job != Job.None && !HasWorker && Colony.FreeWorkersCached(d.WorkerTier) > 0) Settler.Spawn(this);
+            if (d.Job != Job.None && !HasWorker && ValheimAnno.Colony.FreeWorkersCached(d.WorkerTier) > 0) Settler.Spawn(this);
             if (d.IsHouse && Plugin.Walkers.Value && Residents > 0 && Roster.Count(Bid, true) == 0) Settler.Spawn(this, Job.Walker);
         }
     }

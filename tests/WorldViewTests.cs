@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+using HarmonyLib;
+using UnityEngine;
+using ValheimAnno;
+using Xunit;
+
+namespace ValheimAnno.Tests
+{
+    public class WorldViewTests
+    {
+        /// <summary>Loads the plug-in as the loader does, once: its Awake binds the config and applies the patches.</summary>
+        static void Load()
+        {
+            if (Plugin.I == null) new GameObject("BepInEx").AddComponent<Plugin>();
+        }
+
+        [Fact]
+        public void RevealedLandIsExploredAndTheFogBlocksBuilding()
+        {
+            Load();
+            Plugin.FogOn.Value = true;
+            AnnoWorld.Data = new WorldData();
+            var p = new Vector3(1000f, 0f, -2000f);
+            Assert.False(Fog.AreaExplored(p, 10f));
+
+            Fog.Reveal(p, 48f);
+            Assert.True(Fog.AreaExplored(p, 10f));
+            Assert.False(Fog.AreaExplored(p + new Vector3(200f, 0f, 0f), 10f));
+            // A plan reaching out of the revealed circle is refused too.
+            Assert.False(Fog.AreaExplored(p, 80f));
+
+            // The explored land lives in the world's data.
+            AnnoWorld.Data = new WorldData { Explored = new List<int>(AnnoWorld.Data.Explored) };
+            Assert.True(Fog.AreaExplored(p, 10f));
+            AnnoWorld.Data = new WorldData();
+            Assert.False(Fog.AreaExplored(p, 10f));
+            Plugin.FogOn.Value = false;
+            Assert.True(Fog.AreaExplored(p, 10f));
+            Plugin.FogOn.Value = true;
+        }
+
+        [Fact]
+        public void AFlatWorldIsSqueezedBelowFlachBisAndKeptAbove()
+        {
+            Load();
+            Plugin.FlatAll.Value = false;
+            Plugin.FlatFactor.Value = 0.01f;
+            Plugin.FlatRange.Value = 70f;
+            float w = AnnoWorld.Water;
+
+            Flat.OnWorld("Heimstadt");
+            Assert.False(Flat.Active);
+            Assert.Equal(w + 50f, Flat.Apply(w + 50f));
+
+            Flat.OnWorld("Mein Flachland");
+            Assert.True(Flat.Active);
+            Assert.Equal("Mein Flachland", Flat.WorldName);
+            Assert.Equal(w + 0.5f, Flat.Apply(w + 50f), 3);
+            Assert.Equal(w + 0.7f, Flat.Apply(w + 70f), 3);
+            // Above FlachBis the mountains keep their height over the squeezed land.
+            Assert.Equal(50f, Flat.Apply(w + 170f) - Flat.Apply(w + 120f), 3);
+            Assert.Equal(w - 10f, Flat.Apply(w - 10f));
+            Flat.OnWorld("Heimstadt");
+        }
+
+        [Fact]
+        public void ANewWorldsNameIsAddedToFlacheWeltenOnce()
+        {
+            Load();
+            Plugin.FlatAll.Value = false;
+            Plugin.FlatNewWorlds.Value = true;
+            Plugin.FlatWorlds.Value = "Vanaheim";
+            var menu = new GameObject("menu").AddComponent<FejdStartup>();
+            object input = AccessTools.Field(typeof(FejdStartup), "m_newWorldName").GetValue(menu);
+            input.GetType().GetProperty("text").SetValue(input, "Asgard");
+            var done = AccessTools.Method(typeof(FejdStartup), "OnNewWorldDone");
+            done.Invoke(menu, new object[done.GetParameters().Length]);
+            done.Invoke(menu, new object[done.GetParameters().Length]);
+
+            Assert.Equal("Vanaheim,Asgard", Plugin.FlatWorlds.Value);
+            Flat.OnWorld("asgard");
+            Assert.True(Flat.Active);
+            Flat.OnWorld("Heimstadt");
+            Object.Destroy(menu.gameObject);
+        }
+    }
+}
