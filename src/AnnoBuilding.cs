@@ -7,7 +7,7 @@ namespace ValheimAnno
     /// <summary>
     /// The component on a building's main piece: its ZDO holds anno_bld (the BType), anno_grp (the
     /// group of its pieces), anno_bid (the id its workers and soldiers name) and anno_res. Each
-    /// frame it keeps its workers, tower archers and lodge scouts coming.
+    /// frame it keeps its workers, tower archers, lodge scouts and barracks spearmen coming.
     /// </summary>
     public class AnnoBuilding : MonoBehaviour
     {
@@ -81,6 +81,7 @@ namespace ValheimAnno
             float dt = Time.deltaTime;
             if (Type == BType.Wachturm) Towers.Tick(this, dt);
             else if (Type == BType.Spaeherhuette) Scouts.TickLodge(this, dt);
+            else if (Type == BType.Kaserne) Military.TickBarracks(this, dt);
             staffT -= dt;
             if (staffT > 0f || !Roster.Ready) return;
             staffT = 3f;

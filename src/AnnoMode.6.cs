@@ -50,7 +50,7 @@ namespace ValheimAnno
         }
 
         // ---------- own controls ----------
-        void WorldPlate(Camera cam, Vector3 world, string line1, string line2)
+        void WorldPlate(Camera cam, Vector3 world, string line1, string line2 = null)
         {
             if (!ToScreen(cam, world, out Vector2 s)) return;
             Vector2 a = UI.Small.CalcSize(new GUIContent(line1));

@@ -28,6 +28,10 @@ namespace ValheimAnno
         public List<KV> EventOffers = new List<KV>();
         public bool EventAccepted;
         public float EventX, EventZ;
+        /// <summary>Seconds the running event has left (Events).</summary>
+        public float EventLeft;
+        /// <summary>Armies and raids on the way (Expeditions).</summary>
+        public List<ExpeditionData> Expeditions = new List<ExpeditionData>();
         /// <summary>Explored 32 m cells of the fog (Fog).</summary>
         public List<int> Explored = new List<int>();
     }

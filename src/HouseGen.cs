@@ -20,7 +20,7 @@ namespace ValheimAnno
             internal Quaternion Rot;
             internal BDef Def;
             public int Group;
-            internal int Residents, Next;
+            internal int Residents, Next, Level;
             internal bool Free;
             internal float HalfD;
             internal BPPart Main;
@@ -121,12 +121,12 @@ namespace ValheimAnno
         /// carries the group; a main piece carries the building's kind, id and residents, so AnnoBuilding
         /// attaches. A moved warehouse's stock goes back into storage when it is done.</summary>
         public static IEnumerator Build(Blueprint plan, Vector3 pos, Quaternion rot, string name, BDef def, int group = 0,
-            Dictionary<string, int> stock = null, bool free = false, int bid = 0, int residents = 0, float speed = 1f)
+            Dictionary<string, int> stock = null, bool free = false, int bid = 0, int residents = 0, float speed = 1f, int level = 1)
         {
             var s = new Site
             {
                 Name = name, Center = pos, Rot = rot, Def = def, Group = group != 0 ? group : NewId(), Stock = stock,
-                Free = free, Residents = residents, HalfD = plan.HalfD,
+                Free = free, Residents = residents, HalfD = plan.HalfD, Level = level,
                 Order = plan.Parts.OrderBy(p => p.Tag != 0).ThenBy(p => p.Pos.y).ToList(),
                 Main = plan.Parts.Where(p => p.Tag != 0).OrderBy(p => p.Tag != (int)def.Type).FirstOrDefault()
             };
@@ -165,6 +165,7 @@ namespace ValheimAnno
                 z.Set("anno_c", s.Center);
                 z.Set("anno_yaw", s.Rot.eulerAngles.y);
                 z.Set("anno_free", s.Free);
+                if (s.Level > 1) z.Set("anno_lvl", s.Level);
                 if (s.Def.Crop != null)
                 {
                     // The field lies behind the building, as the placement ghost shows it.
@@ -339,12 +340,12 @@ namespace ValheimAnno
         static void Replace(AnnoBuilding b, BDef def, Blueprint plan, MonoBehaviour runner)
         {
             CenterOf(b, out Vector3 c, out float yaw);
-            int bid = b.Bid, res = b.Residents, grp = b.Group;
+            int bid = b.Bid, res = b.Residents, grp = b.Group, level = Levels.Of(b);
             bool free = b.NV.GetZDO().GetBool("anno_free", false);
             Dictionary<string, int> stock = b.Type == BType.Lager ? TakeStock(b) : null;
             if (def.Coastal) plan = Coast.WithDock(plan, def, Coast.Jetty(c, yaw, plan, def));
             Demolish(b.gameObject, false, true);
-            runner.StartCoroutine(Build(plan, c, Quaternion.Euler(0f, yaw, 0f), def.Name, def, grp, stock, free, bid, res));
+            runner.StartCoroutine(Build(plan, c, Quaternion.Euler(0f, yaw, 0f), def.Name, def, grp, stock, free, bid, res, 1f, level));
         }
     }
 }

@@ -114,7 +114,7 @@ namespace ValheimAnno
             Miniature.Enabled = MiniOn.Value;
             Miniature.Strength = MiniStrength.Value;
 
-            // The Harmony id is the plugin Guid, so UnpatchSelf in OnDestroy removes only the
+            // The Harmony id is the plugin Guid, so UnpatchAll(Guid) in OnDestroy removes only the
             // patches made here.
             harmony = new Harmony(Guid);
             Patches.Apply(harmony);
@@ -133,7 +133,7 @@ namespace ValheimAnno
 
         void OnDestroy()
         {
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(Guid);
         }
 
         /// <summary>

@@ -358,7 +358,7 @@ public static class UI
   // ------------------------------------------------------------------ composite
 
   /// <summary>Nine-slice draw through a style cached per texture.</summary>
-  public static void Nine(Rect r, Texture2D t, int border)
+  public static void Nine(Rect r, Texture2D t, int border = 9)
   {
     // Draws only during Repaint; this is also true of every helper that checks Repaint.
     if (!Repaint || t == null) return;
@@ -412,7 +412,7 @@ public static class UI
     GUI.color = old;
   }
 
-  public static void Text(Rect r, string s, GUIStyle st) { GUI.Label(r, s, st); }
+  public static void Text(Rect r, string s, GUIStyle st = null) { GUI.Label(r, s, st ?? Small); }
 
   /// <summary>Text with a drop shadow; colour tags are stripped from the
   /// shadow copy so it stays dark.</summary>
