@@ -8,6 +8,8 @@ namespace ValheimAnno.Tests
 {
     public class CineTests
     {
+        public CineTests() => TestWorld.Start();
+
         class Host : MonoBehaviour { }
 
         [Fact]
@@ -21,10 +23,13 @@ namespace ValheimAnno.Tests
             host.StartCoroutine(Cine.Play(false));
             Assert.True(Cine.Playing);
 
+            // Heights are above the ground: halfway, the camera is midway between the keys.
+            Vector3 mid = (Cine.Keys[0].Pos + Cine.Keys[1].Pos) / 2f, look = (Cine.Keys[0].Look + Cine.Keys[1].Look) / 2f;
+            Assert.Equal(Util.Ground(new Vector3(0f, 0f, 0f)) + 10f, Cine.Keys[0].Pos.y, 3);
             Engine.Frame(1f);
             Cine.Apply(cam.transform);
-            Assert.True((cam.transform.position - new Vector3(10f, 10f, 0f)).magnitude < 0.01f);
-            Assert.True((cam.transform.forward - new Vector3(0f, -1f, 1f).normalized).magnitude < 0.01f);
+            Assert.True((cam.transform.position - mid).magnitude < 0.01f);
+            Assert.True((cam.transform.forward - (look - mid).normalized).magnitude < 0.01f);
             Assert.Equal(50f, cam.fieldOfView, 2);
             Assert.Equal(1000f, cam.farClipPlane);
 

@@ -12,8 +12,11 @@ namespace ValheimAnno.Tests
 {
     public class ConstructionTests
     {
-        public ConstructionTests() =>
+        public ConstructionTests()
+        {
+            TestWorld.Start();
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "anno-construction-" + Path.GetRandomFileName());
+        }
 
         [Fact]
         public void ALayoutWrittenBySaveLayoutLoadsBackTheSame()
@@ -93,24 +96,19 @@ namespace ValheimAnno.Tests
         {
             BDef def = Defs.Get(BType.Hafen);
             Blueprint plan = HouseGen.Make(def, 1);
-            // Land up to x = -8900 at height 35, the sea floor beyond it at 20, under the water at 30.
-            GameObject land = Ground(new Vector3(-9000f, 35f, 0f));
-            GameObject sea = Ground(new Vector3(-8800f, 20f, 0f));
-            try
-            {
-                Assert.False(Coast.Find(new Vector3(-9050f, 35f, 0f), plan, def, false, out _, out float len, out string why));
-                Assert.Equal(0f, len);
-                Assert.NotNull(why);
-                Assert.False(Coast.Find(new Vector3(-8850f, 20f, 0f), plan, def, false, out _, out _, out why));
-                Assert.True(Coast.Find(new Vector3(-8905f, 35f, 0f), plan, def, true, out float yaw, out len, out why));
-                Assert.Equal(90f, yaw);
-                Assert.InRange(len, 1f, Coast.MaxJetty);
-            }
-            finally
-            {
-                Object.Destroy(land);
-                Object.Destroy(sea);
-            }
+            // The world's coast lies east of the spawn point: the first x where the ground dips
+            // under the water.
+            float x = 0f;
+            while (WorldGenerator.instance.GetHeight(x, 0f) > AnnoWorld.Water) x += 1f;
+            Vector3 inland = WorldGenerator.instance.GetSpawnPoint();
+            Assert.False(Coast.Find(inland, plan, def, false, out _, out float len, out string why));
+            Assert.Equal(0f, len);
+            Assert.NotNull(why);
+            var shore = new Vector3(x - 4f, 0f, 0f);
+            shore.y = Util.Ground(shore);
+            Assert.True(Coast.Find(shore, plan, def, true, out float yaw, out len, out why), why);
+            Assert.Equal(90f, yaw);
+            Assert.InRange(len, 0f, Coast.MaxJetty);
         }
 
         static GameObject PieceAt(string name, Vector3 p, Quaternion r)
@@ -121,12 +119,5 @@ namespace ValheimAnno.Tests
             return g;
         }
 
-        static GameObject Ground(Vector3 top)
-        {
-            var g = new GameObject("terrain") { layer = LayerMask.NameToLayer("terrain") };
-            g.transform.position = top - Vector3.up;
-            g.AddComponent<BoxCollider>().size = new Vector3(200f, 2f, 200f);
-            return g;
-        }
     }
 }

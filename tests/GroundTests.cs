@@ -7,6 +7,8 @@ namespace ValheimAnno.Tests
 {
     public class GroundTests
     {
+        public GroundTests() => TestWorld.Start();
+
         static float Flat(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
 
         [Fact]
@@ -39,10 +41,6 @@ namespace ValheimAnno.Tests
         [Fact]
         public void BuildingOffTheRoadNetworkIsNotConnected()
         {
-            // The game's session and scene, and the plug-in loaded as BepInEx loads it.
-            if (ZNet.instance == null) new GameObject("net").AddComponent<ZNet>();
-            if (ZNetScene.instance == null) new GameObject("scene").AddComponent<ZNetScene>();
-            if (Plugin.RoadsRequired == null) new GameObject("BepInEx").AddComponent<Plugin>();
             Building(BType.Lager, new Vector3(6000f, 0f, 0f));
             var linked = Building(BType.Huette, new Vector3(6030f, 0f, 0f));
             var apart = Building(BType.Huette, new Vector3(6030f, 0f, 40f));
@@ -51,6 +49,9 @@ namespace ValheimAnno.Tests
             RoadNet.Update(10f);
             Assert.True(RoadNet.Connected(linked));
             Assert.False(RoadNet.Connected(apart));
+            foreach (var nv in Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
+                if (nv.transform.position.x > 5900f) ZNetScene.instance.Destroy(nv.gameObject);
+            Ledger.Rescan();
         }
 
         [Fact]

@@ -7,6 +7,8 @@ namespace ValheimAnno.Tests
 {
     public class OutsideWorldTests
     {
+        public OutsideWorldTests() => TestWorld.Start();
+
         static SiteData Site(int kind, Vector3 at, string name = "Hrafnheim")
         {
             var s = new SiteData { Id = AnnoWorld.Data.Sites.Count + 1, Kind = kind, Name = name, X = at.x, Z = at.z, Tier = 1 };

@@ -9,6 +9,7 @@ namespace ValheimAnno.Tests
     {
         public ShipsTests()
         {
+            TestWorld.Start();
             AnnoWorld.Data = new WorldData();
             AnnoWorld.Loaded = true;
             DevTools.FreeBuild = true;

@@ -6,20 +6,29 @@ namespace ValheimAnno.Tests
 {
     public class UtilTests
     {
+        public UtilTests() => TestWorld.Start();
+
         [Fact]
-        public void GroundFallsBackToARayAndThenToThePointsHeight()
+        public void GroundFallsBackToARayWithoutTheZoneSystem()
         {
-            var p = new Vector3(3f, 7f, 3f);
-            Assert.Equal(7f, Util.Ground(p));
-
+            var zones = ZoneSystem.instance;
+            var p = new Vector3(5000f, 7f, 5000f);
             var roof = new GameObject("roof") { layer = LayerMask.NameToLayer("piece") };
-            roof.transform.position = new Vector3(3f, 4f, 3f);
+            roof.transform.position = new Vector3(5000f, 99f, 5000f);
             roof.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 4f);
-            Assert.Equal(5f, Util.Ground(p), 3);
-
-            roof.layer = LayerMask.NameToLayer("UI");
-            Assert.Equal(7f, Util.Ground(p));
-            Object.Destroy(roof);
+            try
+            {
+                Assert.NotEqual(100f, Util.Ground(p), 3);
+                ZoneSystem.instance = null;
+                Assert.Equal(100f, Util.Ground(p), 3);
+                roof.layer = LayerMask.NameToLayer("UI");
+                Assert.Equal(WorldGenerator.instance.GetHeight(p.x, p.z), Util.Ground(p), 1);
+            }
+            finally
+            {
+                ZoneSystem.instance = zones;
+                Object.Destroy(roof);
+            }
         }
 
         [Fact]
@@ -64,6 +73,7 @@ namespace ValheimAnno.Tests
             Assert.Equal(ZDOMan.GetSessionID(), nv.GetZDO().GetOwner());
             ZNet.instance = null;
             Object.Destroy(net.gameObject);
+            ZNet.instance = Object.FindObjectsByType<ZNet>(FindObjectsSortMode.None)[0];
             Object.Destroy(nv.gameObject);
         }
     }

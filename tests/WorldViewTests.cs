@@ -8,6 +8,8 @@ namespace ValheimAnno.Tests
 {
     public class WorldViewTests
     {
+        public WorldViewTests() => TestWorld.Start();
+
         /// <summary>Loads the plug-in as the loader does, once: its Awake binds the config and applies the patches.</summary>
         static void Load()
         {

@@ -119,7 +119,7 @@ namespace BepInEx.Configuration
 
 namespace BepInEx.Logging
 {
-    /// <summary>A plug-in's log: each line goes to the console and to Lines, where the host reads it.</summary>
+    /// <summary>A plug-in's log: each line goes to Lines, where the host reads it.</summary>
     public class ManualLogSource
     {
         public static readonly List<string> Lines = new List<string>();
@@ -130,7 +130,6 @@ namespace BepInEx.Logging
         {
             string line = $"[{level,-7}:{SourceName,10}] {data}";
             lock (Lines) Lines.Add(line);
-            Console.WriteLine(line);
         }
 
         public void LogInfo(object data) => Write("Info", data);

@@ -1,0 +1,93 @@
+// The example host's script runner: one command a line (see README), from a file or standard input.
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+namespace ValheimAnnoExample
+{
+    public static class Program
+    {
+        static int logShown;
+
+        public static int Main(string[] args)
+        {
+            string data = Path.Combine(Path.GetTempPath(), "valheim-anno-example");
+            string script = null;
+            for (int i = 0; i < args.Length; i++)
+                if (args[i] == "--data" && i + 1 < args.Length) data = args[++i];
+                else script = args[i];
+            var lines = script != null ? File.ReadAllLines(script) : System.Console.In.ReadToEnd().Split('\n');
+            Host.Start(data);
+            foreach (var raw in lines)
+            {
+                var line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                if (!Run(line)) break;
+            }
+            PrintLog();
+            return 0;
+        }
+
+        static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+        static Key K(string s) => (Key)Enum.Parse(typeof(Key), s, true);
+
+        /// <summary>Runs one command; false on quit.</summary>
+        public static bool Run(string line)
+        {
+            var a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            string rest = line.Length > a[0].Length ? line.Substring(a[0].Length + 1) : "";
+            switch (a[0].ToLowerInvariant())
+            {
+                case "key": InputFeed.KeyDown(K(a[1])); InputFeed.KeyUp(K(a[1])); Host.Frames(1); break;
+                case "down": InputFeed.KeyDown(K(a[1])); Host.Frames(1); break;
+                case "up": InputFeed.KeyUp(K(a[1])); Host.Frames(1); break;
+                case "mouse": InputFeed.MoveMouse(F(a[1]), F(a[2])); Host.Frames(1); break;
+                case "click": Click(0, F(a[1]), F(a[2])); break;
+                case "rclick": Click(1, F(a[1]), F(a[2])); break;
+                case "drag":
+                    InputFeed.MoveMouse(F(a[1]), F(a[2]));
+                    InputFeed.MouseDown(0);
+                    Host.Frames(1);
+                    for (int i = 1; i <= 10; i++)
+                    {
+                        InputFeed.MoveMouse(F(a[1]) + (F(a[3]) - F(a[1])) * i / 10f, F(a[2]) + (F(a[4]) - F(a[2])) * i / 10f);
+                        Host.Frames(1);
+                    }
+                    InputFeed.MouseUp(0);
+                    Host.Frames(1);
+                    break;
+                case "scroll": InputFeed.Scroll(F(a[1])); Host.Frames(1); break;
+                case "type": InputFeed.Type(rest); Host.Frames(1); break;
+                case "wait": Host.Frames(Mathf.Max(1, Mathf.RoundToInt(F(a[1]) / Host.FrameTime))); break;
+                case "frames": Host.Frames(int.Parse(a[1])); break;
+                case "screen":
+                    foreach (var d in GUI.Drawn) System.Console.WriteLine(d);
+                    break;
+                case "log": PrintLog(); break;
+                case "quit": return false;
+                default: System.Console.WriteLine("unknown command: " + line); break;
+            }
+            return true;
+        }
+
+        static void Click(int button, float x, float y)
+        {
+            InputFeed.MoveMouse(x, y);
+            InputFeed.MouseDown(button);
+            Host.Frames(1);
+            InputFeed.MouseUp(button);
+            Host.Frames(1);
+        }
+
+        static void PrintLog()
+        {
+            var lines = ManualLogSource.Lines;
+            for (; logShown < lines.Count; logShown++) System.Console.WriteLine(lines[logShown]);
+        }
+    }
+}
