@@ -10,16 +10,9 @@ namespace ValheimAnno.Tests
     {
         public WorldViewTests() => TestWorld.Start();
 
-        /// <summary>Loads the plug-in as the loader does, once: its Awake binds the config and applies the patches.</summary>
-        static void Load()
-        {
-            if (Plugin.I == null) new GameObject("BepInEx").AddComponent<Plugin>();
-        }
-
         [Fact]
         public void RevealedLandIsExploredAndTheFogBlocksBuilding()
         {
-            Load();
             Plugin.FogOn.Value = true;
             AnnoWorld.Data = new WorldData();
             var p = new Vector3(1000f, 0f, -2000f);
@@ -44,7 +37,6 @@ namespace ValheimAnno.Tests
         [Fact]
         public void AFlatWorldIsSqueezedBelowFlachBisAndKeptAbove()
         {
-            Load();
             Plugin.FlatAll.Value = false;
             Plugin.FlatFactor.Value = 0.01f;
             Plugin.FlatRange.Value = 70f;
@@ -68,7 +60,6 @@ namespace ValheimAnno.Tests
         [Fact]
         public void ANewWorldsNameIsAddedToFlacheWeltenOnce()
         {
-            Load();
             Plugin.FlatAll.Value = false;
             Plugin.FlatNewWorlds.Value = true;
             Plugin.FlatWorlds.Value = "Vanaheim";
