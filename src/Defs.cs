@@ -140,7 +140,7 @@ namespace ValheimAnno
             new BDef
             {
                 Type = BType.Lager, Name = "Warehouse", Category = "Public", Anchor = "piece_chest_wood", Container = true,
-                Cost = C("Wood", 20), Desc = "Stores the colony's goods. Workers bring their loads to the nearest one.",
+                Desc = "Stores the colony's goods. Workers bring their loads to the nearest one. Free, so a colony can start.",
             },
             new BDef
             {

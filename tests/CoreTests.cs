@@ -10,36 +10,12 @@ namespace ValheimAnno.Tests
     {
         public CoreTests() => TestWorld.Start();
 
-        /// <summary>Builds a building through the city view's own build call, at once, on free ground.</summary>
-        static AnnoBuilding Build(BType type)
-        {
-            DevTools.InstantBuild = true;
-            try
-            {
-                for (float x = -60f; x < 60f; x += 12f)
-                {
-                    var at = new Vector3(x, 0f, -40f);
-                    if (!AnnoMode.Instance.RemoteBuild(type, at, 0f).StartsWith("building")) continue;
-                    Ledger.Rescan();
-                    return AnnoBuilding.All.Last(b => b.Type == type);
-                }
-                return null;
-            }
-            finally { DevTools.InstantBuild = false; }
-        }
-
-        static void Remove(AnnoBuilding b)
-        {
-            HouseGen.Demolish(b.gameObject, false);
-            Ledger.Rescan();
-        }
-
         [Fact]
         public void StockThatDoesNotFitAndSpendingMoreThanIsThere()
         {
             AnnoWorld.Data.Store.Clear();
             Assert.Equal(5, Economy.Add("Wood", 5));
-            var lager = Build(BType.Lager);
+            var lager = TestWorld.Build(BType.Lager, new Vector3(-60f, 0f, -40f));
             try
             {
                 Assert.True(Economy.HasWarehouse);
@@ -62,7 +38,7 @@ namespace ValheimAnno.Tests
             }
             finally
             {
-                Remove(lager);
+                TestWorld.Remove(lager);
                 AnnoWorld.Data.Store.Clear();
             }
         }
@@ -72,8 +48,8 @@ namespace ValheimAnno.Tests
         {
             AnnoWorld.Data.Store.Clear();
             Ages.Override = 0;
-            var lager = Build(BType.Lager);
-            var hut = Build(BType.Holzfaeller);
+            var lager = TestWorld.Build(BType.Lager, new Vector3(-60f, 0f, -40f));
+            var hut = TestWorld.Build(BType.Holzfaeller, new Vector3(-60f, 0f, -40f));
             try
             {
                 Assert.False(Defs.Unlocked(Defs.Get(BType.Farm)));
@@ -98,8 +74,8 @@ namespace ValheimAnno.Tests
             {
                 Ages.Override = -1;
                 AnnoWorld.Data.Techs.Remove("scouting");
-                Remove(hut);
-                Remove(lager);
+                TestWorld.Remove(hut);
+                TestWorld.Remove(lager);
                 AnnoWorld.Data.Store.Clear();
             }
         }

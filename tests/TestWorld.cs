@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using UnityEngine;
 using ValheimAnnoExample;
 
 namespace ValheimAnno.Tests
@@ -14,5 +16,54 @@ namespace ValheimAnno.Tests
             started = true;
             Host.Start(Path.Combine(Path.GetTempPath(), "anno-tests-" + Path.GetRandomFileName()));
         }
+
+        /// <summary>Turns the city view on or off with its key.</summary>
+        public static void CityView(bool on)
+        {
+            if (AnnoMode.Active != on) Program.Run("key F7");
+            Program.Run("frames 2");
+        }
+
+        /// <summary>Clicks the middle of a control the city view named (GUI space, y down, at scale 1).</summary>
+        public static void Click(string name)
+        {
+            var c = AnnoMode.Named[name].center;
+            Program.Run($"click {c.x} {Screen.height - c.y}");
+        }
+
+        /// <summary>Clicks where a point of the world shows on the screen.</summary>
+        public static void ClickAt(Vector3 p, string command = "click")
+        {
+            var s = Camera.main.WorldToScreenPoint(p);
+            Program.Run($"mouse {s.x} {s.y}");
+            Program.Run("frames 3");
+            Program.Run($"{command} {s.x} {s.y}");
+        }
+
+        /// <summary>Builds a building through the city view's own build call, at once, on free ground near a point.</summary>
+        public static AnnoBuilding Build(BType type, Vector3 near)
+        {
+            DevTools.InstantBuild = true;
+            try
+            {
+                for (float x = 0f; x < 120f; x += 12f)
+                {
+                    if (!AnnoMode.Instance.RemoteBuild(type, near + new Vector3(x, 0f, 0f), 0f).StartsWith("building")) continue;
+                    Ledger.Rescan();
+                    return AnnoBuilding.All.Last(b => b.Type == type);
+                }
+                return null;
+            }
+            finally { DevTools.InstantBuild = false; }
+        }
+
+        /// <summary>Takes buildings down again, without refund.</summary>
+        public static void Remove(params AnnoBuilding[] buildings)
+        {
+            foreach (var b in buildings) if (b != null) HouseGen.Demolish(b.gameObject, false);
+            Ledger.Rescan();
+        }
+
+        public static bool OnScreen(string text) => GUI.Drawn.Any(d => d.Text.Contains(text));
     }
 }
