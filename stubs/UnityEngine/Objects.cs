@@ -378,7 +378,7 @@ namespace UnityEngine
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class
+        public new T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class
         {
             var list = new List<T>();
             Collect(list, includeInactive);
