@@ -32,7 +32,7 @@ namespace ValheimAnno
             .ToDictionary(kv => kv.K, kv => kv.V);
         /// <summary>Coins a good is worth, before the site's mood.</summary>
         static readonly Dictionary<string, int> Values = Parse(
-            "Wood:1 Stone:1 Resin:2 Flint:2 Raspberry:1 Blueberries:1 Mushroom:2 Carrot:2 Honey:4 LeatherScraps:2 DeerHide:3 " +
+            "Coins:1 Wood:1 Stone:1 Resin:2 Flint:2 Raspberry:1 Blueberries:1 Mushroom:2 Carrot:2 Honey:4 LeatherScraps:2 DeerHide:3 " +
             "RawMeat:2 CookedMeat:4 FishCooked:4 Bread:7 MeadHealthMinor:9 Coal:2 Copper:6 Tin:6 Bronze:14 Iron:18 Silver:24 " +
             "BlackMetal:30 SpearFlint:8 ShieldWood:8 Barley:2 BarleyFlour:3 FineWood:3")
             .ToDictionary(kv => kv.K, kv => kv.V);

@@ -37,6 +37,7 @@ namespace ValheimAnno.Tests
         [Fact]
         public void AFlatWorldIsSqueezedBelowFlachBisAndKeptAbove()
         {
+            string world = Flat.WorldName;
             Plugin.FlatAll.Value = false;
             Plugin.FlatFactor.Value = 0.01f;
             Plugin.FlatRange.Value = 70f;
@@ -54,12 +55,13 @@ namespace ValheimAnno.Tests
             // Above FlachBis the mountains keep their height over the squeezed land.
             Assert.Equal(50f, Flat.Apply(w + 170f) - Flat.Apply(w + 120f), 3);
             Assert.Equal(w - 10f, Flat.Apply(w - 10f));
-            Flat.OnWorld("Heimstadt");
+            Flat.OnWorld(world);
         }
 
         [Fact]
         public void ANewWorldsNameIsAddedToFlacheWeltenOnce()
         {
+            string world = Flat.WorldName, worlds = Plugin.FlatWorlds.Value;
             Plugin.FlatAll.Value = false;
             Plugin.FlatNewWorlds.Value = true;
             Plugin.FlatWorlds.Value = "Vanaheim";
@@ -73,7 +75,8 @@ namespace ValheimAnno.Tests
             Assert.Equal("Vanaheim,Asgard", Plugin.FlatWorlds.Value);
             Flat.OnWorld("asgard");
             Assert.True(Flat.Active);
-            Flat.OnWorld("Heimstadt");
+            Plugin.FlatWorlds.Value = worlds;
+            Flat.OnWorld(world);
             Object.Destroy(menu.gameObject);
         }
     }
