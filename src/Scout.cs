@@ -66,8 +66,10 @@ namespace ValheimAnno
             if (z == null) return "";
             int mode = z.GetInt(ModeKey, Home);
             Vector3 pos = z.GetPosition();
-            // A missing target falls back to the scout's own position, which gives 0 m left.
+            // A missing target falls back to the scout's own position, which gives 0 m left; at
+            // home the lodge is the target.
             Vector3 target = new Vector3(z.GetFloat(TxKey, pos.x), 0f, z.GetFloat(TzKey, pos.z));
+            if (mode == Home) Scouts.Goal(z, pos, out target);
             // The distance ignores height, and so does the 8 m threshold below.
             float left = new Vector2(target.x - pos.x, target.z - pos.z).magnitude;
             switch (mode)

@@ -65,5 +65,46 @@ namespace ValheimAnno.Tests
         }
 
         public static bool OnScreen(string text) => GUI.Drawn.Any(d => d.Text.Contains(text));
+
+        /// <summary>Clicks the middle of a text the last frame drew, such as a button without a name.</summary>
+        public static void ClickText(string text)
+        {
+            var c = GUI.Drawn.Last(d => d.Text.Trim() == text).Rect.center;
+            Program.Run($"click {c.x} {c.y}");
+        }
+
+        /// <summary>Turns the city view on, with no tray open, centred on a point.</summary>
+        public static void Look(Vector3 p)
+        {
+            CityView(true);
+            AnnoMode.Instance.RemoteTab("none");
+            AnnoMode.RemoteCamera(p, 40f, float.NaN);
+            Program.Run("frames 5");
+        }
+
+        /// <summary>Opens a building's panel in the city view (a click on it may hit the Viking standing in front).</summary>
+        public static void Select(AnnoBuilding b)
+        {
+            Look(b.transform.position);
+            AnnoMode.Instance.RemoteSelect(b);
+            Program.Run("wait 3");
+        }
+
+        /// <summary>A hit of blunt damage, dealt by a character or by nobody.</summary>
+        public static HitData Hit(float blunt, Character by = null)
+        {
+            var h = new HitData();
+            h.m_damage.m_blunt = blunt;
+            h.SetAttacker(by);
+            return h;
+        }
+
+        /// <summary>Unloads a networked object and loads it again from its ZDO, as its zone does.</summary>
+        public static GameObject Reload(GameObject go)
+        {
+            var zdo = go.GetComponent<ZNetView>().GetZDO();
+            Object.Destroy(go);
+            return ZNetScene.instance.CreateObject(zdo);
+        }
     }
 }

@@ -661,6 +661,11 @@ public static partial class Characters
         neckAI.m_maxChaseDistance = 30f;
         Drops(neck, ("NeckTail", 1, 1, 1f), ("TrophyNeck", 1, 1, 0.2f));
 
+        // The first boss and the guards of his camp.
+        foreach (var (name, display, faction, health, height) in new[] { ("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, 20f, 1f),
+            ("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, 40f, 1.6f), ("Eikthyr", "$enemy_eikthyr", Character.Faction.Boss, 500f, 3f) })
+            Creature<Humanoid>(name, display, faction, health, 2.5f, 5f, height, corpse).gameObject.AddComponent<MonsterAI>().m_viewRange = 20f;
+
         var dverger = Creature<Humanoid>("Dverger", "$enemy_dvergr", Character.Faction.Dverger, 200f, 3f, 6f, 1.6f, corpse);
         dverger.gameObject.AddComponent<VisEquipment>();
         var dvergerAI = dverger.gameObject.AddComponent<MonsterAI>();

@@ -203,6 +203,18 @@ public class ZNetScene : MonoBehaviour
 
     public ZNetView FindInstance(ZDO z) => z != null && instances.TryGetValue(z, out var nv) && nv != null ? nv : null;
 
+    /// <summary>Makes the object of a stored ZDO from its prefab, as the game does when its zone loads
+    /// (zones stay loaded here, so the host calls it).</summary>
+    public GameObject CreateObject(ZDO zdo)
+    {
+        var prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null) return null;
+        ZNetView.loading = zdo;
+        var go = Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+        ZNetView.loading = null;
+        return go;
+    }
+
     /// <summary>Destroys an object and its ZDO.</summary>
     public void Destroy(GameObject go)
     {
