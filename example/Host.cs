@@ -36,6 +36,8 @@ namespace ValheimAnnoExample
             menu.m_newWorldName.text = WorldName;
             menu.OnNewWorldDone();
             var world = new World(menu.m_selectedWorld, 12345);
+            // The engine's random numbers start from the world's seed, so a script plays the same way each run.
+            UnityEngine.Random.InitState(world.m_seed);
             UnityEngine.Object.Destroy(menu.gameObject);
 
             // The game scene: the world's generator, the network scene with its prefabs, the zones,

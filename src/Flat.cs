@@ -3,8 +3,8 @@ using System.Linq;
 
 namespace ValheimAnno
 {
-    /// <summary>Flat worlds: land up to FlachBis above the sea is squeezed by FlachFaktor, the
-    /// mountains above keep their shape.</summary>
+    /// <summary>Flat worlds: land between the shore and FlachBis above the sea is squeezed by
+    /// FlachFaktor onto a plain a little above the sea, the mountains above keep their shape.</summary>
     public static class Flat
     {
         /// <summary>True while the running world is a flat one.</summary>
@@ -26,15 +26,18 @@ namespace ValheimAnno
             Plugin.Log("Welt '" + name + "'" + (Active ? " ist flach" : " hat normales Gelaende"));
         }
 
-        /// <summary>The terrain height h as the flat world has it; the sea floor stays as it is.</summary>
+        /// <summary>Land up to this height above the sea keeps its shape, so the plain stays dry land.</summary>
+        const float Shore = 2f;
+
+        /// <summary>The terrain height h as the flat world has it; the sea floor and the shore stay as they are.</summary>
         public static float Apply(float h)
         {
             if (!Active) return h;
             float water = AnnoWorld.Water, above = h - water;
-            if (above <= 0f) return h;
+            if (above <= Shore) return h;
             float range = Plugin.FlatRange.Value, f = Plugin.FlatFactor.Value;
             // Above the range the land rises as before from the squeezed edge, so no cliff forms there.
-            return water + (above < range ? above * f : range * f + above - range);
+            return water + Shore + (above < range ? (above - Shore) * f : (range - Shore) * f + above - range);
         }
     }
 }

@@ -153,7 +153,8 @@ namespace ValheimAnno
             if (grid.ContainsKey(c) || kind < 0 || kind >= All.Length) return;
             var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(All[kind].Prefab) : null;
             if (prefab == null) { Plugin.Warn("Road piece not found: " + All[kind].Prefab); return; }
-            var go = Object.Instantiate(prefab, Pos(c), Quaternion.identity);
+            // A few centimetres up, so the tile and not the ground under it is what a click meets.
+            var go = Object.Instantiate(prefab, Pos(c) + Vector3.up * 0.05f, Quaternion.identity);
             var nv = go.GetComponent<ZNetView>();
             if (nv == null || !nv.IsValid()) return;
             nv.GetZDO().Set("anno_road", true);

@@ -40,7 +40,7 @@ namespace ValheimAnno
         static readonly string[] ClanB = { "heim", "vik", "stad", "by", "fjord", "dal" };
         static readonly string[] Jarls = { "Sigurd", "Ragna", "Ivar", "Astrid", "Harald", "Freydis", "Orm", "Sigrid" };
         static readonly string[] Traders = { "Sven", "Gudrun", "Tove", "Leif" };
-        static readonly System.Random rnd = new System.Random();
+        static System.Random rnd = new System.Random();
         static float t, minute, askT;
 
         public static List<SiteData> All => AnnoWorld.Data.Sites;
@@ -144,6 +144,8 @@ namespace ValheimAnno
         /// with the game's answers to where the bosses are.</summary>
         static void Create()
         {
+            // Seeded by the world, so a world gets the same neighbours each time it is made.
+            rnd = new System.Random((Flat.WorldName ?? "").GetStableHashCode());
             var home = AnnoWorld.Home;
             foreach (int k in new[] { 1, 1, 1, 1, 2, 2, 3, 3, 3, 3, 3, 4 })
                 for (int i = 0; i < 40; i++)

@@ -5,9 +5,17 @@ using Xunit;
 
 namespace ValheimAnno.Tests
 {
-    public class OutsideWorldTests
+    public class OutsideWorldTests : System.IDisposable
     {
-        public OutsideWorldTests() => TestWorld.Start();
+        readonly WorldData kept;
+
+        public OutsideWorldTests()
+        {
+            TestWorld.Start();
+            kept = AnnoWorld.Data;
+        }
+
+        public void Dispose() => AnnoWorld.Data = kept;
 
         static SiteData Site(int kind, Vector3 at, string name = "Hrafnheim")
         {

@@ -7,16 +7,23 @@ namespace ValheimAnno.Tests
 {
     public class ShipsTests : System.IDisposable
     {
+        readonly WorldData kept;
+
         public ShipsTests()
         {
             TestWorld.Start();
+            kept = AnnoWorld.Data;
             AnnoWorld.Data = new WorldData();
             AnnoWorld.Loaded = true;
             DevTools.FreeBuild = true;
             DevTools.AllTiers = false;
         }
 
-        public void Dispose() => DevTools.FreeBuild = false;
+        public void Dispose()
+        {
+            DevTools.FreeBuild = false;
+            AnnoWorld.Data = kept;
+        }
 
         [Fact]
         public void AKindIsLockedBeforeItsAge()
@@ -54,7 +61,7 @@ namespace ValheimAnno.Tests
         [Fact]
         public void ATripEarnsForTheGoodsSold()
         {
-            var site = new SiteData { Id = 7, Name = "Haven" };
+            var site = new SiteData { Id = 7, Kind = 2, Name = "Haven" };
             site.Stock.Add(new KV("Coins", 10000));
             AnnoWorld.Data.Sites.Add(site);
             var s = new ShipData { Id = 1, Kind = Ships.Merchant, Site = 7, PathSite = 7, Phase = 3, Dur = 1f };

@@ -15,6 +15,9 @@ namespace ValheimAnno.Tests
             if (started) return;
             started = true;
             Host.Start(Path.Combine(Path.GetTempPath(), "anno-tests-" + Path.GetRandomFileName()));
+            // No random fire, festival or raid strikes while the tests run; tests of them start them.
+            Plugin.EventsOn.Value = false;
+            DevTools.NoRaids = true;
         }
 
         /// <summary>Turns the city view on or off with its key.</summary>

@@ -50,8 +50,9 @@ namespace ValheimAnno.Tests
             Flat.OnWorld("Mein Flachland");
             Assert.True(Flat.Active);
             Assert.Equal("Mein Flachland", Flat.WorldName);
-            Assert.Equal(w + 0.5f, Flat.Apply(w + 50f), 3);
-            Assert.Equal(w + 0.7f, Flat.Apply(w + 70f), 3);
+            Assert.Equal(w + 2.48f, Flat.Apply(w + 50f), 3);
+            Assert.Equal(w + 2.68f, Flat.Apply(w + 70f), 3);
+            Assert.Equal(w + 1f, Flat.Apply(w + 1f));
             // Above FlachBis the mountains keep their height over the squeezed land.
             Assert.Equal(50f, Flat.Apply(w + 170f) - Flat.Apply(w + 120f), 3);
             Assert.Equal(w - 10f, Flat.Apply(w - 10f));
