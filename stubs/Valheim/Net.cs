@@ -71,7 +71,8 @@ public class ZDO
 public class ZDOMan
 {
     public static ZDOMan instance;
-    static readonly long session = 1 + System.Environment.ProcessId;
+    /// <summary>This peer's id; a local game has one peer, so it is the same each run.</summary>
+    const long session = 1;
     uint next;
     readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
 
