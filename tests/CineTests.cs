@@ -3,6 +3,7 @@ using ValheimAnno;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("ValheimAnno.Tests.ByName", "ValheimAnno.Tests")]
 
 namespace ValheimAnno.Tests
 {

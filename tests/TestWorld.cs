@@ -111,3 +111,14 @@ namespace ValheimAnno.Tests
         }
     }
 }
+
+namespace ValheimAnno.Tests
+{
+    /// <summary>Runs the test classes in the order of their names, so the shared world sees the same run each time.</summary>
+    public class ByName : Xunit.ITestCollectionOrderer
+    {
+        public System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(
+            System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> collections) =>
+            collections.OrderBy(c => c.DisplayName, System.StringComparer.Ordinal);
+    }
+}
