@@ -1,8 +1,10 @@
 // The example host's script runner: one command a line (see README), from a file or standard input.
 using System;
+using System.Collections;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Logging;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -69,6 +71,7 @@ namespace ValheimAnnoExample
                     foreach (var d in GUI.Drawn) System.Console.WriteLine(d);
                     break;
                 case "log": PrintLog(); break;
+                case "call": Call(a[1], a.Skip(2).ToArray()); break;
                 case "quit": return false;
                 default: System.Console.WriteLine("unknown command: " + line); break;
             }
@@ -82,6 +85,43 @@ namespace ValheimAnnoExample
             Host.Frames(1);
             InputFeed.MouseUp(button);
             Host.Frames(1);
+        }
+
+        /// <summary>Calls a public method of the plug-in as another plug-in or a console would: a static one, or one
+        /// on the class's static Instance; prints what it returns and starts a returned IEnumerator as a coroutine.</summary>
+        static void Call(string target, string[] args)
+        {
+            int dot = target.LastIndexOf('.');
+            var type = typeof(ValheimAnno.Plugin).Assembly.GetType("ValheimAnno." + target.Substring(0, dot));
+            var method = type?.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance).FirstOrDefault(m =>
+                m.Name == target.Substring(dot + 1) && args.Length <= m.GetParameters().Length
+                && m.GetParameters().Skip(args.Length).All(p => p.IsOptional));
+            if (method == null)
+            {
+                System.Console.WriteLine("no such call: " + target + " with " + args.Length + " arguments");
+                return;
+            }
+            var ps = method.GetParameters();
+            var values = ps.Select((p, i) => i < args.Length ? Arg(args[i], p.ParameterType) : p.DefaultValue).ToArray();
+            object self = method.IsStatic ? null : type.GetField("Instance", BindingFlags.Public | BindingFlags.Static)?.GetValue(null);
+            object result;
+            try { result = method.Invoke(self, values); }
+            catch (TargetInvocationException e) { result = e.InnerException.GetType().Name + ": " + e.InnerException.Message; }
+            if (result is IEnumerator routine) Host.Plugin.StartCoroutine(routine);
+            else if (method.ReturnType != typeof(void)) System.Console.WriteLine(result ?? "null");
+            Host.Frames(1);
+        }
+
+        /// <summary>A script's argument as a parameter's type: numbers, true/false, enum names, x,y,z vectors,
+        /// Euler angles x,y,z for rotations, x,y,w,h rects.</summary>
+        static object Arg(string s, Type t)
+        {
+            var n = s.Split(',').Select(F).ToArray;
+            if (t == typeof(Vector3)) { var v = n(); return new Vector3(v[0], v[1], v[2]); }
+            if (t == typeof(Quaternion)) { var v = n(); return Quaternion.Euler(v[0], v[1], v[2]); }
+            if (t == typeof(Rect)) { var v = n(); return new Rect(v[0], v[1], v[2], v[3]); }
+            if (t.IsEnum) return Enum.Parse(t, s, true);
+            return Convert.ChangeType(s, t, CultureInfo.InvariantCulture);
         }
 
         static void PrintLog()

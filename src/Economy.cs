@@ -148,6 +148,7 @@ namespace ValheimAnno
             if (!inv.CanAddItem(prefab, n)) return "Your backpack is full";
             inv.AddItem(prefab, n);
             Spend(item, n);
+            PlayerWorker.PauseDelivery(60f);
             return null;
         }
 

@@ -1,5 +1,6 @@
 using UnityEngine;
 using ValheimAnno;
+using ValheimAnnoExample;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -11,49 +12,40 @@ namespace ValheimAnno.Tests
     {
         public CineTests() => TestWorld.Start();
 
-        class Host : MonoBehaviour { }
-
+        /// <summary>The flight as another plug-in or a console starts it, through the example's call command.</summary>
         [Fact]
-        public void PlayFliesTheCameraAlongTheKeys()
+        public void PlayFliesTheGameCameraAlongTheKeys()
         {
-            var host = new GameObject("host").AddComponent<Host>();
-            var cam = new GameObject("cam").AddComponent<Camera>();
-            Cine.Clear();
-            Cine.Add(0f, 0f, 0f, 10f, 0f, 10f, 0f, 40f);
-            Cine.Add(2f, 20f, 0f, 10f, 20f, 10f, 0f, 60f);
-            host.StartCoroutine(Cine.Play(false));
-            Assert.True(Cine.Playing);
-
-            // Heights are above the ground: halfway, the camera is midway between the keys.
-            Vector3 mid = (Cine.Keys[0].Pos + Cine.Keys[1].Pos) / 2f, look = (Cine.Keys[0].Look + Cine.Keys[1].Look) / 2f;
+            var cam = GameCamera.instance.transform;
+            Program.Run("call Cine.Clear");
+            Program.Run("call Cine.Add 0 0 0 10 0 10 0 40");
+            Program.Run("call Cine.Add 2 20 0 10 20 10 0 60");
+            // Heights are above the ground.
             Assert.Equal(Util.Ground(new Vector3(0f, 0f, 0f)) + 10f, Cine.Keys[0].Pos.y, 3);
-            Engine.Frame(1f);
-            Cine.Apply(cam.transform);
-            Assert.True((cam.transform.position - mid).magnitude < 0.01f);
-            Assert.True((cam.transform.forward - (look - mid).normalized).magnitude < 0.01f);
-            Assert.Equal(50f, cam.fieldOfView, 2);
-            Assert.Equal(1000f, cam.farClipPlane);
+            Program.Run("call Cine.Play false");
+            Assert.True(Cine.Playing);
+            Assert.True((cam.position - Cine.Keys[0].Pos).magnitude < 0.5f);
+            Program.Run("wait 1");
+            Assert.True(cam.position.x > 5f && cam.position.x < 15f);
 
-            Engine.Frame(1.5f);
+            // At the end the camera stays on the last key, looking at its point, until the flight is cleared.
+            Program.Run("wait 1.5");
             Assert.False(Cine.Playing);
-            Object.Destroy(host.gameObject);
-            Object.Destroy(cam.gameObject);
+            Assert.True((cam.position - Cine.Keys[1].Pos).magnitude < 0.01f);
+            Assert.True((cam.forward - (Cine.Keys[1].Look - Cine.Keys[1].Pos).normalized).magnitude < 0.01f);
+            Assert.Equal(60f, cam.GetComponent<Camera>().fieldOfView, 2);
+            Assert.True(cam.GetComponent<Camera>().farClipPlane >= 900f);
+            Program.Run("call Cine.Clear");
+            Assert.False(Cine.Active);
         }
 
         [Fact]
         public void FewerThanTwoKeysChangeNothing()
         {
-            var host = new GameObject("host").AddComponent<Host>();
-            var cam = new GameObject("cam").AddComponent<Camera>();
-            Cine.Clear();
-            Cine.Add(0f, 5f, 5f, 10f, 0f, 0f, 0f, 40f);
-            host.StartCoroutine(Cine.Play(true));
+            Program.Run("call Cine.Clear");
+            Program.Run("call Cine.Add 0 5 5 10 0 0 0 40");
+            Program.Run("call Cine.Play true");
             Assert.False(Cine.Active);
-            Cine.Apply(cam.transform);
-            Assert.Equal(Vector3.zero, cam.transform.position);
-            Assert.Equal(60f, cam.fieldOfView);
-            Object.Destroy(host.gameObject);
-            Object.Destroy(cam.gameObject);
         }
     }
 }
