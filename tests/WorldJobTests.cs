@@ -433,6 +433,8 @@ namespace ValheimAnno.Tests
         [Fact]
         public void AShiftClickOnAStorageSlotPutsAStackIntoTheBackpack()
         {
+            // With a warehouse near, the Viking would deliver what he carries.
+            Build(BType.Lager, Ahead(30f));
             AnnoWorld.Data.Store.Add(new KV("Honey", 13));
             Press("Storage");
             Shows("Settlement Storage");
@@ -444,6 +446,10 @@ namespace ValheimAnno.Tests
             Click(slot);
             Run("up LeftShift");
             Shows("Honey taken into your backpack");
+            Assert.Equal(0, Economy.Count("Honey"));
+            Assert.Equal(honey + 13, Carried("Honey"));
+            // The goods stay in the backpack: the Viking's deliveries pause for a minute.
+            Run("wait 20");
             Assert.Equal(0, Economy.Count("Honey"));
             Assert.Equal(honey + 13, Carried("Honey"));
         }
