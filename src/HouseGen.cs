@@ -184,8 +184,8 @@ namespace ValheimAnno
             if (!Sites.Remove(s)) return;
             foreach (int b in s.Bids.Values) PendingBids.Remove(b);
             DevTools.History.Add(s.Pieces);
+            Ledger.Rescan();   // a new warehouse's room counts at once, before a moved one's goods go back in
             if (s.Stock == null) return;
-            Ledger.Rescan();   // the new warehouse's room counts before its goods go back in
             foreach (var kv in s.Stock) Economy.Add(kv.Key, kv.Value, s.Center);
         }
 
@@ -232,6 +232,7 @@ namespace ValheimAnno
                 ZNetScene.instance.Destroy(v.gameObject);
                 n++;
             }
+            Ledger.Rescan();   // a removed warehouse's room goes at once
             return n;
         }
 

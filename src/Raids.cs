@@ -131,10 +131,11 @@ public class DevTools : MonoBehaviour
         GUILayout.EndHorizontal();
         if (GUILayout.Button("Starter pack (wood, stone, coins, food, mead)"))
         {
+            bool given = true;
             foreach (var (k, n) in new[] { ("Wood", 300), ("Stone", 150), ("Coins", 300), ("CookedMeat", 30),
                 ("Raspberry", 40), ("Honey", 30), ("MeadHealthMinor", 20), ("Coal", 20) })
-                Give(k, n);
-            AnnoMode.Toast("Starter pack added to the warehouse");
+                given &= Give(k, n);
+            if (given) AnnoMode.Toast("Starter pack added to the warehouse");
         }
         FreeBuild = GUILayout.Toggle(FreeBuild, " Free construction");
         AllTiers = GUILayout.Toggle(AllTiers, " Unlock all tiers");
@@ -204,13 +205,14 @@ public class DevTools : MonoBehaviour
         GUI.DragWindow();
     }
 
-    private static void Give(string prefab, int n)
+    private static bool Give(string prefab, int n)
     {
         // Give needs a warehouse near the player. AddWood does not check for one, and it reports
         // whatever did not fit.
         if (Economy.NearestLager(Player.m_localPlayer.transform.position) == null)
-        { AnnoMode.Toast("Build a warehouse first"); return; }
+        { AnnoMode.Toast("Build a warehouse first"); return false; }
         Economy.Add(prefab, n, Player.m_localPlayer.transform.position);
+        return true;
     }
 
     private static void AddWood(int n)

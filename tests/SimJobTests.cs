@@ -456,9 +456,21 @@ public class SimJobTests : System.IDisposable
         });
         Run("key F8");
         Run("frames 1");
-        var lager = B(BType.Lager, 60f, 60f);
+        Press("Starter pack (wood, stone, coins, food, mead)");
+        Assert.True(Shown("Build a warehouse first"));
+        Assert.False(Shown("Starter pack added"));
+        // Clicked in the frame after the first warehouse stands, the pack fills its room.
+        Let(DevTools.InstantBuild, v => DevTools.InstantBuild = v, true);
+        Run("call AnnoMode.RemoteBuild Lager 60,32,60 0 0");
+        var lager = AnnoBuilding.All.Last(b => b.Type == BType.Lager);
+        undo.Add(() => TestWorld.Remove(lager));
+        Press("Starter pack (wood, stone, coins, food, mead)");
+        Assert.True(Shown("Starter pack added to the warehouse"));
+        Assert.Equal(200, Economy.Count("Wood"));
+        Assert.Equal(150, Economy.Count("Stone"));
+        Economy.Spend("Wood", 100);
         Press("+50 Wood");
-        Assert.Equal(50, Economy.Count("Wood"));
+        Assert.Equal(150, Economy.Count("Wood"));
         Press("[ ]  Free construction");
         Assert.True(DevTools.FreeBuild);
         Press("[x]  Free construction");
