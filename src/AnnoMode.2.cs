@@ -27,9 +27,8 @@ public partial class AnnoMode : MonoBehaviour
     if (clash != null)
     { Toast($"Too close to {clash} – keep {Mathf.RoundToInt(60f)} m away (or form an alliance)"); return; }
     var cost = Economy.CostOf(def);
-    // Lists only the shortfall per item, e.g. cost 10 Wood with 4 in stock shows "6 Wood"; items
-    // already covered are left out.
-    if (!Economy.Has(cost)) { Toast("Missing: " + string.Join(", ", cost.Where(kv => Economy.Count(kv.Key) < kv.Value).Select(kv => (kv.Value - Economy.Count(kv.Key)) + " " + Defs.Nice(kv.Key)))); return; }
+    // Lists only the shortfall per item.
+    if (!Economy.Has(cost)) { Toast("Missing: " + Economy.Missing(cost)); return; }
     // Spending happens before the build coroutine starts, so resources are gone even if the build
     // later stops part way.
     Economy.Spend(cost);

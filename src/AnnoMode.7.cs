@@ -94,8 +94,7 @@ public partial class AnnoMode : MonoBehaviour
         var cost = PasteCost(out var roadCells);
         if (!Economy.Has(cost))
         {
-            Toast("Missing: " + string.Join(", ", cost.Where(kv => Economy.Count(kv.Key) < kv.Value)
-                .Select(kv => (kv.Value - Economy.Count(kv.Key)) + " " + Defs.Nice(kv.Key)).ToArray()));
+            Toast("Missing: " + Economy.Missing(cost));
             return;
         }
         // The cost is spent before any building starts. Nothing after this point returns early, so

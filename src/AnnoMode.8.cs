@@ -413,8 +413,7 @@ namespace ValheimAnno
             {
                 // Lists each missing good with the amount short, for example "3 Wood" when 7 are
                 // needed and 4 are on hand.
-                if (!ok) { Toast("Missing: " + string.Join(", ", cost.Where(kv => Economy.Count(kv.Key) < kv.Value)
-                    .Select(kv => (kv.Value - Economy.Count(kv.Key)) + " " + Defs.Nice(kv.Key)).ToArray())); return; }
+                if (!ok) { Toast("Missing: " + Economy.Missing(cost)); return; }
                 int n = Walls.Build(wallDef, segs);
                 // Paid after building the full planned cost, based on segs.Count, not on the n
                 // pieces Walls.Build returns.

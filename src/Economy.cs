@@ -19,6 +19,11 @@ namespace ValheimAnno
 
         public static bool Has(Dictionary<string, int> cost) => cost.All(kv => Count(kv.Key) >= kv.Value);
 
+        /// <summary>The shortfall of a cost per item, e.g. cost 10 Wood with 4 in stock gives "6 Wood"; items
+        /// already covered are left out.</summary>
+        public static string Missing(Dictionary<string, int> cost) =>
+            string.Join(", ", cost.Where(kv => Count(kv.Key) < kv.Value).Select(kv => (kv.Value - Count(kv.Key)) + " " + Defs.Nice(kv.Key)));
+
         public static bool Has(List<Need> needs, int units) => needs.All(n => CountAny(n.Items) >= n.Amount * units);
 
         /// <summary>Takes up to n of an item; returns how many were taken.</summary>

@@ -58,8 +58,7 @@ namespace ValheimAnno
             if (!DevTools.AllTiers && Ages.Current < AgeNeeded(d, next)) return "Needs " + Ages.Name(AgeNeeded(d, next));
             var cost = Cost(d, next);
             if (!DevTools.FreeBuild && !Economy.Has(cost))
-                return "Missing: " + string.Join(", ", cost.Where(kv => Economy.Count(kv.Key) < kv.Value)
-                    .Select(kv => (kv.Value - Economy.Count(kv.Key)) + " " + Defs.Nice(kv.Key)).ToArray());
+                return "Missing: " + Economy.Missing(cost);
             return null;
         }
 

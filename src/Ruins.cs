@@ -121,8 +121,7 @@ public static class Ruins
         // Missing items are listed only when something is short. Under FreeBuild the check and the
         // spending are both skipped.
         if (!DevTools.FreeBuild && !Economy.Has(cost))
-            return "Missing: " + string.Join(", ", cost.Where(kv => Economy.Count(kv.Key) < kv.Value)
-                .Select(kv => $"{kv.Value - Economy.Count(kv.Key)} {Defs.Nice(kv.Key)}").ToArray());
+            return "Missing: " + Economy.Missing(cost);
         string err = HouseGen.Rebuild(b, runner);
         if (err != null) return err;
         // Resources are spent only after HouseGen.Rebuild succeeds, so a failed rebuild costs

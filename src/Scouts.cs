@@ -265,10 +265,7 @@ namespace ValheimAnno
                 if (Economy.FreeWorkers(1) <= 0) return "No free Vikings – every Viking already has a job";
                 if (!Economy.Has(TrainCost))
                 {
-                    return "Missing: " + string.Join(", ", TrainCost
-                        .Where(kv => Economy.Count(kv.Key) < kv.Value)
-                        .Select(kv => (kv.Value - Economy.Count(kv.Key)) + " " + Defs.Nice(kv.Key))
-                        .ToArray());
+                    return "Missing: " + Economy.Missing(TrainCost);
                 }
                 // Payment is taken before the queue is bumped. If the owner claim fails, SetQueue
                 // writes nothing and the payment is not returned.

@@ -65,7 +65,7 @@ namespace ValheimAnno
             if (All.Count + AnnoWorld.Data.ShipQueue.Count >= Fleet) return "The fleet is full (" + Fleet + " ships)";
             if (!DevTools.FreeBuild)
             {
-                if (!Economy.Has(k.Cost)) return "Missing: " + Defs.CostText(k.Cost);
+                if (!Economy.Has(k.Cost)) return "Missing: " + Economy.Missing(k.Cost);
                 Economy.Spend(k.Cost);
             }
             AnnoWorld.Data.ShipQueue.Add(i);

@@ -139,12 +139,9 @@ namespace ValheimAnno
             if (!t.Ready) return "Coming in a later update";
             if (!RowOpen(t.Row)) return "Unlocks " + RowGate[Mathf.Min(t.Row, RowGate.Length - 1)];
             if (Knowledge < t.Cost) return "Needs " + t.Cost + " knowledge";
-            // Lists only the shortfall per good, e.g. needing 10 Flint with 4 in store gives "6
-            // Flint".
+            // Lists only the shortfall per good.
             if (!DevTools.FreeBuild && !Economy.Has(t.Goods))
-                return "Missing: " + string.Join(", ", System.Linq.Enumerable.ToArray(
-                    System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(t.Goods, kv => Economy.Count(kv.Key) < kv.Value),
-                    kv => (kv.Value - Economy.Count(kv.Key)) + " " + Defs.Nice(kv.Key))));
+                return "Missing: " + Economy.Missing(t.Goods);
             return null;
         }
 

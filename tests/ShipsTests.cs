@@ -44,6 +44,20 @@ namespace ValheimAnno.Tests
         }
 
         [Fact]
+        public void AnOrderNamesOnlyWhatIsMissingAndSpendsTheCost()
+        {
+            DevTools.FreeBuild = false;
+            AnnoWorld.Data.Store.Add(new KV("Wood", 100));
+            Assert.Equal("Missing: 10 Resin, 10 Leather scraps", Ships.Order(Ships.Merchant));
+            Assert.Empty(AnnoWorld.Data.ShipQueue);
+            AnnoWorld.Data.Store.Add(new KV("Resin", 10));
+            AnnoWorld.Data.Store.Add(new KV("LeatherScraps", 10));
+            Assert.Null(Ships.Order(Ships.Merchant));
+            Assert.Equal(60, Economy.Count("Wood"));
+            Assert.Equal(0, Economy.Count("Resin"));
+        }
+
+        [Fact]
         public void AQueuedShipIsDeliveredAfterItsBuildTime()
         {
             Assert.Null(Ships.Order(Ships.Merchant));
