@@ -267,7 +267,7 @@ namespace ValheimAnno
                 if (cost.Count == 0) UI.Text(new Rect(r.x, r.y + 120, r.width, 20), "<color=#9ee377>free</color>", UI.TinyC);
                 else UI.CostRow(r.x + 10, r.y + 121, cost, 18, UI.Tiny);
             }
-            else UI.Text(new Rect(r.x, r.y + 120, r.width, 20), "<color=#ff7a62>" + Defs.UnlockNames[d.Tier] + "</color>", UI.TinyC);
+            else UI.Text(new Rect(r.x, r.y + 120, r.width, 20), "<color=#ff7a62>" + Defs.UnlockName(d) + "</color>", UI.TinyC);
             if (hover) { tipDef = d; tipAnchor = r; }
             if (UI.Click(r))
             {
@@ -472,7 +472,7 @@ namespace ValheimAnno
                 ChainRow(d, x, y, 40, false);
                 y += 50;
             }
-            if (!ok) UI.Text(new Rect(x, y, iw, 24), "<color=#ff7a62>Unlocks " + Defs.UnlockNames[d.Tier] + "</color>", UI.Small);
+            if (!ok) UI.Text(new Rect(x, y, iw, 24), "<color=#ff7a62>Unlocks " + Defs.UnlockName(d) + "</color>", UI.Small);
         }
 
         // needs -> product (or gathers -> drops) as a chain of slot cells; returns where it ended

@@ -124,10 +124,10 @@ namespace ValheimAnno
             }
             if (upgradeable)
             {
-                // Restyle takes the same slot below the status plate when the building's age is
-                // older than the current one, so the upgrade button moves 36 px further down (8 +
-                // 28 px button height) to clear it.
-                var ub = new Rect(sw.x, sw.yMax + (bAge > curAge ? 44f : 8f), sw.width, 28f);
+                // Restyle or Rebuild takes the same slot below the status plate when the building's
+                // age is older than the current one or it is a ruin, so the upgrade button moves 36 px
+                // further down (8 + 28 px button height) to clear it.
+                var ub = new Rect(sw.x, sw.yMax + (bAge > curAge || Ruins.Is(b) ? 44f : 8f), sw.width, 28f);
                 if (lvl >= 3) UI.Button(ub, "Max level", false, false);
                 else
                 {

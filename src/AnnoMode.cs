@@ -595,7 +595,7 @@ namespace ValheimAnno
             ClearSelection();
             // A locked building only says what unlocks it.
             if (!Defs.Unlocked(def))
-            { Toast(def.Name + " unlocks " + Defs.UnlockNames[def.Tier]); return; }
+            { Toast(def.Name + " unlocks " + Defs.UnlockName(def)); return; }
             selected = def;
             variant = -1;
             tool = Tool.Place;

@@ -201,6 +201,10 @@ namespace ValheimAnno
 
         public static bool GlobalKey(string key) => ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(key);
 
+        /// <summary>What a locked building waits for: its age, or once that is reached its research ("with Scouting").</summary>
+        public static string UnlockName(BDef d) =>
+            Ages.Current >= d.Tier && d.Tech != null ? "with " + Tech.Get(d.Tech).Name : UnlockNames[d.Tier];
+
         /// <summary>Reached age and research, or the dev switch.</summary>
         public static bool Unlocked(BDef d) =>
             DevTools.AllTiers || (Ages.Current >= d.Tier && (d.Tech == null || Tech.Has(d.Tech)));

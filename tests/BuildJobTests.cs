@@ -25,6 +25,24 @@ namespace ValheimAnno.Tests
         }
 
         [Fact]
+        public void ALockedCardNamesTheResearchItWaitsFor()
+        {
+            TestWorld.CityView(true);
+            try
+            {
+                TestWorld.Click("cat:Military");
+                Assert.True(TestWorld.OnScreen("with Scouting"));
+                TestWorld.Click("card:Spaeherhuette");
+                Assert.True(TestWorld.OnScreen("Scout Lodge unlocks with Scouting"));
+            }
+            finally
+            {
+                Program.Run("key Escape");
+                TestWorld.CityView(false);
+            }
+        }
+
+        [Fact]
         public void APlacedBuildingRisesPieceByPieceAndIsPaidFor()
         {
             TestWorld.CityView(true);

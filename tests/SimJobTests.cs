@@ -447,6 +447,19 @@ public class SimJobTests : System.IDisposable
     }
 
     [Fact]
+    public void ARuinedBarracksShowsRebuildAndUpgradeApart()
+    {
+        var kaserne = B(BType.Kaserne, -30f, 110f);
+        Assert.Equal(1, Ruins.AfterRaid(kaserne.transform.position, 1, "Greydwarfs"));
+        TestWorld.Select(kaserne);
+        Rect rebuild = AnnoMode.Named["btn:rebuild"], upgrade = AnnoMode.Named["btn:upgrade"];
+        Assert.False(rebuild.Overlaps(upgrade));
+        Run($"mouse {rebuild.center.x} {Screen.height - rebuild.center.y}");
+        Run("frames 2");
+        Assert.True(Shown("The ruin is cleared"));
+    }
+
+    [Fact]
     public void TheDevToolsGiveWoodFreeBuildAndUndo()
     {
         undo.Add(() =>
