@@ -422,6 +422,17 @@ public class SimJobTests : System.IDisposable
         Run("frames 1");
         boss.Damage(Hit(50f, Pl));
         Assert.Equal(boss.GetMaxHealth() - 50f, boss.GetHealth());
+
+        // His death sets his defeat key for the world, and the next age begins.
+        Assert.Equal(0, Ages.Current);
+        undo.Add(() =>
+        {
+            ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+            Run("wait 3");
+        });
+        boss.Damage(Hit(1000f, Pl));
+        Run("wait 3");
+        Assert.Equal(1, Ages.Current);
     }
 
     [Fact]

@@ -80,6 +80,8 @@ public class Character : MonoBehaviour, IDestructible
     public float m_health = 10f;
     public float m_walkSpeed = 1.6f, m_speed = 4f, m_runSpeed = 7f, m_swimSpeed = 2f, m_crouchSpeed = 2f;
     public bool m_tamed;
+    /// <summary>The world's global key a boss's death sets.</summary>
+    public string m_defeatSetGlobalKey = "";
     public EffectList m_deathEffects = new EffectList();
     protected ZNetView m_nview;
     protected ZSyncAnimation m_zanim;
@@ -176,6 +178,7 @@ public class Character : MonoBehaviour, IDestructible
         if (m_dead) return;
         m_dead = true;
         m_deathEffects?.Create(transform.position, transform.rotation, null, 1f, -1);
+        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null) ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
         var drop = GetComponent<CharacterDrop>();
         if (drop != null) drop.DropAll(GetCenterPoint());
         if (this is Humanoid h) h.DropInventory();
@@ -661,10 +664,14 @@ public static partial class Characters
         neckAI.m_maxChaseDistance = 30f;
         Drops(neck, ("NeckTail", 1, 1, 1f), ("TrophyNeck", 1, 1, 0.2f));
 
-        // The first boss and the guards of his camp.
-        foreach (var (name, display, faction, health, height) in new[] { ("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, 20f, 1f),
-            ("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, 40f, 1.6f), ("Eikthyr", "$enemy_eikthyr", Character.Faction.Boss, 500f, 3f) })
-            Creature<Humanoid>(name, display, faction, health, 2.5f, 5f, height, corpse).gameObject.AddComponent<MonsterAI>().m_viewRange = 20f;
+        // The first boss, whose death sets his defeat key for the world, and the guards of his camp.
+        foreach (var (name, display, faction, health, height, key) in new[] { ("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, 20f, 1f, ""),
+            ("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, 40f, 1.6f, ""), ("Eikthyr", "$enemy_eikthyr", Character.Faction.Boss, 500f, 3f, "defeated_eikthyr") })
+        {
+            var c = Creature<Humanoid>(name, display, faction, health, 2.5f, 5f, height, corpse);
+            c.m_defeatSetGlobalKey = key;
+            c.gameObject.AddComponent<MonsterAI>().m_viewRange = 20f;
+        }
 
         var dverger = Creature<Humanoid>("Dverger", "$enemy_dvergr", Character.Faction.Dverger, 200f, 3f, 6f, 1.6f, corpse);
         dverger.gameObject.AddComponent<VisEquipment>();
