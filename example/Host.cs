@@ -16,8 +16,9 @@ namespace ValheimAnnoExample
         public static BaseUnityPlugin Plugin;
 
         /// <summary>
-        /// Loads the plug-in as BepInEx does (config under dataDir), then starts a new world as the
-        /// game does, with the local player on land and the game camera.
+        /// Loads the plug-in as BepInEx does (config under dataDir), then starts the world as the game
+        /// does: the one saved under dataDir/worlds, else a new one; with the local player on land and the
+        /// game camera.
         /// </summary>
         public static void Start(string dataDir)
         {
@@ -31,18 +32,25 @@ namespace ValheimAnnoExample
                 .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && Attribute.IsDefined(t, typeof(BepInPlugin))))
                 Plugin = (BaseUnityPlugin)manager.AddComponent(t);
 
-            // The start menu: a new world is named and chosen.
+            // The start menu: the saved world is chosen, or a new one is named and chosen.
+            World.m_saveFolder = Path.Combine(dataDir, "worlds");
             var menu = new GameObject("FejdStartup").AddComponent<FejdStartup>();
-            menu.m_newWorldName.text = WorldName;
-            menu.OnNewWorldDone();
+            if (File.Exists(new World(WorldName, 0).GetDBPath())) menu.m_selectedWorld = WorldName;
+            else
+            {
+                menu.m_newWorldName.text = WorldName;
+                menu.OnNewWorldDone();
+            }
             var world = new World(menu.m_selectedWorld, 12345);
             // The engine's random numbers start from the world's seed, so a script plays the same way each run.
             UnityEngine.Random.InitState(world.m_seed);
             UnityEngine.Object.Destroy(menu.gameObject);
 
             // The game scene: the world's generator, the network scene with its prefabs, the zones,
-            // and the game, which makes its HUD and camera and spawns the local player.
+            // and the game, which makes its HUD and camera and spawns the local player. The server
+            // loads the saved world in its first frame.
             WorldGenerator.Initialize(world);
+            ZNet.m_world = world;
             var scene = new GameObject("_NetScene");
             scene.AddComponent<ObjectDB>();
             scene.AddComponent<ZNet>();
@@ -55,6 +63,9 @@ namespace ValheimAnnoExample
             game.SpawnPlayer(spawn);
             Frames(1);
         }
+
+        /// <summary>Quits as the game does: every behaviour hears OnApplicationQuit, and the game leaves and saves the world.</summary>
+        public static void Quit() => Engine.SendAll("OnApplicationQuit");
 
         public static void Frames(int n)
         {

@@ -30,6 +30,7 @@ namespace ValheimAnnoExample
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 if (!Run(line)) break;
             }
+            Host.Quit();
             PrintLog();
             return 0;
         }
@@ -72,6 +73,20 @@ namespace ValheimAnnoExample
                     break;
                 case "log": PrintLog(); break;
                 case "call": Call(a[1], a.Skip(2).ToArray()); break;
+                case "client":
+                    // A second player joins the same world: this game is no longer the server, its profile is the
+                    // player's, and the plug-in works out its colony again; as a client's game does, it starts the
+                    // world and makes the world's objects anew (its own Viking aside).
+                    ZNet.instance.m_isServer = false;
+                    Game.instance.m_playerProfile.m_playerID = long.Parse(a[1]);
+                    ValheimAnno.Col.Reset();
+                    WorldGenerator.Initialize(ZNet.m_world);
+                    foreach (var nv in UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
+                        if (nv.gameObject != Player.m_localPlayer.gameObject) UnityEngine.Object.Destroy(nv.gameObject);
+                    Host.Frames(1);
+                    ZNetScene.instance.CreateObjects();
+                    Host.Frames(1);
+                    break;
                 case "quit": return false;
                 default: System.Console.WriteLine("unknown command: " + line); break;
             }

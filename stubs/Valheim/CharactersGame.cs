@@ -1,4 +1,4 @@
-// Stand-in of the game's session and screen objects: Game (profile, spawning the local player, logout),
+// Stand-in of the game's session and screen objects: Game (profile, spawning the local player, logout and quit, which save the world),
 // GameCamera, Hud, EnemyHud, MessageHud, Minimap, Chat, Console, TextInput, FejdStartup (the new-world
 // dialog), EffectList and TimedDestruction. Nothing is drawn: each keeps the state the screen would show.
 using System.Collections.Generic;
@@ -57,7 +57,7 @@ public class Game : MonoBehaviour
 
 
 
-    /// <summary>Leaves the world: the session ends, the player's body goes.</summary>
+    /// <summary>Leaves the world: the session ends, the player's body goes, the server saves the world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Logout() => Shutdown();
 
@@ -68,6 +68,13 @@ public class Game : MonoBehaviour
         var p = Player.m_localPlayer;
         Player.m_localPlayer = null;
         if (p != null) ZNetScene.instance.Destroy(p.gameObject);
+        if (ZNet.instance != null) ZNet.instance.SaveWorld();
+    }
+
+    /// <summary>Quitting the game leaves the world first.</summary>
+    void OnApplicationQuit()
+    {
+        if (!m_shuttingDown) Shutdown();
     }
 
     /// <summary>Asks the world where a location is; RPC_DiscoverLocationResponse answers.</summary>

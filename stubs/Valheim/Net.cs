@@ -1,7 +1,9 @@
 // Stand-in of the game's network layer (ZDO, ZDOID, ZDOMan, ZNet, ZNetPeer, ZNetView, ZNetScene): every
 // networked object keeps its state in a ZDO with an owner, and ZNetScene makes objects from prefabs by
-// name. This stand-in runs as the server of a local game; no zone streaming: instances stay loaded.
+// name. This stand-in runs as the server of a local game; no zone streaming: instances stay loaded. The
+// server saves the world (its ZDOs, global keys, zones and terrain edits) to one file and loads it at start.
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -65,6 +67,45 @@ public class ZDO
     public int GetInt(int hash, int def = 0) => Get(hash, def);
     public float GetFloat(int hash, float def = 0f) => Get(hash, def);
     public long GetLong(int hash, long def = 0L) => Get(hash, def);
+
+    internal void Save(BinaryWriter w)
+    {
+        w.Write(m_uid.UserID); w.Write(m_uid.ID); w.Write(prefab); w.Write(owner);
+        w.Write(position.x); w.Write(position.y); w.Write(position.z);
+        w.Write(rotation.x); w.Write(rotation.y); w.Write(rotation.z); w.Write(rotation.w);
+        w.Write(values.Count);
+        foreach (var kv in values)
+        {
+            w.Write(kv.Key);
+            switch (kv.Value)
+            {
+                case bool b: w.Write((byte)0); w.Write(b); break;
+                case int i: w.Write((byte)1); w.Write(i); break;
+                case float f: w.Write((byte)2); w.Write(f); break;
+                case long l: w.Write((byte)3); w.Write(l); break;
+                case string s: w.Write((byte)4); w.Write(s); break;
+                case Vector3 v: w.Write((byte)5); w.Write(v.x); w.Write(v.y); w.Write(v.z); break;
+            }
+        }
+    }
+
+    internal static ZDO Load(BinaryReader r)
+    {
+        var z = new ZDO { m_uid = new ZDOID(r.ReadInt64(), r.ReadUInt32()), prefab = r.ReadInt32(), owner = r.ReadInt64() };
+        z.position = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+        z.rotation = new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+        for (int n = r.ReadInt32(); n > 0; n--)
+        {
+            int hash = r.ReadInt32();
+            byte type = r.ReadByte();
+            z.values[hash] = type switch
+            {
+                0 => r.ReadBoolean(), 1 => r.ReadInt32(), 2 => r.ReadSingle(), 3 => r.ReadInt64(), 4 => r.ReadString(),
+                _ => (object)new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()),
+            };
+        }
+        return z;
+    }
 }
 
 /// <summary>All ZDOs of the world by id.</summary>
@@ -98,6 +139,27 @@ public class ZDOMan
         return true;
     }
 
+    internal List<ZDO> All() => new List<ZDO>(m_objectsByID.Values);
+
+    /// <summary>The world's objects; players' characters are not part of the world and stay out.</summary>
+    internal void Save(BinaryWriter w)
+    {
+        var zdos = All().FindAll(z => z.prefab != "Player".GetStableHashCode());
+        w.Write(next);
+        w.Write(zdos.Count);
+        foreach (var z in zdos) z.Save(w);
+    }
+
+    internal void Load(BinaryReader r)
+    {
+        next = r.ReadUInt32();
+        for (int n = r.ReadInt32(); n > 0; n--)
+        {
+            var z = ZDO.Load(r);
+            m_objectsByID[z.m_uid] = z;
+        }
+    }
+
     /// <summary>Removes a ZDO; its object, if loaded, goes with it.</summary>
     public void DestroyZDO(ZDO z)
     {
@@ -118,6 +180,8 @@ public class ZNetPeer
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
+    /// <summary>The world the start menu chose; the server loads and saves it.</summary>
+    public static World m_world;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public bool m_isServer = true;
 
@@ -131,6 +195,32 @@ public class ZNet : MonoBehaviour
     {
         instance = this;
         if (ZDOMan.instance == null) ZDOMan.instance = new ZDOMan();
+    }
+
+    /// <summary>The server loads its world's saved state, and the objects of its ZDOs are made.</summary>
+    void Start()
+    {
+        if (!m_isServer || m_world == null || !File.Exists(m_world.GetDBPath())) return;
+        using (var r = new BinaryReader(File.OpenRead(m_world.GetDBPath())))
+        {
+            ZDOMan.instance.Load(r);
+            ZoneSystem.instance.Load(r);
+            Heightmap.Terrain.Load(r);
+        }
+        ZNetScene.instance.CreateObjects();
+    }
+
+    /// <summary>The server writes its world's state to the world's file.</summary>
+    public void SaveWorld()
+    {
+        if (!m_isServer || m_world == null) return;
+        Directory.CreateDirectory(Path.GetDirectoryName(m_world.GetDBPath()));
+        using (var w = new BinaryWriter(File.Create(m_world.GetDBPath())))
+        {
+            ZDOMan.instance.Save(w);
+            ZoneSystem.instance.Save(w);
+            Heightmap.Terrain.Save(w);
+        }
     }
 
     public bool IsServer() => m_isServer;
@@ -214,6 +304,12 @@ public class ZNetScene : MonoBehaviour
         var go = Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
         ZNetView.loading = null;
         return go;
+    }
+
+    /// <summary>Makes the objects of every ZDO that has none, as the game does for the zones around a player.</summary>
+    public void CreateObjects()
+    {
+        foreach (var z in ZDOMan.instance.All()) if (FindInstance(z) == null) CreateObject(z);
     }
 
     /// <summary>Destroys an object and its ZDO.</summary>

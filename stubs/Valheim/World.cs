@@ -3,6 +3,7 @@
 // edits), TerrainModifier, TerrainOp, ZoneSystem (64 m zones, water level, global keys, vegetation), EnvMan,
 // EnvSetup (time of day, weather, fog) and ClutterSystem (grass).
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using M = System.MathF;
@@ -10,11 +11,16 @@ using M = System.MathF;
 /// <summary>A saved world: its name and the seed of what grows on it.</summary>
 public class World
 {
+    /// <summary>The folder of the worlds' saves.</summary>
+    public static string m_saveFolder = "worlds";
     public string m_name = "";
     public int m_seed;
 
     public World() { }
     public World(string name, int seed) { m_name = name; m_seed = seed; }
+
+    /// <summary>The file of the world's objects, keys, zones and terrain.</summary>
+    public string GetDBPath() => Path.Combine(m_saveFolder, m_name + ".db");
 }
 
 /// <summary>The world's shape: heights and biomes anywhere, also where no zone is loaded.</summary>
@@ -83,6 +89,8 @@ public class WorldGenerator
         if (zs == null || instance == null) return;
         zs.SetSpawn(spawn);
         var c = ZoneSystem.GetZone(spawn);
+        // A loaded world is populated already.
+        if (zs.Generated(c)) return;
         int n = zs.m_activeArea + 1;
         for (int x = -n; x <= n; x++)
             for (int y = -n; y <= n; y++) zs.GenerateZone(new Vector2Int(c.x + x, c.y + y));
@@ -111,6 +119,8 @@ public class Heightmap : MonoBehaviour
     internal static Heightmap Terrain { get; private set; }
     readonly Dictionary<(int, int), List<Edit>> m_edits = new Dictionary<(int, int), List<Edit>>();
     readonly Dictionary<(int, int), TerrainModifier.PaintType> m_paint = new Dictionary<(int, int), TerrainModifier.PaintType>();
+    /// <summary>The lasting edits (of TerrainOps), in the order they were made; the saved part of the terrain.</summary>
+    readonly List<Edit> m_lasting = new List<Edit>();
 
     internal class Edit
     {
@@ -188,6 +198,37 @@ public class Heightmap : MonoBehaviour
                     else m_paint[(px + x, pz + z)] = s.m_paintType;
         }
         return e;
+    }
+
+    internal void AddLasting(Vector3 pos, Quaternion rot, TerrainOp.Settings s) => m_lasting.Add(AddEdit(pos, rot, s));
+
+    internal void Save(BinaryWriter w)
+    {
+        w.Write(m_lasting.Count);
+        foreach (var e in m_lasting)
+        {
+            var rot = Quaternion.Inverse(e.m_inv);
+            foreach (float f in new[] { e.m_pos.x, e.m_pos.y, e.m_pos.z, rot.x, rot.y, rot.z, rot.w }) w.Write(f);
+            foreach (var f in typeof(TerrainOp.Settings).GetFields())
+                if (f.FieldType == typeof(float)) w.Write((float)f.GetValue(e.m_s));
+                else if (f.FieldType == typeof(bool)) w.Write((bool)f.GetValue(e.m_s));
+                else if (f.FieldType.IsEnum) w.Write((int)f.GetValue(e.m_s));
+        }
+    }
+
+    internal void Load(BinaryReader r)
+    {
+        for (int n = r.ReadInt32(); n > 0; n--)
+        {
+            var pos = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+            var rot = new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+            var s = new TerrainOp.Settings();
+            foreach (var f in typeof(TerrainOp.Settings).GetFields())
+                if (f.FieldType == typeof(float)) f.SetValue(s, r.ReadSingle());
+                else if (f.FieldType == typeof(bool)) f.SetValue(s, r.ReadBoolean());
+                else if (f.FieldType.IsEnum) f.SetValue(s, System.Enum.ToObject(f.FieldType, r.ReadInt32()));
+            AddLasting(pos, rot, s);
+        }
     }
 
     internal void RemoveEdit(Edit e)
@@ -351,7 +392,7 @@ public class TerrainOp : MonoBehaviour
         // A preview copy (its view not registered) changes nothing.
         var nv = GetComponent<ZNetView>();
         if (nv != null && !nv.IsValid()) return;
-        if (Heightmap.Terrain != null && m_settings != null) Heightmap.Terrain.AddEdit(transform.position, transform.rotation, m_settings);
+        if (Heightmap.Terrain != null && m_settings != null) Heightmap.Terrain.AddLasting(transform.position, transform.rotation, m_settings);
         if (m_spawnOnPlaced != null) Instantiate(m_spawnOnPlaced, transform.position, transform.rotation);
         if (nv != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
@@ -467,6 +508,22 @@ public class ZoneSystem : MonoBehaviour
         if (Heightmap.Terrain != null) return Heightmap.Terrain.GetHeight(p.x, p.z);
         var from = new Vector3(p.x, 10000f, p.z);
         return Physics.Raycast(from, Vector3.down, out var h, 20000f, LayerMask.GetMask("terrain")) ? h.point.y : p.y;
+    }
+
+    internal bool Generated(Vector2Int zone) => m_generatedZones.Contains(zone);
+
+    internal void Save(BinaryWriter w)
+    {
+        w.Write(m_globalKeys.Count);
+        foreach (var k in m_globalKeys) w.Write(k);
+        w.Write(m_generatedZones.Count);
+        foreach (var z in m_generatedZones) { w.Write(z.x); w.Write(z.y); }
+    }
+
+    internal void Load(BinaryReader r)
+    {
+        for (int n = r.ReadInt32(); n > 0; n--) m_globalKeys.Add(r.ReadString());
+        for (int n = r.ReadInt32(); n > 0; n--) m_generatedZones.Add(new Vector2Int(r.ReadInt32(), r.ReadInt32()));
     }
 
     public bool GetGlobalKey(string name) => name != null && m_globalKeys.Contains(name.ToLowerInvariant());
