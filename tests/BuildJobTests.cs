@@ -67,7 +67,6 @@ namespace ValheimAnno.Tests
                 var p = lager.transform.position + new Vector3(0f, 0f, 25f);
                 TestWorld.ClickAt(p);
                 Assert.True(TestWorld.OnScreen("Missing: 10 Wood"));
-                Ledger.Rescan();
                 Economy.Add("Wood", 15);
                 Assert.True(PlaceOnFreeGround());
                 Assert.Equal(5, Economy.Count("Wood"));

@@ -296,7 +296,6 @@ namespace ValheimAnno.Tests
                 Assert.Equal(30, Economy.Count("Wood"));
                 HouseGen.FinishAll();
                 var house = AnnoBuilding.All.Single(x => x.Type == BType.Haus);
-                Ledger.Rescan();
                 Colony.ForceNeedTick();
                 Program.Run("frames 2");
                 // A full house whose needs are met but whose next tier is still locked is not ready.

@@ -52,7 +52,6 @@ namespace ValheimAnno.Tests
                 for (float x = 0f; x < 120f; x += 12f)
                 {
                     if (!AnnoMode.Instance.RemoteBuild(type, near + new Vector3(x, 0f, 0f), 0f).StartsWith("building")) continue;
-                    Ledger.Rescan();
                     return AnnoBuilding.All.Last(b => b.Type == type);
                 }
                 return null;
@@ -64,7 +63,6 @@ namespace ValheimAnno.Tests
         public static void Remove(params AnnoBuilding[] buildings)
         {
             foreach (var b in buildings) if (b != null) HouseGen.Demolish(b.gameObject, false);
-            Ledger.Rescan();
         }
 
         public static bool OnScreen(string text) => GUI.Drawn.Any(d => d.Text.Contains(text));
