@@ -149,9 +149,9 @@ public partial class AnnoMode : MonoBehaviour
         if (roadCells.Count > 0) Roads.BuildCells(roadCells);
         if (clip.Move)
         {
-            // placed == 1 can only happen when at least one item exists, so Items[0] is safe to
-            // read here. Its name stands for the single moved building.
-            Toast(placed == 1 ? clip.Items[0].Def.Name + " is moving" : placed + " buildings are moving");
+            // placed == 1 means toBuild holds exactly the one building that moves, so its name
+            // stands for the move.
+            Toast(placed == 1 ? toBuild[0].Def.Name + " is moving" : placed + " buildings are moving");
             // A move is done once it has been placed, unlike a copy, which stays in paste mode so
             // it can be placed again.
             SetTool(Tool.None);

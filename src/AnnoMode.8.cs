@@ -239,12 +239,12 @@ namespace ValheimAnno
             bool locked = s.Active || s.Phase != 0;
             UI.Text(new Rect(rx, ry, 60, 26), "Partner", UI.Small);
             // With no partner picked, idx0 is -1. ">" then goes to index 0 and "<" wraps to the
-            // last one: (-1 - 1 + 3) % 3 = 1 for three ports, which is the one before index 2. The
-            // extra + Count keeps the index from going negative.
+            // last one: (0 - 1 + 3) % 3 = 2 for three ports, as from index 0. The extra + Count
+            // keeps the index from going negative.
             int idx0 = cur != null ? ports.IndexOf(cur) : -1;
             // Returns after the change so the row below does not draw with the old partner in this
             // frame.
-            if (!locked && UI.Button(new Rect(rx + 64, ry, 28, 26), "<", false, true)) { SetPartner(s, ports[(idx0 - 1 + ports.Count) % ports.Count]); return; }
+            if (!locked && UI.Button(new Rect(rx + 64, ry, 28, 26), "<", false, true)) { SetPartner(s, ports[(Mathf.Max(idx0, 0) - 1 + ports.Count) % ports.Count]); return; }
             string pname = cur != null ? cur.Name + "  <color=#b3b0a3>(" + Sites.KindNames[cur.Kind] + ", " + Sites.StatusName(cur) + ")</color>" : "<color=#b3b0a3>choose a partner</color>";
             UI.Text(new Rect(rx + 98, ry, rw - 136, 26), pname, UI.Small);
             if (!locked && UI.Button(new Rect(rx + rw - 34, ry, 28, 26), ">", false, true)) { SetPartner(s, ports[(idx0 + 1) % ports.Count]); return; }

@@ -124,13 +124,14 @@ namespace ValheimAnno
                 // Fraction done, from 0 at dispatch to 1 when due. With Due 30 s away and dur 120
                 // s, f2 = 1 - 30/120 = 0.75.
                 float f2 = Mathf.Clamp01(1f - (d.Due - AnnoWorld.Data.Clock) / dur);
-                var wp = Vector3.Lerp(Sites.Pos(s), home, d.Item == "Coins" ? Mathf.PingPong(f2 * 2f, 1f) : f2);
+                var wp = Vector3.Lerp(Sites.Pos(s), home, d.Item == "Coins" ? 1f - Mathf.PingPong(f2 * 2f, 1f) : f2);
                 var sp = toS(wp) - off;
                 UI.Tex(new Rect(sp.x - 4, sp.y - 4, 8, 8), UI.Dot, UI.Gold);
             }
             // Ships: own routes as dashed lines, own ships as icons,
             // and the other ships' last known positions as diamonds.
             Color routeCol = new Color(0.55f, 0.82f, 1f);
+            bool shipTip = false;
             foreach (var sd in Ships.All)
             {
                 // Routes are only drawn from four path entries up; PathOf turns them into the
@@ -159,7 +160,7 @@ namespace ValheimAnno
                     UI.Tex(rr, UI.Dot, new Color(0.05f, 0.10f, 0.18f, 0.85f));
                     UI.Icon(new Rect(sp.x - 7, sp.y - 7, 14, 14), Icons.Piece(Ships.Kind(sd.Kind).Prefab));
                     if (rr.Contains(Event.current.mousePosition))
-                        tip = $"<b>{sd.Name}</b>  ({Ships.Kind(sd.Kind).Name})\n{Ships.StatusText(sd)}";
+                    { tip = $"<b>{sd.Name}</b>  ({Ships.Kind(sd.Kind).Name})\n{Ships.StatusText(sd)}"; shipTip = true; }
                 }
             }
             foreach (var kv in ShipViews.Positions)
@@ -301,7 +302,7 @@ namespace ValheimAnno
 
             if (hoverSite != null)
                 tip = $"<b>{hoverSite.Name}</b>\n{Sites.KindNames[hoverSite.Kind]}  ·  {Sites.StatusName(hoverSite)}\n<color=#b3b0a3>Click to open</color>";
-            else if (overMap)
+            else if (overMap && !shipTip)
                 tip = scoutTargeting != null ? "<b>Click where the scout should go</b>" : "<color=#b3b0a3>Drag to move  ·  Wheel to zoom  ·  Right click: camera there</color>";
 
             // dossier list

@@ -167,10 +167,10 @@ namespace ValheimAnno
             {
                 int whole = Mathf.FloorToInt(have);
                 int added = Economy.Add(item, whole);
-                // Only the amount the warehouse actually accepted is taken off; the rest stays
-                // banked.
+                // Economy.Add returns what did not fit. Only the amount the warehouse actually
+                // accepted is taken off; the rest stays banked.
                 have -= whole - added;                 // Teilmenge behalten wenn das Warenlager voll ist
-                // After a successful add the bank is capped at 1, so a long-full warehouse does
+                // When some did not fit, the bank is capped at 1, so a long-full warehouse does
                 // not release a large backlog at once.
                 if (added > 0) have = Mathf.Min(have, 1f);
             }

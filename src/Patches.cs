@@ -432,7 +432,7 @@ namespace ValheimAnno
         {
             // Each step has its own try, so a failure in FinishAll does not stop the save.
             try { HouseGen.FinishAll(); } catch (Exception e) { Plugin.Warn("FinishAll: " + e.Message); }
-            try { AnnoWorld.Save(); } catch { }
+            try { AnnoWorld.Save(); } catch (Exception e) { Plugin.Warn("Save: " + e.Message); }
         }
 
         // Tod einer Einheit an die Baustellen melden.

@@ -45,8 +45,9 @@ namespace ValheimAnno
             Vector3 pos;
             if (!lodgePos.TryGetValue(bid, out pos)) return false;
             // The lodge counts as gone only if its last known zone is loaded now and still holds
-            // no lodge. A lodge that was never seen never counts as gone.
-            return ZoneSystem.instance != null && ZoneSystem.instance.IsZoneLoaded(pos) && LodgeOf(bid) == null;
+            // no lodge. A lodge that was never seen, or is being rebuilt or moved, never counts as gone.
+            return ZoneSystem.instance != null && ZoneSystem.instance.IsZoneLoaded(pos) && LodgeOf(bid) == null
+                && !HouseGen.PendingBids.Contains(bid);
         }
 
         // All scouts belonging to one lodge, per the roster.
@@ -62,6 +63,8 @@ namespace ValheimAnno
         {
             int mode = z.GetInt(Scout.ModeKey, Scout.Home);
             goal = pos;
+            // A scout whose lodge is confirmed gone has nowhere to head.
+            if (LodgeKnownGone(z.GetInt("anno_hbid", 0))) return false;
             if (mode == Scout.Home)
             {
                 int bid = z.GetInt("anno_hbid", 0);
@@ -80,11 +83,12 @@ namespace ValheimAnno
             if (float.IsNaN(tx))
             {
                 NewFrontier(z, pos);
+                // Without a frontier the scout was sent home, and heads for its lodge.
+                if (z.GetInt(Scout.ModeKey, Scout.Home) == Scout.Home) return Goal(z, pos, out goal);
                 tx = z.GetFloat(Scout.TxKey, pos.x); tz = z.GetFloat(Scout.TzKey, pos.z);
             }
             goal = new Vector3(tx, 0, tz);
             goal.y = AnnoWorld.Height(goal);
-            // A target is always produced, so callers never see false today.
             return true;
         }
 

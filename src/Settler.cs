@@ -628,7 +628,8 @@ namespace ValheimAnno
         }
 
         private void Release() {
-            if (target != null) Claimed.Remove(target);
+            // A destroyed target reads as null, so the reference itself is checked.
+            if (!ReferenceEquals(target, null)) Claimed.Remove(target);
             target = null;
         }
 

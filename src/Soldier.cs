@@ -127,6 +127,7 @@ namespace ValheimAnno
             if (Archer) return;
             Archer = true;
             post = at;
+            if (nv && nv.IsValid()) { nv.GetZDO().Set(Towers.ArcherKey, true); nv.GetZDO().Set(Towers.PostKey, at); }
             if (Hum)
             {
                 Hum.m_name = "Archer";

@@ -102,7 +102,7 @@ public static class UI
     float sw = Rot.On ? Screen.height : Screen.width, sh = Rot.On ? Screen.width : Screen.height;
     Portrait = sh > sw * 1.2f;
     // The portrait band has a fixed logical width whatever the device width.
-    S = Portrait ? sw / PortraitWidth : Mathf.Clamp(Screen.height / 1080f, 0.7f, 3.0f) * Mathf.Clamp(Plugin.UiScale.Value, 0.5f, 2.0f);
+    S = Portrait ? sw / PortraitWidth : Mathf.Clamp(sh / 1080f, 0.7f, 3.0f) * Mathf.Clamp(Plugin.UiScale.Value, 0.5f, 2.0f);
     W = sw / S;
     H = sh / S;
     GUI.matrix = Rot.On ? Rot.GuiMatrix(S) : Matrix4x4.Scale(new Vector3(S, S, 1));

@@ -281,6 +281,12 @@ public class SimJobTests : System.IDisposable
         Assert.Equal("returning home", Scout.StateOf(z));
         Run("wait 40");
         Assert.Equal("waiting at the lodge", Scout.StateOf(z));
+        // With no land left to explore, a scout sent out (as Explore does) heads home.
+        Let(AnnoWorld.Data, d => AnnoWorld.Data = d, new WorldData());
+        Fog.Reveal(AnnoWorld.Home, Scouts.MaxRange + 100f);
+        Scouts.Order(z, Scout.Auto, Vector3.zero);
+        Assert.True(Scouts.Goal(z, z.GetPosition(), out var goal));
+        Assert.True(Vector3.Distance(goal, lodge.transform.position) < 5f);
     }
 
     [Fact]

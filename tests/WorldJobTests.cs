@@ -366,6 +366,12 @@ namespace ValheimAnno.Tests
             Press("Stop route");
             Shows(ship.Name + " returns to the harbor after this trip");
             Assert.False(ship.Active);
+            // On the world map, the ship's icon shows its tip.
+            Run("key Escape", "key M");
+            var at = ShipViews.Positions["own:" + ship.Id];
+            AnnoMode.Instance.RemoteMapZoom(1f, 0f, at.x, at.z);
+            Run("mouse 834 545", "frames 2");
+            Shows(ship.Name + "  (Cargo raft)");
         }
 
         [Fact]
