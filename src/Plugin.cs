@@ -126,9 +126,9 @@ namespace ValheimAnno
 
         private void OnApplicationQuit()
         {
-            // Saving runs on quit with every exception swallowed, so a failed save never blocks
-            // the game from closing.
-            try { AnnoWorld.Save(); } catch { }
+            // Saving runs on quit with every exception caught and logged, so a failed save never
+            // blocks the game from closing.
+            try { AnnoWorld.Save(); } catch (System.Exception e) { Warn("Save: " + e.Message); }
         }
 
         void OnDestroy()
