@@ -61,13 +61,12 @@ namespace ValheimAnno
         // change mid-trip.
         public static bool Goal(ZDO z, Vector3 pos, out Vector3 goal)
         {
-            int mode = z.GetInt(Scout.ModeKey, Scout.Home);
+            int mode = z.GetInt(Scout.ModeKey, Scout.Home), bid = z.GetInt("anno_hbid", 0);
             goal = pos;
             // A scout whose lodge is confirmed gone has nowhere to head.
-            if (LodgeKnownGone(z.GetInt("anno_hbid", 0))) return false;
+            if (LodgeKnownGone(bid)) return false;
             if (mode == Scout.Home)
             {
-                int bid = z.GetInt("anno_hbid", 0);
                 Vector3 at;
                 AnnoBuilding b = LodgeOf(bid);
                 // Scouts wait 3 m in front of the lodge. Its position is remembered for when it
