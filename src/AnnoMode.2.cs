@@ -25,7 +25,7 @@ public partial class AnnoMode : MonoBehaviour
     // tested by its longest side.
     var clash = Diplo.TooClose(pos, Mathf.Max(plan.HalfW, plan.HalfD));
     if (clash != null)
-    { Toast($"Too close to {clash} – keep {Mathf.RoundToInt(60f)} m away (or form an alliance)"); return; }
+    { Toast($"Too close to {clash} – keep {Mathf.RoundToInt(Diplo.MinGap)} m away (or form an alliance)"); return; }
     var cost = Economy.CostOf(def);
     // Lists only the shortfall per item.
     if (!Economy.Has(cost)) { Toast("Missing: " + Economy.Missing(cost)); return; }
@@ -85,7 +85,7 @@ public partial class AnnoMode : MonoBehaviour
     var affordable = road.CostItem == null || Economy.Count(road.CostItem) >= cost;
     Roads.Preview(cells, road.Area, affordable);
     // Line length assumes 2 m per cell, e.g. 15 cells read as "30 m".
-    hoverText = road.Name + " – " + (road.Area ? cells.Count + " tiles" : cells.Count * 2 + " m")
+    hoverText = road.Name + " – " + (road.Area ? cells.Count + " tiles" : cells.Count * Roads.Cell + " m")
       + (cost > 0 ? ", " + cost + " " + Defs.Nice(road.CostItem) : "");
     if (!In.LeftDown || MouseOverUI()) return;
     if (!affordable)

@@ -90,8 +90,8 @@ namespace ValheimAnno
             Sep(gx - 12, bar);
             int secs = Mathf.CeilToInt(Colony.NextNeedIn);
             UI.Text(new Rect(gx, ty - 3, 110, 20), "Needs check", UI.Tiny);
-            // The fill assumes a 60-second cycle. At NextNeedIn 15 the bar is 0.75 full.
-            UI.Bar(new Rect(gx, ty + 17, 96, 11), 1 - Colony.NextNeedIn / 60f);
+            // The fill runs over one need interval. At NextNeedIn 15 the bar is 0.75 full.
+            UI.Bar(new Rect(gx, ty + 17, 96, 11), 1 - Colony.NextNeedIn / Colony.NeedInterval);
             if (UI.Hover(new Rect(gx, ty, 110, 34)))
                 tip = "<b>Needs check in " + secs + " s</b>\nEvery minute your residents consume goods from the warehouses. Satisfied homes grow and pay taxes.";
         }

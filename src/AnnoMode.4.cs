@@ -76,7 +76,7 @@ namespace ValheimAnno
             bool upgradeable = Levels.Upgradeable(d);
             int lvl = upgradeable ? Levels.Of(b) : 1;
             int bStyle = Styles.Of(b);
-            UI.Text(new Rect(r.x, r.y + 44f, w, 18f), Subtitle(d) + (upgradeable ? "  ·  Level " + lvl + " / " + 3 : "")
+            UI.Text(new Rect(r.x, r.y + 44f, w, 18f), Subtitle(d) + (upgradeable ? "  ·  Level " + lvl + " / " + Levels.Max : "")
                 + (bStyle > 0 ? "  ·  " + Ages.Lands[bStyle] + " style" : ""), UI.TinyC);
             UI.Divider(r.x + 40f, r.y + 70f, w - 80f);
 
@@ -128,7 +128,7 @@ namespace ValheimAnno
                 // age is older than the current one or it is a ruin, so the upgrade button moves 36 px
                 // further down (8 + 28 px button height) to clear it.
                 var ub = new Rect(sw.x, sw.yMax + (bAge > curAge || Ruins.Is(b) ? 44f : 8f), sw.width, 28f);
-                if (lvl >= 3) UI.Button(ub, "Max level", false, false);
+                if (lvl >= Levels.Max) UI.Button(ub, "Max level", false, false);
                 else
                 {
                     string lb = Levels.Blocker(b);
@@ -157,7 +157,7 @@ namespace ValheimAnno
                 }
                 // This runs after the upgrade branch, so at level 3 the "Fully upgraded" tooltip
                 // replaces any tooltip set earlier for this rectangle.
-                if (lvl >= 3 && UI.Hover(ub)) tip = "<b>Fully upgraded</b>\n" + Levels.Effect(d, 3);
+                if (lvl >= Levels.Max && UI.Hover(ub)) tip = "<b>Fully upgraded</b>\n" + Levels.Effect(d, Levels.Max);
             }
 
             float ix = r.x + 172f, iy2 = r.y + 88f, iw = w - 196f;
@@ -296,7 +296,7 @@ namespace ValheimAnno
             if (b.Type == BType.Spaeherhuette) return Scouts.Queue(b) > 0 ? "Training" : "Ready";
             if (b.Type == BType.Skaldenfeuer) return "Telling sagas";
             if (b.Type == BType.Hafen) return Ships.All.Count + " ships";
-            if (b.Type == BType.Wachturm) return Roster.Soldiers(b.Bid) < 2 ? "Recruiting" : "On watch";
+            if (b.Type == BType.Wachturm) return Roster.Soldiers(b.Bid) < Towers.Archers ? "Recruiting" : "On watch";
             if (b.Type == BType.Werft) return AnnoWorld.Data.ShipQueue.Count > 0 ? "Building" : "Ready";
             if (b.Def.Seconds > 0f) return b.Status.StartsWith("Producing") ? "Producing" : "Waiting";
             if (!b.HasWorker) return Colony.FreeWorkersCached(b.Def.WorkerTier) > 0 ? "Worker coming" : "No worker";
@@ -442,7 +442,7 @@ namespace ValheimAnno
             if (queue > 0)
             {
                 UI.Text(new Rect(x, y, 200f, 18f), "Training (" + queue + " waiting)", UI.Small);
-                UI.Bar(new Rect(x + 200f, y + 4f, cw - 210f, 11f), b.ProdTimer / MinDist, null);
+                UI.Bar(new Rect(x + 200f, y + 4f, cw - 210f, 11f), b.ProdTimer / Military.TrainSeconds, null);
                 y += 26f;
             }
 
@@ -460,7 +460,7 @@ namespace ValheimAnno
             // Military.Train returns an error text or null, so the toast shows either the reason
             // it failed or the success message.
             if (UI.Button(tb, "Train", false, canT)) Toast(Military.Train(b) ?? "Spearman in training");
-            if (UI.Hover(tb)) tip = "<b>Train a Spearman</b>\nTakes " + Mathf.RoundToInt(MinDist) + " s. A free Viking leaves his job pool and takes a spear and shield from the warehouse.\n\n<color=#b3b0a3>The Weaponsmith makes spears and shields.</color>";
+            if (UI.Hover(tb)) tip = "<b>Train a Spearman</b>\nTakes " + Mathf.RoundToInt(Military.TrainSeconds) + " s. A free Viking leaves his job pool and takes a spear and shield from the warehouse.\n\n<color=#b3b0a3>The Weaponsmith makes spears and shields.</color>";
             y += 34f;
         }
     }

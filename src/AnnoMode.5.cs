@@ -234,7 +234,7 @@ namespace ValheimAnno
             // Expired notes are pruned before layout, so the stacking below only measures live
             // ones.
             notes.RemoveAll(n => Time.time > n.Until);
-            float w = MaxDist;
+            float w = 380f;
             // kept clear of the build toolbar and off the map frame, so they never hide behind either
             float x = UI.W - w - 18, bottom = active ? UI.H - 250 - 18 - 44 : UI.H * 0.35f + 40;
             if (UI.Portrait) { x = (UI.W - w) / 2; bottom = UI.H * 0.24f; }
@@ -309,7 +309,7 @@ namespace ValheimAnno
             if (tool == Tool.Place && selected != null)
             {
                 var cost = Economy.CostOf(selected);
-                float w = MaxDist;
+                float w = 380f;
                 // The height grows by 24 for each optional line so the frame always fits the text.
                 float h = 104 + (blocked ? 24 : 0) + (IsGatherer(selected) ? 24 : 0);
                 var r = new Rect(m.x + 24, m.y + 22, w, h);
@@ -376,7 +376,7 @@ namespace ValheimAnno
             if (b.Type != BType.Lager && b.Type != BType.Wachturm && !RoadNet.Connected(b)) return "No road to a warehouse";
             // A watchtower only reports its status while it has fewer than two soldiers and the
             // status text starts with a missing or "No" phrase.
-            if (b.Type == BType.Wachturm && Roster.Soldiers(b.Bid) < 2 && b.Status != null
+            if (b.Type == BType.Wachturm && Roster.Soldiers(b.Bid) < Towers.Archers && b.Status != null
                 && (b.Status.StartsWith("No ") || b.Status.StartsWith("Missing"))) return b.Status;
             if (b.Def.IsHouse)
             {

@@ -68,7 +68,7 @@ namespace ValheimAnno
         void WorldBadge(Camera cam, Vector3 world, string problem)
         {
             if (!ToScreen(cam, world, out Vector2 s)) return;
-            Rect r = new Rect(s.x - MinDist, s.y - 30, 30, 30);
+            Rect r = new Rect(s.x - 15, s.y - 30, 30, 30);
             // The texture is drawn only in the repaint pass.
             if (UI.Repaint) GUI.DrawTexture(r, UI.Badge);
             UI.Text(r, "<b>!</b>", UI.TxtC);

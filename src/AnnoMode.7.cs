@@ -369,7 +369,7 @@ public partial class AnnoMode : MonoBehaviour
         // proportion to it.
         if (b.ProdTimer > 0) UI.Bar(new Rect(x, y + 24f, cw - 10f, 8f), b.ProdTimer / 12f, UI.FillGreen);
         y += 40f;
-        var threat = Towers.Nearest(b.transform.position, 45f);
+        var threat = Towers.Nearest(b.transform.position, Towers.Range);
         UI.Text(new Rect(x, y, cw, 22f), threat != null ? "<color=#ff7a62>Enemy in range: " + Military.NameOf(threat) + "</color>"
             : "<color=#b3b0a3>No enemies in range</color>", UI.Small);
         y += 28f;

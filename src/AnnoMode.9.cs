@@ -218,8 +218,8 @@ namespace ValheimAnno
                 var slots = new[] {
                     new Rect(sp.x - lw / 2, sp.y + 13, lw, lh),              // below (cardinal)
                     new Rect(sp.x - lw / 2, sp.y - 13 - lh, lw, lh),         // above
-                    new Rect(sp.x + MinDist, sp.y - lh / 2, lw, lh),         // right
-                    new Rect(sp.x - MinDist - lw, sp.y - lh / 2, lw, lh) };  // left
+                    new Rect(sp.x + 15, sp.y - lh / 2, lw, lh),              // right
+                    new Rect(sp.x - 15 - lw, sp.y - lh / 2, lw, lh) };       // left
                 Rect? rect = null;
                 foreach (var c in slots)
                     if (!labels.Any(t => t.Overlaps(c)) && !textZones.Any(t => t.Overlaps(c))) { rect = c; break; }

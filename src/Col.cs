@@ -218,7 +218,7 @@ namespace ValheimAnno
             Colony = Col.Of(z);
             // The archer flag is checked before the soldier flag, since tower archers carry both.
             Job job = z.GetBool("anno_archer", false) ? Job.Archer
-                : z.GetBool("anno_soldier", false) ? Job.Soldier : (Job)z.GetInt("anno_job", 7);
+                : z.GetBool("anno_soldier", false) ? Job.Soldier : (Job)z.GetInt("anno_job", (int)Job.Walker);
             if (h != null)
             {
                 // The tier is clamped to 1..3 so it always indexes a valid tier name.

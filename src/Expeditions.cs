@@ -9,7 +9,7 @@ namespace ValheimAnno
     public static class Expeditions
     {
         /// <summary>Metres per second on foot and at sea, as Raids.SecondsLeft counts them.</summary>
-        const float March = 2.8f, Sail = 9f;
+        public const float March = 2.8f, Sail = 9f;
         static float t;
 
         /// <summary>A spearman's share of an army's power.</summary>

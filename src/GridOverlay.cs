@@ -13,7 +13,7 @@ namespace ValheimAnno
         static float step;
 
         /// <summary>Shows the grid of the given cell size around a snapped point; the road grid is 2 m.</summary>
-        public static void Show(Vector3 p, float size = 2f)
+        public static void Show(Vector3 p, float size = Roads.Cell)
         {
             if (line == null) line = NewLine("AnnoGrid", 0.06f);
             line.gameObject.SetActive(true);

@@ -7,7 +7,7 @@ namespace ValheimAnno
     /// <summary>Spearmen: trained at the barracks, led as squads, paid each minute.</summary>
     public static class Military
     {
-        const float TrainSeconds = 15f;
+        public const float TrainSeconds = 15f;
         /// <summary>A spearman's spear and shield, back in storage when he is dismissed.</summary>
         public static readonly Dictionary<string, int> Gear = new Dictionary<string, int> { { "SpearFlint", 1 }, { "ShieldWood", 1 } };
         public static Dictionary<string, int> TrainCost => Gear;

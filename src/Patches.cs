@@ -651,22 +651,22 @@ namespace ValheimAnno
 
         private static void TreeAwake(TreeBase __instance)
         {
-            AnnoScaler.Attach(__instance, 0);
+            AnnoScaler.Attach(__instance, AnnoScaler.Tree);
         }
 
         private static void Rock5Awake(MineRock5 __instance)
         {
-            AnnoScaler.Attach(__instance, 1);
+            AnnoScaler.Attach(__instance, AnnoScaler.Rock);
         }
 
         private static void RockAwake(MineRock __instance)
         {
-            AnnoScaler.Attach(__instance, 1);
+            AnnoScaler.Attach(__instance, AnnoScaler.Rock);
         }
 
         private static void DestructibleAwake(Destructible __instance)
         {
-            AnnoScaler.Attach(__instance, 2);
+            AnnoScaler.Attach(__instance, AnnoScaler.Bush);
         }
 
         private static void PieceAwake(Piece __instance)

@@ -69,11 +69,11 @@ public static class Raids
             // The boat moves 9 per second, and e.T seconds have already passed on the path. For
             // example, with a length of 900 and T = 40, 540 is left, which takes 60 s. The walk
             // then covers whatever is beyond 25 m at 2.8 per second.
-            return Mathf.Max(0, e.Wait) + Mathf.Max(0, len - e.T * 9f) / 9f
-                 + Mathf.Max(0, back.magnitude - 25f) / 2.8f;
+            return Mathf.Max(0, e.Wait) + Mathf.Max(0, len - e.T * Expeditions.Sail) / Expeditions.Sail
+                 + Mathf.Max(0, back.magnitude - 25f) / Expeditions.March;
         }
         // For example, a target 305 m away with no wait takes (305 - 25) / 2.8 = 100 s.
-        return Mathf.Max(0, e.Wait) + Mathf.Max(0, to.magnitude - 25f) / 2.8f;
+        return Mathf.Max(0, e.Wait) + Mathf.Max(0, to.magnitude - 25f) / Expeditions.March;
     }
 }
 

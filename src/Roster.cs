@@ -141,7 +141,7 @@ namespace ValheimAnno
                     if (!z.GetBool("anno_settler", false)) continue;
                     int bid = z.GetInt("anno_hbid", 0);
                     // Job 7 marks the walker, which is the same value Spawn gives scouts.
-                    bool walker = z.GetInt("anno_job", 0) == 7;
+                    bool walker = z.GetInt("anno_job", 0) == (int)Job.Walker;
                     // In Vikings mode settlers of the configured prefab are removed.
                     bool tower = Vikings.Enabled && pre != "AnnoViking";
                     // A settler with no lodge has nowhere to count and is removed.

@@ -26,7 +26,7 @@ namespace ValheimAnno
         public static int PerLodgeFor(int lv)
         {
             // two at level 1, one more per level up to level 3
-            return PerLodge + (Mathf.Clamp(lv, 1, 3) - 1);
+            return PerLodge + (Mathf.Clamp(lv, 1, Levels.Max) - 1);
         }
 
         public static int PerLodgeOf(AnnoBuilding b) { return PerLodgeFor(Levels.Of(b)); }
@@ -313,7 +313,7 @@ namespace ValheimAnno
             z.Set("anno_scout", true);
             Col.Stamp(z);
             z.Set("anno_hbid", b.Bid);
-            z.Set("anno_job", 7);
+            z.Set("anno_job", (int)Job.Walker);
             z.Set("anno_tier", 2);
             // Noted at once, so the lodge cap holds before the next roster scan.
             Roster.NoteScout(b.Bid, z);

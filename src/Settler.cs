@@ -112,7 +112,7 @@ namespace ValheimAnno
             // degrees from the low bits, radius 0.6 to 1.59 from bits above 9, so the value stays
             // the same for the object's lifetime without random state.
             uint h = (uint)(GetInstanceID() * -1640531535);
-            float ang = (h % 360u) * 0.017453292f;
+            float ang = (h % 360u) * Mathf.Deg2Rad;
             float rad = 0.6f + ((h >> 9) % 100u) / 100f;
             jitter = new Vector3(Mathf.Cos(ang) * rad, 0f, Mathf.Sin(ang) * rad);
         }

@@ -187,7 +187,7 @@ namespace ValheimAnno
             // otherwise take the nearest one within 45 m.
             if (t == null || t.IsDead() || !Towers.Target(t) || Flat(t.transform.position - at) > 50f)
             {
-                t = Towers.Nearest(at, 45f);
+                t = Towers.Nearest(at, Towers.Range);
                 if (miSetTarget != null) try { miSetTarget.Invoke(AI, new object[] { t }); } catch { }
             }
             if (t == null)
