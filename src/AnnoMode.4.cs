@@ -146,7 +146,7 @@ namespace ValheimAnno
                         var lcost = Levels.Cost(d, lvl + 1);
                         bool ageOk = DevTools.AllTiers || Ages.Current >= ageReq, costOk = DevTools.FreeBuild || Economy.Has(lcost);
                         string styleName = Styles.Describe(Ages.Current);
-                        int swapAge; string lv3 = (lvl + 1) >= 3 && ageOk && Levels.AgeDesign(d, out swapAge) != null
+                        string lv3 = (lvl + 1) >= 3 && ageOk && Levels.AgeDesign(d, out int swapAge) != null
                             ? "The building is torn down and rebuilt as a new " + Ages.Lands[swapAge] + " building on the same plot. Workers, fields and goods stay."
                             : "A small annex is built on the side if there is room" + (styleName != null ? ", and the building is renovated with " + Ages.Lands[Ages.Current] + " materials: " + styleName : "") + ". The building keeps working, workers stay.";
                         tip = "<b>Upgrade to level " + (lvl + 1) + "</b>\n" + Levels.Effect(d, lvl + 1)
@@ -267,12 +267,11 @@ namespace ValheimAnno
 
         int AgeCached(AnnoBuilding b)
         {
-            KeyValuePair<float, int> kv;
             int id = b.GetInstanceID();
             // Cached result is reused for 5 seconds per building instance, so Ages.BuildingAge is
             // not run on every GUI event; an exception counts as age 0 and is cached like any
             // other value.
-            if (ageCache.TryGetValue(id, out kv) && Time.time - kv.Key < 5f) return kv.Value;
+            if (ageCache.TryGetValue(id, out KeyValuePair<float, int> kv) && Time.time - kv.Key < 5f) return kv.Value;
             int a = 0;
             try { a = Ages.BuildingAge(b); } catch { }
             ageCache[id] = new KeyValuePair<float, int>(Time.time, a);
@@ -347,12 +346,11 @@ namespace ValheimAnno
 
         int NearCached(AnnoBuilding b)
         {
-            KeyValuePair<float, int> kv;
             int id = b.GetInstanceID();
             // Shorter, 1-second lifetime than the age cache, so the "in range" count follows
             // regrowth and harvesting quickly while the scan still runs at most once a second per
             // building.
-            if (nearCache.TryGetValue(id, out kv) && Time.time - kv.Key < 1f) return kv.Value;
+            if (nearCache.TryGetValue(id, out KeyValuePair<float, int> kv) && Time.time - kv.Key < 1f) return kv.Value;
             int n = Regrowth.CountNear(b.Def.Job, b.transform.position);
             nearCache[id] = new KeyValuePair<float, int>(Time.time, n);
             return n;

@@ -603,7 +603,7 @@ namespace ValheimAnno
         }
 
         /// <summary>The authored blueprints listed for this piece that are loaded.</summary>
-        System.Collections.Generic.List<ImportedBP> Variants(BDef def)
+        List<ImportedBP> Variants(BDef def)
         {
             return def.Variants.Select(Imports.ByStem).Where(v => v != null).ToList();
         }

@@ -56,7 +56,7 @@ namespace ValheimAnno
             for (int tier = 1; tier <= 3; tier++)
             {
                 // Bedarf nach Bewohnern (je 2 = 1 Einheit)
-                ValheimAnno.Ledger.Entry[] houses = Ledger.Houses(tier).ToList().ToArray();
+                Ledger.Entry[] houses = Ledger.Houses(tier).ToArray();
                 if (houses.Length == 0) { Satisfied[tier] = false; Missing[tier] = null; continue; }
                 List<Need> needs = Defs.Needs[tier];
                 int residents = houses.Sum(h => h.Residents);
@@ -68,7 +68,7 @@ namespace ValheimAnno
                 Missing[tier] = ok ? null
                     : string.Join(", ", needs.Where(n => Economy.CountAny(n.Items) < n.Amount * units).Select(n => n.Label).ToArray());
                 if (ok && !DevTools.Sated) Economy.Spend(needs, units);
-                foreach (ValheimAnno.Ledger.Entry h in houses)
+                foreach (Ledger.Entry h in houses)
                 {
                     // Ruined houses lose all residents and pay no tax.
                     if (Ruins.Is(h.Z)) { if (h.Residents > 0) h.Residents = 0; continue; }
@@ -98,7 +98,7 @@ namespace ValheimAnno
         private static void Production(float step)
         {
             bool center = Economy.HasWarehouse;
-            foreach (ValheimAnno.Ledger.Entry be in Ledger.Buildings)
+            foreach (Ledger.Entry be in Ledger.Buildings)
             {
                 BDef d = be.Def;
                 if (d.Seconds <= 0) continue;
@@ -140,7 +140,7 @@ namespace ValheimAnno
         private static void Gathering(float step)
         {
             if (!Economy.HasWarehouse) return;
-            foreach (ValheimAnno.Ledger.Entry be in Ledger.Buildings)
+            foreach (Ledger.Entry be in Ledger.Buildings)
             {
                 BDef d = be.Def;
                 if (d.Job != Job.Holz && d.Job != Job.Stein && d.Job != Job.Sammeln && d.Job != Job.Jagd && d.Job != Job.Farm) continue;

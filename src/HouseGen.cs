@@ -170,7 +170,7 @@ namespace ValheimAnno
                 {
                     // The field lies behind the building, as the placement ghost shows it.
                     Vector3 f = s.Center + s.Rot * new Vector3(0f, 0f, -(s.HalfD + s.Def.FieldSize / 2f + 0.5f));
-                    z.Set("anno_fs", (float)s.Def.FieldSize);
+                    z.Set("anno_fs", s.Def.FieldSize);
                     z.Set("anno_fx", f.x);
                     z.Set("anno_fz", f.z);
                     z.Set("anno_fyaw", s.Rot.eulerAngles.y);

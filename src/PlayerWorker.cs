@@ -441,8 +441,7 @@ namespace ValheimAnno
                 // neither is found.
                 ItemDrop.ItemData t = pl.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_skillType == ty)
                                    ?? pl.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_skillType == Skills.SkillType.Axes);
-                ItemDrop.ItemData c = t;
-                if (c != null && c != w) pl.EquipItem(c, true);
+                if (t != null && t != w) pl.EquipItem(t, true);
             }
             catch { }
         }

@@ -24,8 +24,8 @@ namespace ValheimAnno
         public static int SoldiersTotal;
         public static int ScoutsTotal;
         private static readonly Dictionary<int, int> soldiers = new Dictionary<int, int>();
-        public static readonly System.Collections.Generic.List<ZDO> SoldierZdos = new System.Collections.Generic.List<ZDO>();
-        public static readonly System.Collections.Generic.List<ZDO> ScoutZdos = new System.Collections.Generic.List<ZDO>();
+        public static readonly List<ZDO> SoldierZdos = new List<ZDO>();
+        public static readonly List<ZDO> ScoutZdos = new List<ZDO>();
         private static readonly Dictionary<int, int> scouts = new Dictionary<int, int>();
         
         /// <summary>
@@ -46,7 +46,7 @@ namespace ValheimAnno
         /// </summary>
         public static void NoteScout(int bid, ZDO z) { int n; scouts.TryGetValue(bid, out n); scouts[bid] = n + 1; ScoutsTotal++; if (z != null && !ScoutZdos.Contains(z)) ScoutZdos.Add(z); }
         
-        private static readonly System.Collections.Generic.List<ZDO> tmp = new System.Collections.Generic.List<ZDO>();
+        private static readonly List<ZDO> tmp = new List<ZDO>();
         public static bool Ready;
         public static int Total;
         public static int LastRemoved;

@@ -87,7 +87,7 @@ public static class Ruins
             // The roll comes from the piece's ZDO uid, so every client picks the same pieces.
             // Poles and beams fall when it is below 40 and other pieces below 80, which keeps some
             // of the frame standing.
-            int roll = (int)(wn.GetZDO().m_uid.GetHashCode() & 0x7fffffff) % 100;
+            int roll = (wn.GetZDO().m_uid.GetHashCode() & 0x7fffffff) % 100;
             if (roll >= (post ? 40 : 80)) continue;
             wn.ClaimOwnership();
             try

@@ -205,8 +205,7 @@ namespace ValheimAnno
                 Own(z);
                 if (znv != null)
                 {
-                    ZNetView body = znv.GetComponent<ZNetView>();
-                    if (body != null && body.IsValid() && !body.IsOwner()) body.ClaimOwnership();
+                    if (znv.IsValid() && !znv.IsOwner()) znv.ClaimOwnership();
                     Expeditions.MoveBody(znv.gameObject, np);
                 }
                 z.SetPosition(np);

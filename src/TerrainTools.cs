@@ -47,7 +47,7 @@ namespace ValheimAnno
 
         static string Dump(TerrainOp.Settings s)
         {
-            return string.Join(", ", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
+            return string.Join(", ", Enumerable.ToArray(Enumerable.Select(
                 typeof(TerrainOp.Settings).GetFields(All), f => f.Name + "=" + f.GetValue(s))));
         }
 
@@ -167,7 +167,7 @@ namespace ValheimAnno
                     if (flat.magnitude > radius) continue;
                     // Only the ground tools the player could have put here — never a building's own modifiers.
                     var name = Util.PrefabName(tm.gameObject).ToLowerInvariant();
-                    if (!System.Linq.Enumerable.Any(opNames, p => name.StartsWith(p))) continue;
+                    if (!opNames.Any(p => name.StartsWith(p))) continue;
                     var nview = tm.GetComponent<ZNetView>();
                     // Networked objects need ownership before the scene will destroy them for
                     // everyone. Unnetworked ones are destroyed locally.
@@ -200,10 +200,9 @@ namespace ValheimAnno
                 if (creation == null) creation = AccessTools.Method(typeof(TerrainModifier), "GetCreationTime", null, null);
                 var all = allInst != null ? allInst.Invoke(null, null) as IEnumerable : null;
                 if (all == null) return;
-                var hoed = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderBy(
-                    System.Linq.Enumerable.Where(System.Linq.Enumerable.OfType<TerrainModifier>(
-                        System.Linq.Enumerable.Cast<object>(all)), tm => tm != null && IsHoe(tm.gameObject)),
-                    tm => { try { return creation != null ? (long)creation.Invoke(tm, null) : 0L; } catch { return 0L; } }), 150));
+                var hoed = all.OfType<TerrainModifier>().Where(tm => tm != null && IsHoe(tm.gameObject))
+                    .OrderBy(tm => { try { return creation != null ? (long)creation.Invoke(tm, null) : 0L; } catch { return 0L; } })
+                    .Take(150).ToList();
                 int baked = 0;
                 foreach (var tm in hoed)
                 {
