@@ -20,8 +20,8 @@ namespace ValheimAnno
         public static readonly string[] Lands = { "Meadows", "Black Forest", "Swamp", "Mountains", "Plains", "Mistlands", "Ashlands" };
         public const int Max = 6;
 
-        static int cur = -1;
-        static float curT;
+        static int cachedAge = -1;
+        static float cachedUntil;
         public static int Override = -1;            // forced age; -1 follows progression
         static readonly Dictionary<string, int> ItemAge = new Dictionary<string, int>();
         static readonly Dictionary<string, int> StationAge = new Dictionary<string, int>
@@ -65,14 +65,14 @@ namespace ValheimAnno
                 if (Override >= 0) return Mathf.Min(Override, Max);
                 // Progression is recomputed at most every two seconds; an Override bypasses the
                 // cache entirely and is capped at Max.
-                if (cur >= 0 && Time.time < curT) return cur;   // cached for two seconds
+                if (cachedAge >= 0 && Time.time < cachedUntil) return cachedAge;   // cached for two seconds
                 int a = 0;
                 // Takes the highest index whose key is set, not a count, so beating a later boss
                 // raises the age even if earlier ones are unbeaten; index 0 is null and is never
                 // queried.
                 for (int i = 1; i < Keys.Length; i++) if (Defs.GlobalKey(Keys[i])) a = i;
-                cur = a;
-                curT = Time.time + 2f;
+                cachedAge = a;
+                cachedUntil = Time.time + 2f;
                 return a;
             }
         }

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace ValheimAnno
 {
-    /// <summary>Flies the Viking Camera through recorded keyframes (cinema mode).</summary>
+    /// <summary>Flies the game camera through recorded keyframes (cinema mode).</summary>
     public static class Cine
     {
         public struct Key
@@ -104,7 +104,7 @@ namespace ValheimAnno
         }
 
         /// <summary>Catmull-Rom between keys — the camera moves smoothly through every point.</summary>
-        static Vector3 CR(Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3, float t)
+        static Vector3 CatmullRom(Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3, float t)
         {
             float t2 = t * t, t3 = t2 * t;
             return 0.5f * (
@@ -134,8 +134,8 @@ namespace ValheimAnno
             // u is the position inside segment a to b; equal key times are clamped to avoid
             // division by zero.
             float u = Mathf.Clamp01((at - a.T) / Mathf.Max(0.001f, b.T - a.T));
-            var pos = CR(p0.Pos, a.Pos, b.Pos, p3.Pos, u);
-            var look = CR(p0.Look, a.Look, b.Look, p3.Look, u);
+            var pos = CatmullRom(p0.Pos, a.Pos, b.Pos, p3.Pos, u);
+            var look = CatmullRom(p0.Look, a.Look, b.Look, p3.Look, u);
             // the ride keeps following the target: position AND the looked-at
             //  point move by how far the target moved since the ride started
             if (Target != null)

@@ -12,7 +12,7 @@ namespace ValheimAnno
         /// check reads this one hash.
         /// </summary>
         public const string Key = "anno_col";
-        public static readonly int H = Key.GetStableHashCode();
+        public static readonly int KeyHash = Key.GetStableHashCode();
         private static readonly int HGroup = "anno_grp".GetStableHashCode();
         private static readonly int HRoad = "anno_road".GetStableHashCode();
         private static readonly int HField = "anno_field".GetStableHashCode();
@@ -70,7 +70,7 @@ namespace ValheimAnno
         /// <summary>
         /// Missing objects and unstamped objects both report colony 0, the same value as the host.
         /// </summary>
-        public static long Of(ZDO z) { return z == null ? 0L : z.GetLong(H, 0L); }
+        public static long Of(ZDO z) { return z == null ? 0L : z.GetLong(KeyHash, 0L); }
         public static long Of(ZNetView nv) { return nv != null && nv.IsValid() ? Of(nv.GetZDO()) : 0L; }
         public static long Of(GameObject go) { return go == null ? 0L : Of(go.GetComponent<ZNetView>()); }
         public static bool Mine(ZDO z) { return z != null && Of(z) == Me; }
@@ -81,7 +81,7 @@ namespace ValheimAnno
         /// The host never writes its colony ID, so host objects keep no key and read as 0 through
         /// the default.
         /// </summary>
-        public static void Stamp(ZDO z) { if (z != null && Me != 0) z.Set(H, Me); }
+        public static void Stamp(ZDO z) { if (z != null && Me != 0) z.Set(KeyHash, Me); }
         public static void Stamp(ZNetView nv) { if (nv != null && nv.IsValid()) Stamp(nv.GetZDO()); }
         public static void Stamp(GameObject go) { if (go != null) Stamp(go.GetComponent<ZNetView>()); }
 
@@ -145,7 +145,7 @@ namespace ValheimAnno
                 // Taking network ownership first lets this client's write of the colony key
                 // persist and sync to others.
                 z.SetOwner(ZDOMan.GetSessionID());
-                z.Set(H, Me);
+                z.Set(KeyHash, Me);
                 n++;
             }
             AnnoWorld.ImportLegacy();

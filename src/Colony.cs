@@ -14,7 +14,7 @@ namespace ValheimAnno
         private static readonly Dictionary<ZDOID, float> prodTimers = new Dictionary<ZDOID, float>();
         public static readonly Dictionary<ZDOID, string> Statuses = new Dictionary<ZDOID, string>();
         // Fortschritt je Gebäude und Ware
-        private static readonly Dictionary<ZDOID, Dictionary<string, float>> acc = new Dictionary<ZDOID, Dictionary<string, float>>();
+        private static readonly Dictionary<ZDOID, Dictionary<string, float>> gatherBank = new Dictionary<ZDOID, Dictionary<string, float>>();
 
         public const float NeedInterval = 60f;
         private static float needTimer;
@@ -97,16 +97,16 @@ namespace ValheimAnno
         /// <summary>Produktionsgebäude: je nach Einsatzzeit Waren verbrauchen und erzeugen.</summary>
         private static void Production(float step)
         {
-            bool center = Economy.HasWarehouse;
+            bool hasWarehouse = Economy.HasWarehouse;
             foreach (Ledger.Entry be in Ledger.Buildings)
             {
                 BDef d = be.Def;
                 if (d.Seconds <= 0) continue;
                 if (Ruins.Is(be.Z)) { Statuses[be.Uid] = "Ruined"; continue; }
-                prodTimers.TryGetValue(be.Uid, out float acc);
+                prodTimers.TryGetValue(be.Uid, out float progress);
                 string st;
                 if (d.Job != Job.None && !be.HasWorker) st = null;
-                else if (!center) st = "No warehouse";
+                else if (!hasWarehouse) st = "No warehouse";
                 else if (!be.Connected) st = "No road to a warehouse";
                 else if (d.OutCap > 0 && d.Out.All(kv => Economy.Count(kv.Key) >= d.OutCap)) st = "Enough in stock (" + d.OutCap + ")";
                 else if (!Economy.Has(d.In, 1))
@@ -114,25 +114,25 @@ namespace ValheimAnno
                         d.In.Where(n => Economy.CountAny(n.Items) < n.Amount).Select(n => n.Label).ToArray());
                 else
                 {
-                    // With a higher level, Mult grows, so rate shrinks and the step below grows;
+                    // With a higher level, Mult grows, so cycleSeconds shrinks and the step below grows;
                     // Mult 2 means double progress per second.
-                    float rate = d.Seconds / Levels.Mult(Levels.Of(be.Z));   // höhere Stufe braucht weniger Zeit
-                    acc += step * d.Seconds / rate;
+                    float cycleSeconds = d.Seconds / Levels.Mult(Levels.Of(be.Z));   // höhere Stufe braucht weniger Zeit
+                    progress += step * d.Seconds / cycleSeconds;
                     // Leftover progress past one cycle is dropped when the cycle completes.
-                    if (acc >= d.Seconds)
+                    if (progress >= d.Seconds)
                     {
-                        acc = 0f;
+                        progress = 0f;
                         Economy.Spend(d.In, 1);
                         foreach (KeyValuePair<string, int> kv in d.Out) Economy.Add(kv.Key, kv.Value);
                     }
-                    st = "Producing " + Mathf.RoundToInt(acc / d.Seconds * 100f) + "%";
+                    st = "Producing " + Mathf.RoundToInt(progress / d.Seconds * 100f) + "%";
                 }
-                prodTimers[be.Uid] = acc;
+                prodTimers[be.Uid] = progress;
                 // A missing worker leaves st null, which keeps the last status shown.
                 if (st != null) Statuses[be.Uid] = st;
                 // ins laufende Objekt übernehmen
                 ValheimAnno.AnnoBuilding live = be.Live;
-                if (live != null) { if (st != null) live.Status = st; live.ProdTimer = acc; }
+                if (live != null) { if (st != null) live.Status = st; live.ProdTimer = progress; }
             }
         }
 
@@ -153,15 +153,15 @@ namespace ValheimAnno
                 // At multipliers of 1, one full AbstractYield is earned per NeedInterval; a 1s
                 // step adds 1/60 of it.
                 float frac = step / NeedInterval * Tech.GatherSpeed(d.Job) * Levels.Mult(Levels.Of(be.Z));
-                if (!acc.TryGetValue(be.Uid, out Dictionary<string, float> got)) acc[be.Uid] = got = new Dictionary<string, float>();
+                if (!gatherBank.TryGetValue(be.Uid, out Dictionary<string, float> got)) gatherBank[be.Uid] = got = new Dictionary<string, float>();
                 foreach (KeyValuePair<string, float> kv in Regrowth.AbstractYield(d, rich, be.Pos))
                     Put(got, kv.Key, kv.Value * frac);
             }
         }
 
-        private static void Put(Dictionary<string, float> acc, string item, float amount)
+        private static void Put(Dictionary<string, float> bank, string item, float amount)
         {
-            acc.TryGetValue(item, out float have);
+            bank.TryGetValue(item, out float have);
             have += amount;
             if (have >= 1f)
             {
@@ -174,7 +174,7 @@ namespace ValheimAnno
                 // not release a large backlog at once.
                 if (added > 0) have = Mathf.Min(have, 1f);
             }
-            acc[item] = have;
+            bank[item] = have;
         }
 
         /// <summary>Fürs Debug-Menü: beim nächsten Tick den Bedarf sofort abrechnen.</summary>

@@ -30,8 +30,8 @@ public static class Raids
         // Clan raids are not scaled by age.
         if (clan) return;
         // Ages past the table reuse the last row, and a negative age uses row 0.
-        int lv = Mathf.Clamp(Ages.Current, 0, AgeExtra.Length - 1);
-        foreach (var s in AgeExtra[lv])
+        int age = Mathf.Clamp(Ages.Current, 0, AgeExtra.Length - 1);
+        foreach (var s in AgeExtra[age])
         {
             var p = s.Split(':');
             // Each entry is "prefab:count". A malformed entry throws here.
@@ -159,17 +159,17 @@ public class DevTools : MonoBehaviour
         if (GUILayout.Button("Evening")) { Plugin.AlwaysDay.Value = false; SetTimeOfDay(0.78f); }
         if (GUILayout.Button("Normal day cycle")) { Plugin.AlwaysDay.Value = false; SetTimeOfDay(-1f); }
         GUILayout.EndHorizontal();
-        bool ad = GUILayout.Toggle(Plugin.AlwaysDay.Value, " Always day");
-        if (ad != Plugin.AlwaysDay.Value)
+        bool alwaysDay = GUILayout.Toggle(Plugin.AlwaysDay.Value, " Always day");
+        if (alwaysDay != Plugin.AlwaysDay.Value)
         {
-            Plugin.AlwaysDay.Value = ad;
-            if (!ad) SetTimeOfDay(-1f);
+            Plugin.AlwaysDay.Value = alwaysDay;
+            if (!alwaysDay) SetTimeOfDay(-1f);
         }
         if (GUILayout.Button("Weather: clear")) { try { EnvMan.instance.SetForceEnvironment("Clear"); } catch { } }
 
         GUILayout.Space(6);
-        bool mi = GUILayout.Toggle(Miniature.Enabled, " Miniature look (F9)");
-        if (mi != Miniature.Enabled) { Miniature.Enabled = mi; Plugin.MiniOn.Value = mi; }
+        bool miniature = GUILayout.Toggle(Miniature.Enabled, " Miniature look (F9)");
+        if (miniature != Miniature.Enabled) { Miniature.Enabled = miniature; Plugin.MiniOn.Value = miniature; }
         GUILayout.BeginHorizontal();
         GUILayout.Label($"Strength {Miniature.Strength:F1}", GUILayout.Width(90));
         float s = GUILayout.HorizontalSlider(Miniature.Strength, 0.2f, 1.5f);
@@ -333,13 +333,13 @@ public static class Diplo
             // Buildings are measured on the flat x/z plane, so height is ignored.
             if (d.magnitude < MinGap + extra) return Peers.NameOf(c);
         }
-        foreach (var kv in Peers.All.Values)
+        foreach (var peer in Peers.All.Values)
         {
             // Peers with no buildings, or whose colony is our own, set no limit.
-            if (kv.Colony == Col.Me || kv.Buildings == 0 || Allied(Col.Me, kv.Colony)) continue;
-            var d = new Vector2(kv.X - p.x, kv.Z - p.z);
+            if (peer.Colony == Col.Me || peer.Buildings == 0 || Allied(Col.Me, peer.Colony)) continue;
+            var d = new Vector2(peer.X - p.x, peer.Z - p.z);
             // A peer's summary uses its own radius plus the gap, so its whole town is kept clear.
-            if (d.magnitude < kv.Radius + MinGap + extra) return kv.Name;
+            if (d.magnitude < peer.Radius + MinGap + extra) return peer.Name;
         }
         return null;
     }

@@ -106,18 +106,18 @@ namespace ValheimAnno
             Dictionary<int, int> scoutTally = new Dictionary<int, int>();
             List<ZDO> solZ = new List<ZDO>();
             List<ZDO> scoZ = new List<ZDO>();
-            int kept_ = 0, solTotal = 0, scoTotal = 0;
+            int keptCount = 0, solTotal = 0, scoTotal = 0;
 
             // The settler prefab plus the configured one, if it differs.
-            List<string> pres = new List<string> { "AnnoViking" };
-            if (Plugin.SettlerPrefab.Value != "AnnoViking") pres.Add(Plugin.SettlerPrefab.Value);
-            foreach (string pre in pres)
+            List<string> prefabs = new List<string> { "AnnoViking" };
+            if (Plugin.SettlerPrefab.Value != "AnnoViking") prefabs.Add(Plugin.SettlerPrefab.Value);
+            foreach (string prefab in prefabs)
             {
                 tmp.Clear();
                 int offset = 0, guard = 0;
                 // The call returns true once every page is read. The guard caps the loop at 100000
                 // extra calls if it never does, and then tmp holds whatever was gathered.
-                while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(pre, tmp, ref offset) && guard++ < 100000) { }
+                while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefab, tmp, ref offset) && guard++ < 100000) { }
                 foreach (ZDO z in tmp)
                 {
                     // Only this colony's Vikings are counted or removed; others are ignored.
@@ -126,15 +126,15 @@ namespace ValheimAnno
                     // may have several. A missing lodge id tallies under 0.
                     if (z.GetBool("anno_soldier", false))
                     {
-                        int bid2 = z.GetInt("anno_hbid", 0);
-                        int cur; soldierTally.TryGetValue(bid2, out cur); soldierTally[bid2] = cur + 1;
+                        int lodgeBid = z.GetInt("anno_hbid", 0);
+                        int cur; soldierTally.TryGetValue(lodgeBid, out cur); soldierTally[lodgeBid] = cur + 1;
                         solTotal++; solZ.Add(z);
                         continue;
                     }
                     if (z.GetBool("anno_scout", false))
                     {
-                        int bid2 = z.GetInt("anno_hbid", 0);
-                        int cur; scoutTally.TryGetValue(bid2, out cur); scoutTally[bid2] = cur + 1;
+                        int lodgeBid = z.GetInt("anno_hbid", 0);
+                        int cur; scoutTally.TryGetValue(lodgeBid, out cur); scoutTally[lodgeBid] = cur + 1;
                         scoTotal++; scoZ.Add(z);
                         continue;
                     }
@@ -143,16 +143,16 @@ namespace ValheimAnno
                     // Job 7 marks the walker, which is the same value Spawn gives scouts.
                     bool walker = z.GetInt("anno_job", 0) == (int)Job.Walker;
                     // In Vikings mode settlers of the configured prefab are removed.
-                    bool tower = Vikings.Enabled && pre != "AnnoViking";
+                    bool replacedPrefab = Vikings.Enabled && prefab != "AnnoViking";
                     // A settler with no lodge has nowhere to count and is removed.
-                    if (bid == 0 || tower) { drop.Add(z); continue; }
+                    if (bid == 0 || replacedPrefab) { drop.Add(z); continue; }
                     long key = Key(bid, walker);
                     // The first ZDO met for a key wins. Which one that is depends on the order the
                     // scan returns them.
                     if (!kept.Add(key)) { drop.Add(z); continue; } // a twin
                     tally[key] = 1;
                     if (!walker) worker[bid] = z;
-                    kept_++;
+                    keptCount++;
                 }
             }
             // Rebuilding in place keeps the same dictionary instances that other code holds.
@@ -168,7 +168,7 @@ namespace ValheimAnno
             ScoutsTotal = scoTotal;
             SoldierZdos.Clear(); SoldierZdos.AddRange(solZ);
             ScoutZdos.Clear(); ScoutZdos.AddRange(scoZ);
-            Total = kept_;
+            Total = keptCount;
 
             // Removal runs only after the counts are published, so a failed removal never leaves
             // the tallies half-built.
@@ -176,7 +176,7 @@ namespace ValheimAnno
             if (drop.Count > 0)
             {
                 LastRemoved = drop.Count;
-                Plugin.Log("[Roster] removed " + drop.Count + " broken/duplicate settlers, " + kept_ + " remain");
+                Plugin.Log("[Roster] removed " + drop.Count + " broken/duplicate settlers, " + keptCount + " remain");
             }
             Ready = true;
         }

@@ -74,12 +74,12 @@ public static class Ruins
         foreach (var wnt in Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None))
         {
             if (wnt == null) continue;
-            var wn = wnt.GetComponent<ZNetView>();
-            if (wn == null || !wn.IsValid()) continue;
-            if (wn.GetZDO().GetInt("anno_grp", 0) != g) continue;
+            var nv = wnt.GetComponent<ZNetView>();
+            if (nv == null || !nv.IsValid()) continue;
+            if (nv.GetZDO().GetInt("anno_grp", 0) != g) continue;
             // A piece that carries its own anno_bld is another building placed inside this group,
             // so it stays.
-            if (wn.GetZDO().GetInt("anno_bld", 0) > 0) continue;   // walk-ins belong to another building
+            if (nv.GetZDO().GetInt("anno_bld", 0) > 0) continue;   // walk-ins belong to another building
             string pn = Util.PrefabName(wnt.gameObject).ToLowerInvariant();
             if (pn.Contains("floor") || pn.Contains("stair")) continue;
             // deterministic per-piece roll so all clients agree
@@ -87,9 +87,9 @@ public static class Ruins
             // The roll comes from the piece's ZDO uid, so every client picks the same pieces.
             // Poles and beams fall when it is below 40 and other pieces below 80, which keeps some
             // of the frame standing.
-            int roll = (wn.GetZDO().m_uid.GetHashCode() & 0x7fffffff) % 100;
+            int roll = (nv.GetZDO().m_uid.GetHashCode() & 0x7fffffff) % 100;
             if (roll >= (post ? 40 : 80)) continue;
-            wn.ClaimOwnership();
+            nv.ClaimOwnership();
             try
             {
                 if (miDestroy != null) miDestroy.Invoke(wnt, new object[] { null, true });

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace ValheimAnno
 {
-    // One lodge's worth of scouting – training, spawning and moving scouts.
+    // Scouting for all lodges – training, spawning and moving scouts.
     public static class Scouts
     {
         public const int PerLodge = 2;
@@ -14,7 +14,7 @@ namespace ValheimAnno
         public const float MaxRange = 2200f;
         public const float Speed = 6f;
 
-        private static float t;
+        private static float tickTimer;
 
         /// <summary>
         /// The cost is charged once per queued scout, when training is requested.
@@ -127,10 +127,10 @@ namespace ValheimAnno
         static void NewFrontier(ZDO z, Vector3 pos)
         {
             Own(z);
-            Vector3 fo;
-            if (Fog.Frontier(pos, AnnoWorld.Home, MaxRange, rnd, out fo))
+            Vector3 frontier;
+            if (Fog.Frontier(pos, AnnoWorld.Home, MaxRange, rnd, out frontier))
             {
-                z.Set(Scout.TxKey, fo.x); z.Set(Scout.TzKey, fo.z);
+                z.Set(Scout.TxKey, frontier.x); z.Set(Scout.TzKey, frontier.z);
                 return;
             }
             // Without a frontier the old target stays on the ZDO, but Home mode ignores it.
@@ -160,9 +160,9 @@ namespace ValheimAnno
         // Within 60 m of the camera focus in anno mode, else of the local player.
         public static bool Watched(Vector3 p)
         {
-            Vector3 fo = AnnoMode.Active ? AnnoMode.Focus
+            Vector3 focus = AnnoMode.Active ? AnnoMode.Focus
                 : Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : p;
-            Vector3 d = p - fo; d.y = 0;
+            Vector3 d = p - focus; d.y = 0;
             return d.magnitude < 60f;
         }
 
@@ -170,20 +170,20 @@ namespace ValheimAnno
         public static void Tick(float dt)
         {
             if (!AnnoWorld.Loaded || ZNetScene.instance == null) return;
-            t += dt;
-            if (t < 0.5f) return;
+            tickTimer += dt;
+            if (tickTimer < 0.5f) return;
             // The time actually elapsed is used, so the step length stays right even if ticks come
             // late.
-            float dt2 = t;
-            t = 0f;
+            float elapsed = tickTimer;
+            tickTimer = 0f;
 
-            float floor = AnnoWorld.Water;
+            float water = AnnoWorld.Water;
             foreach (ZDO z in Roster.ScoutZdos.ToList())
             {
                 if (z == null || !z.IsValid()) continue;
                 ZNetView znv = ZNetScene.instance.FindInstance(z);
                 // The watchdog runs for every scout, watched or not.
-                Watchdog(z, znv != null ? znv.transform.position : z.GetPosition(), dt2);
+                Watchdog(z, znv != null ? znv.transform.position : z.GetPosition(), elapsed);
                 // Watched, loaded scouts are left to Scout.Tick.
                 if (znv != null && AnnoWorld.Live(znv.transform.position) && Watched(znv.transform.position)) continue;
 
@@ -196,10 +196,10 @@ namespace ValheimAnno
 
                 // The step is Speed times elapsed time and never overshoots. For example, 6 m/s
                 // over 0.5 s moves 3 m.
-                Vector3 np = pos + d.normalized * Mathf.Min(d.magnitude, Speed * dt2);
+                Vector3 np = pos + d.normalized * Mathf.Min(d.magnitude, Speed * elapsed);
                 float h = AnnoWorld.Height(np);
                 // The step is tested before moving, so a scout never walks into water.
-                if (h < floor + 0.4f) { Blocked(z, pos); continue; }
+                if (h < water + 0.4f) { Blocked(z, pos); continue; }
                 np.y = h + 0.2f;
 
                 Own(z);
@@ -220,20 +220,20 @@ namespace ValheimAnno
             if (z.GetInt(Scout.ModeKey, Scout.Home) == Scout.Home) { track.Remove(z.m_uid); return; }
             Track tr;
             // The first sighting only records the position and starts timing on the next tick.
-            if (!track.TryGetValue(z.m_uid, out tr)) { track[z.m_uid] = new Track { P = pos }; return; }
-            Vector3 dv = pos - tr.P; dv.y = 0;
-            if (dv.magnitude > 3f) { tr.P = pos; tr.T = 0f; return; }
-            tr.T += dt;
-            if (tr.T < 12f) return;
-            tr.T = 0f;
-            tr.P = pos;
+            if (!track.TryGetValue(z.m_uid, out tr)) { track[z.m_uid] = new Track { Pos = pos }; return; }
+            Vector3 dv = pos - tr.Pos; dv.y = 0;
+            if (dv.magnitude > 3f) { tr.Pos = pos; tr.StillFor = 0f; return; }
+            tr.StillFor += dt;
+            if (tr.StillFor < 12f) return;
+            tr.StillFor = 0f;
+            tr.Pos = pos;
             // A stuck Home scout never gets here. Auto or Target scouts are forced to Auto with a
             // new frontier.
             Order(z, Scout.Auto, Vector3.zero);
             NewFrontier(z, pos);
         }
 
-        private class Track { public Vector3 P; public float T; }
+        private class Track { public Vector3 Pos; public float StillFor; }
 
         private static readonly Dictionary<ZDOID, Track> track = new Dictionary<ZDOID, Track>();
 

@@ -34,21 +34,21 @@ namespace ValheimAnno
             return null;
         }
 
-        const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+        const BindingFlags InstanceMembers = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
 
         static TerrainOp.Settings Clone(TerrainOp.Settings s)
         {
             var n = new TerrainOp.Settings();
             // Copies every field by reflection so the prefab's own settings object is never
             // changed by a tweak.
-            if (s != null) foreach (var f in typeof(TerrainOp.Settings).GetFields(All)) f.SetValue(n, f.GetValue(s));
+            if (s != null) foreach (var f in typeof(TerrainOp.Settings).GetFields(InstanceMembers)) f.SetValue(n, f.GetValue(s));
             return n;
         }
 
         static string Dump(TerrainOp.Settings s)
         {
             return string.Join(", ", Enumerable.ToArray(Enumerable.Select(
-                typeof(TerrainOp.Settings).GetFields(All), f => f.Name + "=" + f.GetValue(s))));
+                typeof(TerrainOp.Settings).GetFields(InstanceMembers), f => f.Name + "=" + f.GetValue(s))));
         }
 
         // Copies a legacy modifier's settings into TerrainOp settings.

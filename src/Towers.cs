@@ -82,9 +82,9 @@ namespace ValheimAnno
             if (!Military.Hostile(c)) return false;
             // Site attackers and thieves are always shot.
             if (SiteUnit.Of(c) != null || c.GetComponent<Thief>() != null) return true;   // Angreifer, keine Spielfiguren
-            BaseAI b = c.GetBaseAI();
-            if (b is AnimalAI) return false;                       // Hirsch, Keiler, Herde: kein Überfall
-            MonsterAI m = b as MonsterAI;
+            BaseAI ai = c.GetBaseAI();
+            if (ai is AnimalAI) return false;                       // Hirsch, Keiler, Herde: kein Überfall
+            MonsterAI m = ai as MonsterAI;
             if (m == null) return true;
             if (m.m_enableHuntPlayer) return true;
             Character tgt = m.GetTargetCreature();

@@ -210,19 +210,19 @@ public static class UI
       return new Color(0, 0, 0, Mathf.Clamp01(1f - (d + 14) / 18f) * 0.55f);
     });
 
-    Txt   = St(16, Cream, TextAnchor.MiddleLeft);
-    TxtC  = St(16, Cream, TextAnchor.MiddleCenter);
-    TxtR  = St(16, Cream, TextAnchor.MiddleRight);
-    Small = St(14, Cream, TextAnchor.MiddleLeft);
-    SmallC = St(14, Cream, TextAnchor.MiddleCenter);
-    SmallR = St(14, Cream, TextAnchor.MiddleRight);
-    Tiny  = St(12, Dim, TextAnchor.MiddleLeft);
-    TinyC = St(12, Dim, TextAnchor.MiddleCenter);
-    Head  = St(19, Gold, TextAnchor.MiddleLeft);  Head.fontStyle = FontStyle.Bold;
-    HeadC = St(19, Gold, TextAnchor.MiddleCenter); HeadC.fontStyle = FontStyle.Bold;
-    Title = St(25, Gold, TextAnchor.MiddleCenter); Title.fontStyle = FontStyle.Bold;
-    Num   = St(17, Cream, TextAnchor.MiddleLeft);  Num.fontStyle = FontStyle.Bold;
-    NumC  = St(13, Cream, TextAnchor.LowerRight);  NumC.fontStyle = FontStyle.Bold;
+    Txt   = LabelStyle(16, Cream, TextAnchor.MiddleLeft);
+    TxtC  = LabelStyle(16, Cream, TextAnchor.MiddleCenter);
+    TxtR  = LabelStyle(16, Cream, TextAnchor.MiddleRight);
+    Small = LabelStyle(14, Cream, TextAnchor.MiddleLeft);
+    SmallC = LabelStyle(14, Cream, TextAnchor.MiddleCenter);
+    SmallR = LabelStyle(14, Cream, TextAnchor.MiddleRight);
+    Tiny  = LabelStyle(12, Dim, TextAnchor.MiddleLeft);
+    TinyC = LabelStyle(12, Dim, TextAnchor.MiddleCenter);
+    Head  = LabelStyle(19, Gold, TextAnchor.MiddleLeft);  Head.fontStyle = FontStyle.Bold;
+    HeadC = LabelStyle(19, Gold, TextAnchor.MiddleCenter); HeadC.fontStyle = FontStyle.Bold;
+    Title = LabelStyle(25, Gold, TextAnchor.MiddleCenter); Title.fontStyle = FontStyle.Bold;
+    Num   = LabelStyle(17, Cream, TextAnchor.MiddleLeft);  Num.fontStyle = FontStyle.Bold;
+    NumC  = LabelStyle(13, Cream, TextAnchor.LowerRight);  NumC.fontStyle = FontStyle.Bold;
     Field = new GUIStyle(GUI.skin.textField) {
       fontSize = 15, font = Serif,
       normal = { background = Slot, textColor = Cream },
@@ -251,7 +251,7 @@ public static class UI
     Plugin.Log("[UI] Font: " + (Serif != null ? Serif.name : "default"));
   }
 
-  static GUIStyle St(int size, Color c, TextAnchor a)
+  static GUIStyle LabelStyle(int size, Color c, TextAnchor a)
   {
     // Overflow clipping and no wrap let labels run past their rect instead of being cut off.
     var s = new GUIStyle(GUI.skin.label) {
@@ -501,10 +501,10 @@ public static class UI
     foreach (var kv in cost)
     {
       // Free build mode never marks a cost as short.
-      bool short_ = !DevTools.FreeBuild && Economy.Count(kv.Key) < kv.Value;
+      bool isShort = !DevTools.FreeBuild && Economy.Count(kv.Key) < kv.Value;
       Icon(new Rect(x, y, iconSize, iconSize), Icons.Item(kv.Key));
       x += iconSize + 3;
-      string text = "<color=" + (short_ ? RedHex : "#efe6cf") + ">" + kv.Value + "</color>";
+      string text = "<color=" + (isShort ? RedHex : "#efe6cf") + ">" + kv.Value + "</color>";
       // Width is measured on the plain number, because the colour tags would otherwise be counted
       // as text.
       float w = st.CalcSize(new GUIContent(kv.Value.ToString())).x + 2;
