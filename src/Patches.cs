@@ -248,12 +248,12 @@ namespace ValheimAnno
             float savedMini = Miniature.Strength;
             if (Cine.Active && Cine.Dof >= 0f) Miniature.Strength = Cine.Dof;
             // Ueberblendung: voll im Anno-Modus, sonst nach Kamerablick
-            float wb = AnnoMode.Active ? 1f : Cine.LookBlend();
-            try { Miniature.Tick(__instance.GetComponent<Camera>(), wb > 0.001f, dist, wb); }
+            float blend = AnnoMode.Active ? 1f : Cine.LookBlend();
+            try { Miniature.Tick(__instance.GetComponent<Camera>(), blend > 0.001f, dist, blend); }
             catch { }
             Miniature.Strength = savedMini;
         
-            AnnoLook.Fog(wb > 0.001f, Cine.Active ? dist : AnnoMode.CamDist, wb);
+            AnnoLook.Fog(blend > 0.001f, Cine.Active ? dist : AnnoMode.CamDist, blend);
             if (AnnoMode.Active)
             {
                 AnnoMode.ApplyCamera(__instance.transform);
@@ -495,27 +495,27 @@ namespace ValheimAnno
             // asking Diplo.
             if (hit == null || hit.m_attacker.IsNone()) return -2L;
             Character ch = hit.GetAttacker();
-            ZDO az = null;
+            ZDO attackerZdo = null;
             if (ch != null)
             {
                 Player p = ch as Player;
                 if (p != null) return Col.OfPlayer(p);
-                ZNetView nx = ch.GetComponent<ZNetView>();
-                az = nx != null && nx.IsValid() ? nx.GetZDO() : null;
+                ZNetView nv = ch.GetComponent<ZNetView>();
+                attackerZdo = nv != null && nv.IsValid() ? nv.GetZDO() : null;
             }
             else if (ZDOMan.instance != null)
             {
-                az = ZDOMan.instance.GetZDO(hit.m_attacker);
+                attackerZdo = ZDOMan.instance.GetZDO(hit.m_attacker);
             }
-            if (az == null) return -2L;
-            long pid = az.GetLong(HPlayerId, 0L);
+            if (attackerZdo == null) return -2L;
+            long pid = attackerZdo.GetLong(HPlayerId, 0L);
             // A ZDO that carries a player ID is a player. Our own ID maps to Col.Me, and any other
             // ID is looked up through Peers.
             if (pid != 0L) return pid == Col.PlayerId() ? Col.Me : Peers.ColonyOfPlayer(pid);
             // Siedler, Soldaten und Kundschafter ueber ihr ZDO einordnen
-            if (az.GetBool("anno_settler", false) || az.GetBool("anno_soldier", false)
-                || az.GetBool("anno_scout", false))
-                return Col.Of(az);
+            if (attackerZdo.GetBool("anno_settler", false) || attackerZdo.GetBool("anno_soldier", false)
+                || attackerZdo.GetBool("anno_scout", false))
+                return Col.Of(attackerZdo);
             return -2L;
         }
 

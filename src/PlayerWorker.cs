@@ -9,8 +9,8 @@ namespace ValheimAnno
 {
     public static class PlayerWorker
     {
-        private enum S { Idle, Walk, Work, Collect, Deliver }
-        private static S state = S.Idle;
+        private enum State { Idle, Walk, Work, Collect, Deliver }
+        private static State state = State.Idle;
         private static GameObject target;
         private static Vector3 workSpot;
         private static float timer, swingCd;
@@ -32,7 +32,7 @@ namespace ValheimAnno
         /// <summary>
         /// Stays busy while items are queued, even when idle.
         /// </summary>
-        public static bool Busy { get { return state != S.Idle || Queue.Count > 0; } }
+        public static bool Busy { get { return state != State.Idle || Queue.Count > 0; } }
         public static bool Controlling { get { return Busy && AnnoMode.Active; } }
 
         // nur Rohstoffe, keine Bauteile/Mobs; Anno-Felder ausgenommen
@@ -74,10 +74,10 @@ namespace ValheimAnno
             {
                 switch (state)
                 {
-                    case S.Walk: return "walking there (" + Queue.Count + " left)";
-                    case S.Work: return target != null && target.GetComponent<Pickable>() != null ? "picking" : "clearing";
-                    case S.Collect: return "picking up";
-                    case S.Deliver: return "hauling everything to the warehouse";
+                    case State.Walk: return "walking there (" + Queue.Count + " left)";
+                    case State.Work: return target != null && target.GetComponent<Pickable>() != null ? "picking" : "clearing";
+                    case State.Collect: return "picking up";
+                    case State.Deliver: return "hauling everything to the warehouse";
                     default: return Queue.Count > 0 ? "starting..." : "nothing to do";
                 }
             }
@@ -95,7 +95,7 @@ namespace ValheimAnno
         public static void Stop()
         {
             Queue.Clear();
-            state = S.Idle;
+            state = State.Idle;
             deliverPause = Time.time + 60f;            // nach dem Abbruch eine Minute nicht liefern
             target = null;
             wantMove = attackPulse = false;
@@ -147,7 +147,7 @@ namespace ValheimAnno
 
             switch (state)
             {
-                case S.Idle:
+                case State.Idle:
                 {
                     Queue.RemoveAll(Done);
                     if (Queue.Count > 0)
@@ -156,24 +156,24 @@ namespace ValheimAnno
                         // the queue; later states track it only through target.
                         target = Queue.OrderBy(t => (t.transform.position - pl.transform.position).sqrMagnitude).First();
                         Queue.Remove(target);
-                        Go(S.Walk);
+                        Go(State.Walk);
                     }
                     else if (Time.time >= deliverPause && MaterialCount() > 0 && Economy.NearestLager(pl.transform.position) != null)
-                        Go(S.Deliver);
+                        Go(State.Deliver);
                     break;
                 }
-                case S.Walk:
+                case State.Walk:
                 {
-                    if (Done(target)) { Go(S.Idle); break; }
+                    if (Done(target)) { Go(State.Idle); break; }
                     if (WalkTo(target.transform.position, Reach(target)))
                     {
-                        Go(S.Work); swingCd = 0.3f;
+                        Go(State.Work); swingCd = 0.3f;
                         workSpot = target.transform.position;
                     }
-                    else if (timer > 30f) { Go(S.Idle); }
+                    else if (timer > 30f) { Go(State.Idle); }
                     break;
                 }
-                case S.Work:
+                case State.Work:
                 {
                     // The stump is done once the trunk falls, so a log within 12 m of the work
                     // spot becomes the next target before looting.
@@ -181,8 +181,8 @@ namespace ValheimAnno
                     {
                         // Stamm gefallen: der Stumpf darunter ist abgeräumt – jetzt zum Stamm
                         GameObject log = Near<TreeLog>(workSpot, 12f);
-                        if (log != null) { target = log; Go(S.Walk); }
-                        else Go(S.Collect);
+                        if (log != null) { target = log; Go(State.Walk); }
+                        else Go(State.Collect);
                         break;
                     }
                     Face(target.transform.position);
@@ -192,7 +192,7 @@ namespace ValheimAnno
                         try { pk.Interact(pl, false, false); }
                         catch { }
                         target = null;
-                        Go(S.Collect);
+                        Go(State.Collect);
                         break;
                     }
                     // Destructibles named like rock or stone also count as rock and get the
@@ -220,10 +220,10 @@ namespace ValheimAnno
                     }
                     // After 60 s the target is dropped; it has already left the queue, so it is
                     // not retried.
-                    if (timer > 60f) Go(S.Idle);
+                    if (timer > 60f) Go(State.Idle);
                     break;
                 }
-                case S.Collect:
+                case State.Collect:
                 {
                     GameObject drop = NearDrop(workSpot, 10f);
                     // Looting ends when no drops are left within 10 m of the work spot or after 20
@@ -232,30 +232,30 @@ namespace ValheimAnno
                     if (drop == null || timer > 20f)
                     {
                         // ein Rundgang geht zurück zur Lagerhalle, sobald er voll ist
-                        if (Queue.Count == 0 || MaterialCount() >= 60) Go(S.Deliver);
-                        else Go(S.Idle);
+                        if (Queue.Count == 0 || MaterialCount() >= 60) Go(State.Deliver);
+                        else Go(State.Idle);
                         break;
                     }
                     WalkTo(drop.transform.position, 0.4f);
                     break;
                 }
-                case S.Deliver:
+                case State.Deliver:
                 {
                     AnnoBuilding lager = Economy.NearestLager(pl.transform.position);
-                    if (lager == null || MaterialCount() == 0) { Go(S.Idle); break; }
+                    if (lager == null || MaterialCount() == 0) { Go(State.Idle); break; }
                     if (WalkTo(lager.transform.position, 2.5f) || timer > 40f)
                     {
                         // Without this pause Idle would send the player straight back to a full
                         // warehouse each tick; nothing is delivered for 45 s.
                         if (Unload(pl) == 0) { deliverPause = Time.time + 45f; AnnoMode.Toast("Warehouse full – your Viking keeps the goods for now"); }
-                        Go(S.Idle);
+                        Go(State.Idle);
                     }
                     break;
                 }
             }
         }
 
-        private static void Go(S s) { state = s; timer = 0f; }
+        private static void Go(State s) { state = s; timer = 0f; }
 
         // Trifft den Collider des Objekts, der dem Ausgangspunkt am nächsten liegt
         public static void AimHit(HitData hit, GameObject target, Vector3 from)
@@ -299,7 +299,7 @@ namespace ValheimAnno
                 catch { path.Clear(); }
             }
             while (pathIdx < path.Count && Flat(path[pathIdx] - pos) < 1f) pathIdx++;
-            Vector3 target = pathIdx < path.Count ? path[pathIdx] : p;
+            Vector3 waypoint = pathIdx < path.Count ? path[pathIdx] : p;
 
             // Hängenbleiben erkennen: wenig Fortschritt -> Seitenschritt um Hindernisse; sehr lange -> 1,4 m versetzen
             if (Flat(pos - lastPos) > 0.35f) { lastPos = pos; stuckT = 0f; }
@@ -315,11 +315,11 @@ namespace ValheimAnno
             if (detourT > 0f)
             {
                 detourT -= tickDt;
-                Vector3 to = target - pos; to.y = 0;
+                Vector3 to = waypoint - pos; to.y = 0;
                 if (to.sqrMagnitude < 0.01f) to = pl.transform.forward;
                 // The sidestep aims 3 m ahead, turned 75° left or right of the direction to the
                 // waypoint.
-                target = pos + Quaternion.Euler(0, 75f * detourSide, 0) * to.normalized * 3f;
+                waypoint = pos + Quaternion.Euler(0, 75f * detourSide, 0) * to.normalized * 3f;
             }
             // Still stuck after 4 s despite detours: the player is moved 1.4 m instead. Angles are
             // tried in order, straight ahead first, and a step is skipped if the ground is over
@@ -335,11 +335,11 @@ namespace ValheimAnno
                 if (BlockMask == 0) BlockMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece");
                 foreach (float ang in new float[] { 0f, 50f, -50f, 95f, -95f, 140f, -140f })
                 {
-                    Vector3 dir2 = Quaternion.Euler(0, ang, 0) * forward;
-                    Vector3 dest = pos + dir2 * 1.4f;
+                    Vector3 dir = Quaternion.Euler(0, ang, 0) * forward;
+                    Vector3 dest = pos + dir * 1.4f;
                     dest.y = Util.Ground(dest) + 0.1f;
                     if (dest.y - pos.y > 1.2f) continue;
-                    if (Physics.SphereCast(pos + Vector3.up * 1f, 0.3f, dir2, out _, 1.4f, BlockMask)) continue;
+                    if (Physics.SphereCast(pos + Vector3.up * 1f, 0.3f, dir, out _, 1.4f, BlockMask)) continue;
                     if (Physics.CheckCapsule(dest + Vector3.up * 0.45f, dest + Vector3.up * 1.6f, 0.35f, BlockMask)) continue;
                     Rigidbody rb = pl.GetComponent<Rigidbody>();
                     if (rb != null) rb.position = dest; else pl.transform.position = dest;
@@ -349,7 +349,7 @@ namespace ValheimAnno
                 stuckT = 0f; pathT = 0f;
             }
 
-            Face(target);
+            Face(waypoint);
             wantMove = true;
             // Runs only while more than 8 m away.
             wantRun = dist > 8f;
@@ -383,12 +383,12 @@ namespace ValheimAnno
             float bd = float.MaxValue;
             foreach (Collider cl in Physics.OverlapSphere(c, r, -1, QueryTriggerInteraction.Collide))
             {
-                ItemDrop id = cl.GetComponentInParent<ItemDrop>();
-                if (id == null || id.m_itemData == null) continue;
+                ItemDrop drop = cl.GetComponentInParent<ItemDrop>();
+                if (drop == null || drop.m_itemData == null) continue;
                 // The distance is measured from the player, not the search centre, so the closest
                 // drop is looted first.
-                float d = (id.transform.position - P.transform.position).sqrMagnitude;
-                if (d < bd) { bd = d; best = id.gameObject; }
+                float d = (drop.transform.position - P.transform.position).sqrMagnitude;
+                if (d < bd) { bd = d; best = drop.gameObject; }
             }
             return best;
         }
@@ -408,7 +408,7 @@ namespace ValheimAnno
         /// <summary>
         /// Leaving Deliver goes straight to Idle without resetting the timer.
         /// </summary>
-        public static void PauseDelivery(float secs) { deliverPause = Time.time + secs; if (state == S.Deliver) state = S.Idle; }
+        public static void PauseDelivery(float secs) { deliverPause = Time.time + secs; if (state == State.Deliver) state = State.Idle; }
 
         private static int Unload(Player pl)
         {
@@ -439,9 +439,9 @@ namespace ValheimAnno
                 if (w != null && w.m_shared.m_skillType == ty) return;
                 // Falls back to an axe when no pickaxe is carried, and changes nothing when
                 // neither is found.
-                ItemDrop.ItemData t = pl.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_skillType == ty)
+                ItemDrop.ItemData tool = pl.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_skillType == ty)
                                    ?? pl.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_skillType == Skills.SkillType.Axes);
-                if (t != null && t != w) pl.EquipItem(t, true);
+                if (tool != null && tool != w) pl.EquipItem(tool, true);
             }
             catch { }
         }

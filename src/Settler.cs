@@ -18,7 +18,7 @@ namespace ValheimAnno
         public int HutBid; // welches Haus ist mein Zuhause
         private Vector3  hutPos; // zuhause ohne Lookup
         private AnnoBuilding hutCache;
-        private S        state;
+        private State state;
         private GameObject target;
         private float timer;
         private float searchCd;
@@ -67,17 +67,17 @@ namespace ValheimAnno
         private static readonly HashSet<string> HuntItems = new HashSet<string> { "RawMeat", "DeerMeat", "DeerHide", "LeatherScraps", "NeckTail", "TrophyDeer", "TrophyBoar" };
         public static readonly HashSet<string> Prey = new HashSet<string> { "$enemy_deer", "$enemy_boar", "$enemy_neck" };
 
-        private enum S { Idle, ToTarget, Work, Collect, ToStore, Wander, Trip }
+        private enum State { Idle, ToTarget, Work, Collect, ToStore, Wander, Trip }
 
         public string StateText {
             get {
                 switch (state) {
-                    case S.ToTarget: return this.Job == Job.Jagd ? "stalking prey" : "walking to work";
-                    case S.Work:     return this.Job == Job.Farm ? "planting" : this.Job == Job.Holz ? "chopping" : this.Job == Job.Stein ? "mining stone" : this.Job == Job.Jagd ? "hunting" : "working";
-                    case S.Collect:  return "picking up";
-                    case S.ToStore:  return "hauling " + carried + " goods to the warehouse";
-                    case S.Wander:   return this.Job == Job.Walker ? "strolling" : "working";
-                    case S.Trip:     return "hunting in the wild";
+                    case State.ToTarget: return this.Job == Job.Jagd ? "stalking prey" : "walking to work";
+                    case State.Work:     return this.Job == Job.Farm ? "planting" : this.Job == Job.Holz ? "chopping" : this.Job == Job.Stein ? "mining stone" : this.Job == Job.Jagd ? "hunting" : "working";
+                    case State.Collect:  return "picking up";
+                    case State.ToStore:  return "hauling " + carried + " goods to the warehouse";
+                    case State.Wander:   return this.Job == Job.Walker ? "strolling" : "working";
+                    case State.Trip:     return "hunting in the wild";
                     default:         return "idle";
                 }
             }
@@ -272,10 +272,10 @@ namespace ValheimAnno
             if (this.Job == Job.Farm)    { TickFarm(dt, hut); return; }
 
             switch (state) {
-                case S.Idle: {
+                case State.Idle: {
                     // Carry limit is the config value plus the tech bonus. A full worker goes to
                     // store before searching again.
-                    if (carried >= Plugin.CarryMax.Value + Tech.CarryBonus) { Go(S.ToStore, null); return; }
+                    if (carried >= Plugin.CarryMax.Value + Tech.CarryBonus) { Go(State.ToStore, null); return; }
                     // Between searches, once a second, the worker waits near home instead of
                     // scanning the physics world every frame.
                     if (searchCd > 0f) { MoveTo(dt, home, 4f); return; }
@@ -284,17 +284,17 @@ namespace ValheimAnno
                     GameObject drop = FindDrop(home, CollectSet());
                     // Lumberjacks clear fallen logs first, before loose drops and standing trees,
                     // so felled trunks don't pile up.
-                    if (this.Job == Job.Holz && (work = Find<TreeLog>(home)) != null) { Go(S.ToTarget, work); return; }
-                    if (drop != null) { Go(S.Collect, drop); return; }
-                    if ((work = FindWork(home)) != null) { noPreyT = 0f; Go(S.ToTarget, work); return; }
-                    if (carried > 0) { Go(S.ToStore, null); return; }
+                    if (this.Job == Job.Holz && (work = Find<TreeLog>(home)) != null) { Go(State.ToTarget, work); return; }
+                    if (drop != null) { Go(State.Collect, drop); return; }
+                    if ((work = FindWork(home)) != null) { noPreyT = 0f; Go(State.ToTarget, work); return; }
+                    if (carried > 0) { Go(State.ToStore, null); return; }
                     // noPreyT counts search rounds with no prey, about one per second because of
                     // searchCd. After 12 the hunter starts a simulated trip instead.
                     if (this.Job == Job.Jagd && (noPreyT += 1f) > 12f) { StartTrip(hut); return; }
                     MoveTo(dt, home, 4f);
                     return;
                 }
-                case S.Trip: {
+                case State.Trip: {
                     if (!tripArrived) {
                         // Reaching the trip point ends travel; 30s does too, so a spot the AI
                         // can't reach never blocks the trip.
@@ -312,12 +312,12 @@ namespace ValheimAnno
                     }
                     TripLoot();
                     noPreyT = 0f;
-                    Go(S.ToStore, null);
+                    Go(State.ToStore, null);
                     return;
                 }
-                case S.ToTarget: {
-                    if (!Alive(target)) { Go(S.Idle, null); return; }
-                    // Hunters stop at 14m and shoot; trees need 3.2m because of the trunk radius;
+                case State.ToTarget: {
+                    if (!Alive(target)) { Go(State.Idle, null); return; }
+                    // Hunters stop at 14m and shoot; fallen logs need 3.2m because of the trunk radius;
                     // everything else 2.4m.
                     float reach = this.Job == Job.Jagd ? 14f : target.GetComponent<TreeLog>() != null ? 3.2f : 2.4f;
                     bool arrived = MoveTo(dt, target.transform.position, reach, this.Job == Job.Jagd);
@@ -326,20 +326,20 @@ namespace ValheimAnno
                     // closer than 5m, so obstacles at the target can't stall the worker.
                     if (arrived || d <= reach || (timer > 8f && d < 5f)) {
                         Stop();
-                        state = S.Work;
+                        state = State.Work;
                         timer = 0f;
                         hitCd = 0.5f;
                         return;
                     }
-                    if (timer > (this.Job == Job.Jagd ? 40f : 25f)) Go(S.Idle, null);
+                    if (timer > (this.Job == Job.Jagd ? 40f : 25f)) Go(State.Idle, null);
                     return;
                 }
-                case S.Work: {
-                    if (!Alive(target)) { Go(S.Idle, null); return; }
+                case State.Work: {
+                    if (!Alive(target)) { Go(State.Idle, null); return; }
                     float d = Flat(target.transform.position - transform.position);
                     // Prey that flees past 18m sends the hunter back to chasing, with its timer
                     // reset.
-                    if (this.Job == Job.Jagd && d > 18f) { state = S.ToTarget; timer = 0f; return; }
+                    if (this.Job == Job.Jagd && d > 18f) { state = State.ToTarget; timer = 0f; return; }
                     Stop();
                     LookAt(target.transform.position);
                     if (hitCd <= 0f) {
@@ -349,26 +349,26 @@ namespace ValheimAnno
                         DoWork(target);
                     }
                     // A target that won't break within 40s is given up.
-                    if (timer > 40f) Go(S.Idle, null);
+                    if (timer > 40f) Go(State.Idle, null);
                     return;
                 }
-                case S.Collect: {
-                    if (target == null) { Go(S.Idle, null); return; }
+                case State.Collect: {
+                    if (target == null) { Go(State.Idle, null); return; }
                     if (MoveTo(dt, target.transform.position, 1.3f) || (timer > 6f && Flat(target.transform.position - transform.position) < 2.5f)) {
                         Pick(target.GetComponent<ItemDrop>());
-                        Go(S.Idle, null);
+                        Go(State.Idle, null);
                         return;
                     }
-                    if (timer > 20f) Go(S.Idle, null);
+                    if (timer > 20f) Go(State.Idle, null);
                     return;
                 }
-                case S.ToStore: {
+                case State.ToStore: {
                     AnnoBuilding store = Economy.NearestLager(transform.position);
                     if (store == null) { MoveTo(dt, home, 4f); return; }
                     if (MoveTo(dt, store.transform.position, 2.5f) || (timer > 30f && Flat(store.transform.position - transform.position) < 5f)) {
                         Stop();
                         Deliver(store);
-                        Go(S.Idle, null);
+                        Go(State.Idle, null);
                     }
                     return;
                 }
@@ -396,7 +396,7 @@ namespace ValheimAnno
                 p.y = Util.Ground(p);
                 if (!(p.y < AnnoWorld.Water + 0.5f) && !Roads.IsRoadCell(p)) { point = p; break; }
             }
-            Go(S.Trip, null);
+            Go(State.Trip, null);
             tripPoint = point;
             stalk = Vector3.zero;
             tripArrived = false;
@@ -427,7 +427,7 @@ namespace ValheimAnno
         }
 
         private void TickStation(float dt, AnnoBuilding hut) {
-            state = S.Wander;
+            state = State.Wander;
             Vector3 goal = hut.transform.position;
             // Station workers go back and forth between hut and nearest warehouse. The goal only
             // flips after more than 12s, so they wait a little at each end.
@@ -442,7 +442,7 @@ namespace ValheimAnno
         }
 
         private void TickWalker(float dt, AnnoBuilding home) {
-            state = S.Wander;
+            state = State.Wander;
             if (!walking) {
                 if (timer < 4f) { Stop(); return; }
                 // Residents pick a random valid building within 150m other than their own; if
@@ -488,35 +488,35 @@ namespace ValheimAnno
             Quaternion rot = Quaternion.Euler(0f, zdo.GetFloat("anno_fyaw", 0f), 0f);
             var crops = new HashSet<string> { hut.Def.CropItem };
             switch (state) {
-                case S.Idle: {
+                case State.Idle: {
                     planting = false;
-                    if (carried >= Plugin.CarryMax.Value + Tech.CarryBonus) { Go(S.ToStore, null); return; }
+                    if (carried >= Plugin.CarryMax.Value + Tech.CarryBonus) { Go(State.ToStore, null); return; }
                     if (searchCd > 0f) { Stop(); return; }
                     searchCd = 1f;
                     GameObject drop = FindDrop(field, crops);
-                    if (drop != null) { Go(S.Collect, drop); return; }
+                    if (drop != null) { Go(State.Collect, drop); return; }
                     GameObject ripe = FindRipe(field, rot, size);
-                    if (ripe != null) { Go(S.ToTarget, ripe); return; }
+                    if (ripe != null) { Go(State.ToTarget, ripe); return; }
                     // Planting goes to the first free spot in Spots order; the loop only marks
                     // planting and the switch to Work.
                     foreach (Vector3 spot in Fields.Spots(field, rot, size)) {
                         if (Fields.Free(spot)) {
                             plantSpot = spot;
                             planting = true;
-                            state = S.Work;
+                            state = State.Work;
                             timer = 0f;
                             break;
                         }
                     }
                     if (!planting) {
-                        if (carried > 0) { Go(S.ToStore, null); return; }
+                        if (carried > 0) { Go(State.ToStore, null); return; }
                         MoveTo(dt, home, 4f);
                         return;
                     }
                     break;
                 }
-                case S.ToTarget: {
-                    if (!Alive(target)) { Go(S.Idle, null); return; }
+                case State.ToTarget: {
+                    if (!Alive(target)) { Go(State.Idle, null); return; }
                     if (MoveTo(dt, target.transform.position, 1.6f) || (timer > 8f && Flat(target.transform.position - transform.position) < 3f)) {
                         Pickable pick = target.GetComponent<Pickable>();
                         if (Plugin.SwingAnimation.Value && hum != null) {
@@ -525,50 +525,50 @@ namespace ValheimAnno
                         if (pick != null) {
                             try { pick.Interact(hum, false, false); } catch { }
                         }
-                        Go(S.Idle, null);
+                        Go(State.Idle, null);
                         searchCd = 0.5f;
                         return;
                     }
-                    if (timer > 20f) { Go(S.Idle, null); return; }
+                    if (timer > 20f) { Go(State.Idle, null); return; }
                     break;
                 }
-                case S.Work: {
-                    if (!planting) { Go(S.Idle, null); return; }
+                case State.Work: {
+                    if (!planting) { Go(State.Idle, null); return; }
                     if (MoveTo(dt, plantSpot, 1.2f) || timer > 10f) {
                         Stop();
                         // Free is checked again right before planting, since another farmer or a
                         // harvest may have used the spot while walking there.
                         if (Fields.Free(plantSpot)) Fields.Plant(hut.Def.Crop, plantSpot, hut.Group);
                         planting = false;
-                        Go(S.Idle, null);
+                        Go(State.Idle, null);
                         searchCd = 0.4f;
                         return;
                     }
                     break;
                 }
-                case S.Collect: {
-                    if (target == null) { Go(S.Idle, null); return; }
+                case State.Collect: {
+                    if (target == null) { Go(State.Idle, null); return; }
                     if (MoveTo(dt, target.transform.position, 1.3f) || (timer > 6f && Flat(target.transform.position - transform.position) < 2.5f)) {
                         Pick(target.GetComponent<ItemDrop>());
-                        Go(S.Idle, null);
+                        Go(State.Idle, null);
                         return;
                     }
-                    if (timer > 20f) { Go(S.Idle, null); return; }
+                    if (timer > 20f) { Go(State.Idle, null); return; }
                     break;
                 }
-                case S.ToStore: {
+                case State.ToStore: {
                     AnnoBuilding store = Economy.NearestLager(transform.position);
                     if (store == null) { MoveTo(dt, home, 4f); return; }
                     if (MoveTo(dt, store.transform.position, 2.5f) || (timer > 30f && Flat(store.transform.position - transform.position) < 5f)) {
                         Stop();
                         Deliver(store);
-                        Go(S.Idle, null);
+                        Go(State.Idle, null);
                         return;
                     }
                     break;
                 }
                 default:
-                    Go(S.Idle, null);
+                    Go(State.Idle, null);
                     break;
             }
         }
@@ -619,7 +619,7 @@ namespace ValheimAnno
         /// Every state change releases the old claim. A new target is claimed so that Closest skips
         /// it for other settlers.
         /// </summary>
-        private void Go(S s, GameObject t) {
+        private void Go(State s, GameObject t) {
             Release();
             state = s;
             target = t;
@@ -718,7 +718,7 @@ namespace ValheimAnno
                 if (p != null) {
                     try { p.Interact(hum, false, false); } catch { }
                 }
-                Go(S.Idle, null);
+                Go(State.Idle, null);
                 searchCd = 0.6f / Speed;
                 return;
             }
@@ -739,11 +739,11 @@ namespace ValheimAnno
                 return;
             }
             IDestructible dest = t.GetComponent<IDestructible>() ?? t.GetComponentInParent<IDestructible>();
-            if (dest == null) { Go(S.Idle, null); return; }
+            if (dest == null) { Go(State.Idle, null); return; }
             try { dest.Damage(hit); }
             catch (Exception e) {
                 Plugin.Warn("Arbeit fehlgeschlagen: " + e.Message);
-                Go(S.Idle, null);
+                Go(State.Idle, null);
             }
         }
 

@@ -283,8 +283,8 @@ namespace ValheimAnno
         static readonly MethodInfo miSetTarget = AccessTools.Method(typeof(MonsterAI), "SetTarget", new Type[] { typeof(Character) });
         static readonly FieldInfo fTarget = AccessTools.Field(typeof(MonsterAI), "m_targetCreature");
 
-        // ResetRandomMovement clears the wander target.
         static readonly FieldInfo fRight = AccessTools.Field(typeof(Humanoid), "m_rightItem");
+        // ResetRandomMovement clears the wander target.
         static readonly MethodInfo miResetRandom = AccessTools.Method(typeof(BaseAI), "ResetRandomMovement");
 
         // Maps each soldier's AI to the soldier, for the BaseAI.Idle prefix.
@@ -410,9 +410,9 @@ namespace ValheimAnno
             if (bar == null)
             {
                 orphanT += 0.5f;
-                bool zl = ZoneSystem.instance != null && ZoneSystem.instance.IsZoneLoaded(transform.position);
+                bool zoneLoaded = ZoneSystem.instance != null && ZoneSystem.instance.IsZoneLoaded(transform.position);
                 // A barracks being built for this bid keeps its soldiers.
-                if (orphanT > 12f && zl && !HouseGen.PendingBids.Contains(HutBid))
+                if (orphanT > 12f && zoneLoaded && !HouseGen.PendingBids.Contains(HutBid))
                 {
                     Plugin.Log("[Soldier] barracks gone, soldier leaves");
                     ZNetScene.instance.Destroy(gameObject);
