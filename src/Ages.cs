@@ -215,7 +215,7 @@ namespace ValheimAnno
             if (subs.TryGetValue(key, out hit)) return hit;
             hit = null;
             string kind = Kind(prefab);
-            PM src = PieceInfo.Get(prefab);
+            PieceMeasure src = PieceInfo.Get(prefab);
             // Starting best at 0.30 means a candidate must score strictly under 0.30 to be chosen;
             // when none does, the result stays null and the caller drops the part.
             float best = 0.30f;         // metres of mismatch — beyond this, snapping looks worse than a gap
@@ -223,7 +223,7 @@ namespace ValheimAnno
             {
                 if (cand == prefab || PieceAge(cand) > maxAge) continue;
                 if (Kind(cand) != kind) continue;
-                PM m = PieceInfo.Get(cand);
+                PieceMeasure m = PieceInfo.Get(cand);
                 float d;
                 if (src.Snaps.Count >= 2 && m.Snaps.Count >= 2)
                 {

@@ -80,7 +80,7 @@ namespace ValheimAnno
                 // The overview layer is only drawn once more than 3072 m is in view; when zoomed
                 // closer, the exploration layer alone covers the map.
                 if (span > 3072f)                                        // nearly all of it in view: the whole-world picture
-                    WorldMap.DrawLayer(mr, WorldMap.TexO, Vector2.zero, 21504f, mapCenter, span);
+                    WorldMap.DrawLayer(mr, WorldMap.OverviewTex, Vector2.zero, WorldMap.World, mapCenter, span);
                 // The exploration layer is skipped until its origin has been set, because a NaN
                 // origin would put every texel at NaN.
                 if (WorldMap.Tex != null && !float.IsNaN(WorldMap.Origin.x))

@@ -38,7 +38,7 @@ namespace ValheimAnno
     }
 
     /// <summary>What is measured of a piece prefab: its snap points, the box of its model and its material count.</summary>
-    public class PM
+    public class PieceMeasure
     {
         public List<Vector3> Snaps = new List<Vector3>();
         /// <summary>The corners of the box around the snap points.</summary>

@@ -13,7 +13,7 @@ namespace ValheimAnno
         internal static int Version;
         static readonly HashSet<int> cells = new HashSet<int>();
         static readonly int[] Dx = { 1, -1, 0, 0 }, Dz = { 0, 0, 1, -1 };
-        static WorldData of;
+        static WorldData cellsFrom;
         static bool wasOn;
         static float wait;
 
@@ -26,10 +26,10 @@ namespace ValheimAnno
         {
             get
             {
-                if (of == AnnoWorld.Data) return cells;
-                of = AnnoWorld.Data;
+                if (cellsFrom == AnnoWorld.Data) return cells;
+                cellsFrom = AnnoWorld.Data;
                 cells.Clear();
-                cells.UnionWith(of.Explored);
+                cells.UnionWith(cellsFrom.Explored);
                 Version++;
                 return cells;
             }
@@ -48,7 +48,7 @@ namespace ValheimAnno
                 {
                     Vector3 c = Center(ix, iz);
                     if (new Vector2(c.x - p.x, c.z - p.z).sqrMagnitude > r * r || !set.Add(Key(ix, iz))) continue;
-                    of.Explored.Add(Key(ix, iz));
+                    cellsFrom.Explored.Add(Key(ix, iz));
                     added = true;
                 }
             if (added) Version++;
@@ -68,9 +68,9 @@ namespace ValheimAnno
 
         /// <summary>Where a scout goes next: an unexplored cell on land beside the explored ones, within
         /// range of home, the nearer to pos the likelier. False when none is left.</summary>
-        public static bool Frontier(Vector3 pos, Vector3 home, float range, System.Random rnd, out Vector3 fo)
+        public static bool Frontier(Vector3 pos, Vector3 home, float range, System.Random rnd, out Vector3 target)
         {
-            fo = pos;
+            target = pos;
             float best = float.MaxValue;
             foreach (int k in Cells)
                 for (int d = 0; d < 4; d++)
@@ -83,7 +83,7 @@ namespace ValheimAnno
                     float score = new Vector2(c.x - pos.x, c.z - pos.z).magnitude * (0.75f + 0.5f * (float)rnd.NextDouble());
                     if (score >= best || AnnoWorld.Height(c) < AnnoWorld.Water + 0.8f) continue;
                     best = score;
-                    fo = c;
+                    target = c;
                 }
             return best < float.MaxValue;
         }

@@ -54,10 +54,10 @@ namespace ValheimAnno
             // so each roof side has whole rows.
             int w = def.IsHouse ? 2 + def.HouseTier : big ? 5 : 3 + seed % 2;
             int d = big ? 6 : 4;
-            string[] k = Ages.ForBuilding(def) >= 4 ? Dark : Wood;
+            string[] kit = Ages.ForBuilding(def) >= 4 ? Dark : Wood;
             var bp = new Blueprint { Type = def.Type, HalfW = w, HalfD = d };
             void Add(int piece, float x, float y, float z, float yaw, int tag = 0) => bp.Parts.Add(new BPPart
-                { Prefab = k[piece], Pos = new Vector3(x, y, z), Rot = Quaternion.Euler(0f, yaw, 0f), Yaw = yaw, Tag = tag });
+                { Prefab = kit[piece], Pos = new Vector3(x, y, z), Rot = Quaternion.Euler(0f, yaw, 0f), Yaw = yaw, Tag = tag });
             for (int i = 0; i < w; i++)
             {
                 float x = 1 - w + 2 * i;

@@ -78,11 +78,11 @@ namespace ValheimAnno
                 if (l.StartsWith("#")) { on = l.StartsWith("#Pieces") || (on && !l.StartsWith("#SnapPoints") && !l.StartsWith("#Terrain")); continue; }
                 string[] f = vbuild ? l.Split((char[])null, StringSplitOptions.RemoveEmptyEntries) : l.Trim().Split(';');
                 if (!on || f.Length < (vbuild ? 8 : 9)) continue;
-                int r = vbuild ? 1 : 5, q = vbuild ? 5 : 2;
+                int rotAt = vbuild ? 1 : 5, posAt = vbuild ? 5 : 2;
                 var n = new float[7];
                 bool ok = true;
-                for (int i = 0; i < 4; i++) ok &= float.TryParse(f[r + i], NumberStyles.Float, Inv, out n[i]);
-                for (int i = 0; i < 3; i++) ok &= float.TryParse(f[q + i], NumberStyles.Float, Inv, out n[4 + i]);
+                for (int i = 0; i < 4; i++) ok &= float.TryParse(f[rotAt + i], NumberStyles.Float, Inv, out n[i]);
+                for (int i = 0; i < 3; i++) ok &= float.TryParse(f[posAt + i], NumberStyles.Float, Inv, out n[4 + i]);
                 if (!ok) continue;
                 var rot = new Quaternion(n[0], n[1], n[2], n[3]);
                 yield return new BPPart { Prefab = f[0], Pos = new Vector3(n[4], n[5], n[6]), Rot = rot, Yaw = rot.eulerAngles.y };

@@ -11,13 +11,13 @@ namespace ValheimAnno
     /// swaps a piece for one of an earlier age, and what a plan costs.</summary>
     public static class PieceInfo
     {
-        static readonly Dictionary<string, PM> cache = new Dictionary<string, PM>();
+        static readonly Dictionary<string, PieceMeasure> cache = new Dictionary<string, PieceMeasure>();
 
         /// <summary>The measures of a piece prefab; an empty record while the game doesn't know the prefab.</summary>
-        public static PM Get(string prefab)
+        public static PieceMeasure Get(string prefab)
         {
-            if (cache.TryGetValue(prefab, out PM m)) return m;
-            m = new PM();
+            if (cache.TryGetValue(prefab, out PieceMeasure m)) return m;
+            m = new PieceMeasure();
             GameObject g = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
             if (g == null) return m;
             Transform root = g.transform;
@@ -56,7 +56,7 @@ namespace ValheimAnno
             foreach (GameObject g in ZNetScene.instance.m_prefabs)
             {
                 if (g == null || g.GetComponent<Piece>() == null) continue;
-                PM m = Get(g.name);
+                PieceMeasure m = Get(g.name);
                 sb.AppendLine(string.Join(";", g.name, Ages.Kind(g.name), Ages.PieceAge(g.name).ToString(),
                     m.Snaps.Count.ToString(), m.HasMesh ? m.Mesh.size.ToString() : "-"));
                 n++;

@@ -183,11 +183,11 @@ namespace ValheimAnno
                 for (int z = c.y - n; z <= c.y + n; z++)
                 {
                     var k = new Vector2Int(x, z);
-                    if (grid.ContainsKey(k) && Flat(k, p) <= r * r) yield return k;
+                    if (grid.ContainsKey(k) && FlatSqrDist(k, p) <= r * r) yield return k;
                 }
         }
 
-        static float Flat(Vector2Int k, Vector3 p) => (k.x * Cell - p.x) * (k.x * Cell - p.x) + (k.y * Cell - p.z) * (k.y * Cell - p.z);
+        static float FlatSqrDist(Vector2Int k, Vector3 p) => (k.x * Cell - p.x) * (k.x * Cell - p.x) + (k.y * Cell - p.z) * (k.y * Cell - p.z);
 
         /// <summary>
         /// Walks the roads outward from the seeds, breadth first, until the goal is reached; each
@@ -219,8 +219,8 @@ namespace ValheimAnno
         public static List<Vector3> FindPath(Vector3 from, Vector3 to)
         {
             const float reach = 16f;
-            var start = Near(from, reach).OrderBy(k => Flat(k, from)).Take(1).ToList();
-            var end = Near(to, reach).OrderBy(k => Flat(k, to)).Take(1).ToList();
+            var start = Near(from, reach).OrderBy(k => FlatSqrDist(k, from)).Take(1).ToList();
+            var end = Near(to, reach).OrderBy(k => FlatSqrDist(k, to)).Take(1).ToList();
             if (start.Count == 0 || end.Count == 0) return null;
             var prev = Flood(start, end[0]);
             if (!prev.ContainsKey(end[0])) return null;

@@ -36,8 +36,8 @@ namespace ValheimAnno
             "RawMeat:2 CookedMeat:4 FishCooked:4 Bread:7 MeadHealthMinor:9 Coal:2 Copper:6 Tin:6 Bronze:14 Iron:18 Silver:24 " +
             "BlackMetal:30 SpearFlint:8 ShieldWood:8 Barley:2 BarleyFlour:3 FineWood:3")
             .ToDictionary(kv => kv.K, kv => kv.V);
-        static readonly string[] ClanA = { "Hrafn", "Ulf", "Bjorn", "Skog", "Grim", "Hal", "Stein", "Ask" };
-        static readonly string[] ClanB = { "heim", "vik", "stad", "by", "fjord", "dal" };
+        static readonly string[] ClanStarts = { "Hrafn", "Ulf", "Bjorn", "Skog", "Grim", "Hal", "Stein", "Ask" };
+        static readonly string[] ClanEnds = { "heim", "vik", "stad", "by", "fjord", "dal" };
         static readonly string[] Jarls = { "Sigurd", "Ragna", "Ivar", "Astrid", "Harald", "Freydis", "Orm", "Sigrid" };
         static readonly string[] Traders = { "Sven", "Gudrun", "Tove", "Leif" };
         static System.Random rnd = new System.Random();
@@ -180,7 +180,7 @@ namespace ValheimAnno
             {
                 case 0: s.Name = BossAltar.Names[boss] + "'s camp"; break;
                 case 1:
-                    s.Name = Pick(ClanA) + Pick(ClanB);
+                    s.Name = Pick(ClanStarts) + Pick(ClanEnds);
                     s.Leader = "Jarl " + Pick(Jarls);
                     Goods(s, "Wood Stone Flint Raspberry Honey LeatherScraps DeerHide Mushroom Resin", "CookedMeat Bronze MeadHealthMinor Bread Iron Flint Honey");
                     break;

@@ -7,16 +7,16 @@ namespace ValheimAnno
     public static class WorldMap
     {
         const int N = 256;
-        const float Span = 5120f, World = 21504f;
+        public const float Span = 5120f, World = 21504f;
         static readonly Color32 Veil = new Color32(118, 124, 134, 255);
         /// <summary>The land around home, Span metres a side, centred on Origin (NaN until drawn).</summary>
         public static Texture2D Tex;
         public static Vector2 Origin = new Vector2(float.NaN, float.NaN);
         /// <summary>The whole world, World metres a side, centred on the world's middle.</summary>
-        public static Texture2D TexO;
+        public static Texture2D OverviewTex;
         // Land colours are worked out once per texel, when it is first explored.
-        static Color32[] land, landO;
-        static int ver = -1, verO = -1;
+        static Color32[] land, overviewLand;
+        static int ver = -1, overviewVer = -1;
         static WorldGenerator gen;
 
         /// <summary>Draws the land around home, again when home moved far or the explored land changed.</summary>
@@ -38,8 +38,8 @@ namespace ValheimAnno
         public static void EnsureOverview()
         {
             if (!Ready()) return;
-            if (TexO == null) { TexO = NewTex(N); landO = new Color32[N * N]; verO = -1; }
-            if (verO != Fog.Version) { verO = Fog.Version; Paint(TexO, landO, Vector2.zero, World); }
+            if (OverviewTex == null) { OverviewTex = NewTex(N); overviewLand = new Color32[N * N]; overviewVer = -1; }
+            if (overviewVer != Fog.Version) { overviewVer = Fog.Version; Paint(OverviewTex, overviewLand, Vector2.zero, World); }
         }
 
         /// <summary>Draws a layer of size metres a side centred on origin into the map rect mr, which
@@ -62,7 +62,7 @@ namespace ValheimAnno
             if (gen != WorldGenerator.instance)
             {
                 gen = WorldGenerator.instance;
-                Tex = TexO = null;
+                Tex = OverviewTex = null;
                 Origin = new Vector2(float.NaN, float.NaN);
             }
             return true;
