@@ -9,7 +9,7 @@ using Key = UnityEngine.InputSystem.Key;
 
 namespace ValheimAnno;
 
-// City view: camera, selection and construction.
+// City view: the build, road and demolish tools, selection and orders, notes and the GUI entry.
 public partial class AnnoMode : MonoBehaviour
 {
   void Place(BDef def, Vector3 pos, Quaternion rot)
@@ -329,7 +329,7 @@ public partial class AnnoMode : MonoBehaviour
     return best;
   }
 
-  // Anno-style ground marker: a ring at the waypoint that fades quickly.
+  // Anno-style ground marker: a ring at the waypoint, shown for 1.2 s.
   static void OrderMarker(Vector3 c, bool attack)
   {
     // One ring is created once and reused for every order; without the shader no marker is drawn.
@@ -376,10 +376,10 @@ public partial class AnnoMode : MonoBehaviour
     var rect = Rect.MinMaxRect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y));
     // p.z above zero keeps points behind the camera out of the box, as they would otherwise
     // project into the rectangle too.
-    bool In(Vector3 w) { var p = cam.WorldToScreenPoint(w); return p.z > 0 && rect.Contains(new Vector2(p.x, p.y)); }
+    bool InBox(Vector3 w) { var p = cam.WorldToScreenPoint(w); return p.z > 0 && rect.Contains(new Vector2(p.x, p.y)); }
 
     // characters win
-    var soldiers = Soldier.All.Where(s => s != null && s.Valid && In(s.transform.position + Vector3.up)).ToList();
+    var soldiers = Soldier.All.Where(s => s != null && s.Valid && InBox(s.transform.position + Vector3.up)).ToList();
     // Soldiers in the box take precedence; buildings and trees are then not selected at all.
     if (soldiers.Count > 0)
     {
@@ -397,13 +397,13 @@ public partial class AnnoMode : MonoBehaviour
     foreach (var c in Physics.OverlapSphere(Focus, Mathf.Max(60f, dist * 1.6f), ~0, QueryTriggerInteraction.Collide))
     {
       var r = PlayerWorker.Clearable(c);
-      if (r != null && In(r.transform.position)) trees.Add(r);
+      if (r != null && InBox(r.transform.position)) trees.Add(r);
     }
     foreach (var t in trees) if (!selTrees.Contains(t)) selTrees.Add(t);
     foreach (var building in AnnoBuilding.All)
     {
       if (building == null || !building.Valid) continue;
-      if (!In(building.transform.position)) continue;
+      if (!InBox(building.transform.position)) continue;
       var primary = Primary(building);
       if (!selBuildings.Contains(primary)) selBuildings.Add(primary);
     }
@@ -461,7 +461,7 @@ public partial class AnnoMode : MonoBehaviour
 
   static string TierItem(int t) => t switch { <= 1 => "HelmetLeather", 2 => "HelmetBronze", _ => "HelmetIron" };
 
-  static string Single(int t) => Defs.TierNames[t].TrimEnd('s');
+  static string SingularTier(int t) => Defs.TierNames[t].TrimEnd('s');
 
   static string Ok(bool ok) => ok ? "<color=#9ee377>OK</color>" : "<color=#ff7a62>!</color>";
 

@@ -323,7 +323,7 @@ namespace ValheimAnno
                 GUIUtility.keyboardControl = 0;
             UI.Divider(r.x + 30, r.y + 50, r.width - 60);
             // Search is a case-insensitive substring match on the name.
-            var list = string.IsNullOrEmpty(bpSearch) ? Imports.All : Imports.All.Where(b => b.Name.IndexOf(bpSearch, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+            var imports = string.IsNullOrEmpty(bpSearch) ? Imports.All : Imports.All.Where(b => b.Name.IndexOf(bpSearch, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
             var layouts = string.IsNullOrEmpty(bpSearch) ? Layouts.All : Layouts.All.Where(l => l.Name.IndexOf(bpSearch, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
             var grid = new Rect(r.x + 20, r.y + 62, r.width - 40, r.height - 78);
             // This checks the unfiltered lists. A search with no matches shows an empty grid, not
@@ -337,7 +337,7 @@ namespace ValheimAnno
             // 24 px is left for the scrollbar and 10 px for the gap between the two columns.
             float cw = (grid.width - 24 - 10) / cols;
             // Scroll range has to change when you search, otherwise your list stays parked wherever it was.
-            int lrows = Mathf.CeilToInt(layouts.Count / (float)cols), irows = Mathf.CeilToInt(list.Count / (float)cols);
+            int lrows = Mathf.CeilToInt(layouts.Count / (float)cols), irows = Mathf.CeilToInt(imports.Count / (float)cols);
             // For example, 3 layouts give 2 rows, so lsec = 28 + 2 * 52 + 8 = 140 and the
             // community list starts at 168.
             float lsec = layouts.Count > 0 ? 28 + lrows * 52 + 8 : 0;      // header + rows + gap before the community ones
@@ -364,13 +364,13 @@ namespace ValheimAnno
                 }
                 UI.Text(new Rect(0, lsec, view.width, 24), "<color=#f5d07a>Community builds</color>", UI.Small);
             }
-            for (int i = 0; i < list.Count; i++)
+            for (int i = 0; i < imports.Count; i++)
             {
                 var c = new Rect((i % cols) * (cw + 10), isec + (i / cols) * 52, cw, 46);
                 // Rows outside the visible scroll window are skipped. c is in view space, so it is
                 // compared against the scroll offset. Layout cards are not culled.
                 if (c.yMax < bpScroll.y || c.y > bpScroll.y + grid.height) continue;   // not visible - skip the work
-                var imp = list[i];
+                var imp = imports[i];
                 bool on = tool == Tool.Place && selected != null && selected.Import == imp;
                 bool hover = c.Contains(Event.current.mousePosition);
                 UI.Nine(c, on ? UI.SlotOn : hover ? UI.SlotHi : UI.Slot, 9);
@@ -410,7 +410,7 @@ namespace ValheimAnno
             GUI.Label(new Rect(r.x + 16, r.y + 13, w - 32, h - 20), tip, WrapL);
         }
 
-        // item card in the old builder's style: name, description, cost, and for housing the residents and what they need
+        // item card: name, description, cost, and for housing the residents and what they need
         void DrawBuildTip(BDef d)
         {
             bool ok = Defs.Unlocked(d);
@@ -446,7 +446,7 @@ namespace ValheimAnno
                 UI.Text(new Rect(x + 36, y, iw, 28), "Up to " + d.Capacity + " " + Defs.TierNames[d.HouseTier]
                     + "  ·  " + Defs.Tax[d.HouseTier] + " coins each per minute", UI.Small);
                 y += 38;
-                // needs rendered as goods cells, same as the old builder's consumption rows
+                // needs rendered as goods cells
                 UI.Text(new Rect(x, y, iw, 18), "Needs", UI.Tiny); y += 20;
                 float nx = x;
                 foreach (var n in Defs.Needs[d.HouseTier])
@@ -461,7 +461,7 @@ namespace ValheimAnno
             {
                 UI.Text(new Rect(x, y, iw, 18), "Workforce", UI.Tiny); y += 18;
                 UI.Icon(new Rect(x, y, 24, 24), Icons.Item(TierItem(d.WorkerTier)));
-                UI.Text(new Rect(x + 32, y, iw, 24), "1 " + Single(d.WorkerTier), UI.Small);
+                UI.Text(new Rect(x + 32, y, iw, 24), "1 " + SingularTier(d.WorkerTier), UI.Small);
                 y += 26;
             }
 

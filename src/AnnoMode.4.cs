@@ -57,7 +57,7 @@ namespace ValheimAnno
             if (d.Type == BType.Werft) return "Harbor  ·  Shipbuilding";
             // Fallback for generic workplaces: the category, plus the worker tier when the
             // building has a job.
-            return d.Category + (d.Job != Job.None ? "  ·  " + Single(d.WorkerTier) + " workforce" : "");
+            return d.Category + (d.Job != Job.None ? "  ·  " + SingularTier(d.WorkerTier) + " workforce" : "");
         }
 
         // ---------- object panel ----------
@@ -146,13 +146,13 @@ namespace ValheimAnno
                         var lcost = Levels.Cost(d, lvl + 1);
                         bool ageOk = DevTools.AllTiers || Ages.Current >= ageReq, costOk = DevTools.FreeBuild || Economy.Has(lcost);
                         string styleName = Styles.Describe(Ages.Current);
-                        string lv3 = (lvl + 1) >= 3 && ageOk && Levels.AgeDesign(d, out int swapAge) != null
+                        string upgradeNote = (lvl + 1) >= 3 && ageOk && Levels.AgeDesign(d, out int swapAge) != null
                             ? "The building is torn down and rebuilt as a new " + Ages.Lands[swapAge] + " building on the same plot. Workers, fields and goods stay."
                             : "A small annex is built on the side if there is room" + (styleName != null ? ", and the building is renovated with " + Ages.Lands[Ages.Current] + " materials: " + styleName : "") + ". The building keeps working, workers stay.";
                         tip = "<b>Upgrade to level " + (lvl + 1) + "</b>\n" + Levels.Effect(d, lvl + 1)
                             + "\n\n" + Req(ageOk, "Reached " + Ages.Name(ageReq))
                             + "\n" + Req(costOk, "Cost: " + Defs.CostText(lcost))
-                            + "\n\n<color=#b3b0a3>" + lv3 + "</color>";
+                            + "\n\n<color=#b3b0a3>" + upgradeNote + "</color>";
                     }
                 }
                 // This runs after the upgrade branch, so at level 3 the "Fully upgraded" tooltip
@@ -160,16 +160,16 @@ namespace ValheimAnno
                 if (lvl >= Levels.Max && UI.Hover(ub)) tip = "<b>Fully upgraded</b>\n" + Levels.Effect(d, Levels.Max);
             }
 
-            float ix = r.x + 172f, iy2 = r.y + 88f, iw = w - 196f;
-            if (d.IsHouse) HouseInfo(b, ix, ref iy2, iw);
-            else if (b.Type == BType.Lager) WarehouseInfo(b, ix, ref iy2, iw);
-            else if (b.Type == BType.Kaserne) BarracksInfo(b, ix, ref iy2, iw);
-            else if (b.Type == BType.Spaeherhuette) ScoutLodgeInfo(b, ix, ref iy2, iw);
-            else if (b.Type == BType.Skaldenfeuer) SkaldInfo(b, ix, ref iy2, iw);
-            else if (b.Type == BType.Hafen) HarborInfo(b, ix, ref iy2, iw);
-            else if (b.Type == BType.Wachturm) TowerInfo(b, ix, ref iy2, iw);
-            else if (b.Type == BType.Werft) ShipyardInfo(b, ix, ref iy2, iw);
-            else WorkInfo(b, ix, ref iy2, iw);
+            float ix = r.x + 172f, iy = r.y + 88f, iw = w - 196f;
+            if (d.IsHouse) HouseInfo(b, ix, ref iy, iw);
+            else if (b.Type == BType.Lager) WarehouseInfo(b, ix, ref iy, iw);
+            else if (b.Type == BType.Kaserne) BarracksInfo(b, ix, ref iy, iw);
+            else if (b.Type == BType.Spaeherhuette) ScoutLodgeInfo(b, ix, ref iy, iw);
+            else if (b.Type == BType.Skaldenfeuer) SkaldInfo(b, ix, ref iy, iw);
+            else if (b.Type == BType.Hafen) HarborInfo(b, ix, ref iy, iw);
+            else if (b.Type == BType.Wachturm) TowerInfo(b, ix, ref iy, iw);
+            else if (b.Type == BType.Werft) ShipyardInfo(b, ix, ref iy, iw);
+            else WorkInfo(b, ix, ref iy, iw);
 
             if (prob != null)
             {
@@ -249,17 +249,17 @@ namespace ValheimAnno
             }
             if (d.Job != Job.None)
             {
-                var w2 = WorkerGo(b);
+                var worker = WorkerGo(b);
                 var rbtn = new Rect(r.x + 24f, fy, 206f, 34f);
-                // The button is disabled when no worker exists, which keeps w2 non-null inside the
+                // The button is disabled when no worker exists, which keeps worker non-null inside the
                 // branch.
-                if (UI.Button(rbtn, "Replace worker", false, w2 != null))
+                if (UI.Button(rbtn, "Replace worker", false, worker != null))
                 {
                     // Ownership is claimed before destroying so the networked object can be
                     // removed by this client; without a ZNetView nothing is destroyed but the
                     // toast still shows.
-                    var z = w2.GetComponent<ZNetView>();
-                    if (z != null) { z.ClaimOwnership(); ZNetScene.instance.Destroy(w2); }
+                    var z = worker.GetComponent<ZNetView>();
+                    if (z != null) { z.ClaimOwnership(); ZNetScene.instance.Destroy(worker); }
                     Toast("A new worker is on the way");
                 }
             }
@@ -447,14 +447,14 @@ namespace ValheimAnno
             Section(x, ref y, cw, "Train a Spearman");
             float tx = UI.CostRow(x, y, Military.TrainCost, 22f, UI.Small);
             // Clamped at 0 so a negative free-worker count never shows in the label or passes the
-            // freeM > 0 check.
-            int freeM = System.Math.Max(0, Economy.FreeWorkers(1));
+            // freeVikings > 0 check.
+            int freeVikings = System.Math.Max(0, Economy.FreeWorkers(1));
             UI.Icon(new Rect(tx + 10f, y - 1f, 24f, 24f), Icons.Item(TierItem(1)), 1f);
-            UI.Text(new Rect(tx + 38f, y, 220f, 22f), "1 Viking  <size=12><color=#b3b0a3>(" + freeM + " free)</color></size>", UI.Small);
+            UI.Text(new Rect(tx + 38f, y, 220f, 22f), "1 Viking  <size=12><color=#b3b0a3>(" + freeVikings + " free)</color></size>", UI.Small);
             var tb = new Rect(x + cw - 150f, y - 6f, 150f, 32f);
             // Training needs a free squad slot (counting queued recruits), at least one free
             // tier-1 worker and the cost in storage; free-build mode skips all three checks.
-            bool canT = DevTools.FreeBuild || (soldiers + queue < maxS && freeM > 0 && Economy.Has(Military.TrainCost));
+            bool canT = DevTools.FreeBuild || (soldiers + queue < maxS && freeVikings > 0 && Economy.Has(Military.TrainCost));
             // Military.Train returns an error text or null, so the toast shows either the reason
             // it failed or the success message.
             if (UI.Button(tb, "Train", false, canT)) Toast(Military.Train(b) ?? "Spearman in training");

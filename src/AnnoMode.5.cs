@@ -68,7 +68,7 @@ namespace ValheimAnno
                 if (UI.Hover(r)) tip = "<b>" + Defs.Nice(kv.K) + "</b>\n" + kv.V + (kv.K == "Coins" ? "" : " / " + Economy.Cap(kv.K)) + " in storage";
                 i++;
             }
-            // Advances y by the rows actually used; e.g. 10 goods give ceil(10/8) = 2 rows, 112
+            // Advances y by the rows actually used; e.g. 10 goods give ceil(10/8) = 2 rows, 118
             // units.
             y += Mathf.CeilToInt(i / (float)cols) * (size + gap) + 6;
         }
