@@ -1,10 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
 
 namespace ValheimAnno
 {
