@@ -238,10 +238,10 @@ public partial class AnnoMode : MonoBehaviour
             return;
         }
         Section(x, ref y, cw, "Choose squads");
-        List<AnnoBuilding> dens = Economy.Of(BType.Kaserne).Where(k => k.Done).ToList();
-        if (dens.Count == 0) { UI.Text(new Rect(x, y, cw, 40f), "<color=#b3b0a3>Build a Barracks and train Spearmen first.</color>", UI.Small); return; }
+        List<AnnoBuilding> barracks = Economy.Of(BType.Kaserne).Where(k => k.Done).ToList();
+        if (barracks.Count == 0) { UI.Text(new Rect(x, y, cw, 40f), "<color=#b3b0a3>Build a Barracks and train Spearmen first.</color>", UI.Small); return; }
         float pow = 0;
-        foreach (AnnoBuilding b in dens)
+        foreach (AnnoBuilding b in barracks)
         {
             int ready = Expeditions.FreeSoldiers(b.Bid).Count;
             Rect r = new Rect(x, y, cw, 34);
@@ -284,7 +284,7 @@ public partial class AnnoMode : MonoBehaviour
             ShipKind sk = Ships.Kind(seaShip.Kind);
             // Counts each picked squad's full capacity rather than its ready soldiers, so the
             // "stay home" number in the tooltip is based on capacity.
-            int waiting = dens.Where(b => attackPick.Contains(b.Bid)).Sum(b => b.Max);
+            int waiting = barracks.Where(b => attackPick.Contains(b.Bid)).Sum(b => b.Max);
             // The sail button is highlighted only when more than 40 m of water lies on the direct
             // line; it stays usable at any distance once power is above zero.
             if (UI.Button(sr, "Sail!", water > 40f, pow > 0))
@@ -371,18 +371,18 @@ public partial class AnnoMode : MonoBehaviour
             UI.Text(new Rect(bx0 + b * bw, ry, bw - 12, 24f), "<color=#f5d07a>" + Tech.Branches[b] + "</color>", UI.SmallC);
         ry += 30;
 
-        int planks = 1;
+        int maxCards = 1;
         // The tallest branch sets the card height, so every column uses the same spacing; starting
         // at 1 avoids dividing by zero in an empty row.
-        for (int b = 0; b < 3; b++) planks = Mathf.Max(planks, Tech.All.Count(t => t.Row == row && t.Branch == Tech.Branches[b]));
+        for (int b = 0; b < 3; b++) maxCards = Mathf.Max(maxCards, Tech.All.Count(t => t.Row == row && t.Branch == Tech.Branches[b]));
         // Cards shrink to fit the space left, up to 128 px. Example: 400 px left with 5 cards
         // gives 80 px each, 72 drawn plus an 8 px gap.
-        float cardH = Mathf.Min(128f, (win.yMax - 20 - ry) / planks);
+        float cardH = Mathf.Min(128f, (win.yMax - 20 - ry) / maxCards);
         for (int b = 0; b < 3; b++)
         {
-            List<TechDef> planksIn = Tech.All.Where(t => t.Row == row && t.Branch == Tech.Branches[b]).ToList();
-            for (int j = 0; j < planksIn.Count; j++)
-                TechCard(planksIn[j], new Rect(bx0 + b * bw, ry + j * cardH, bw - 12, cardH - 8));
+            List<TechDef> cards = Tech.All.Where(t => t.Row == row && t.Branch == Tech.Branches[b]).ToList();
+            for (int j = 0; j < cards.Count; j++)
+                TechCard(cards[j], new Rect(bx0 + b * bw, ry + j * cardH, bw - 12, cardH - 8));
         }
     }
 }

@@ -30,8 +30,8 @@ namespace ValheimAnno
             UI.Text(new Rect(cr.x + 52, cr.y + 29, cr.width - 60, 16), "<size=11>" + state + "</size>", UI.Small);
 
             // The body text fills whatever height the card was given, so long descriptions get the room they need instead of spilling over.
-            float dyy = cr.y + 50f, dhh = cr.height - 50f - (done ? 8f : 30f);
-            if (dhh > 14) UI.Text(new Rect(cr.x + 12, dyy, cr.width - 22, dhh), "<size=12>" + t.Desc + "</size>", WrapL);
+            float descY = cr.y + 50f, descH = cr.height - 50f - (done ? 8f : 30f);
+            if (descH > 14) UI.Text(new Rect(cr.x + 12, descY, cr.width - 22, descH), "<size=12>" + t.Desc + "</size>", WrapL);
 
             if (!done)
             {
@@ -58,20 +58,20 @@ namespace ValheimAnno
                 UI.Icon(new Rect(x, y, 26, 26), Icons.Item("CapeDeerHide") ?? Icons.Item("ArmorLeatherChest"));
                 UI.Text(new Rect(x + 32, y, cw - 300, 26), "<size=13>" + Scout.StateOf(z) + "</size>", UI.Small);
                 float bx = x + cw - 262;
-                if (UI.Button(new Rect(bx, y - 2, 84, 28), "Explore")) Scouts.Order(z, 1, Vector3.zero);
+                if (UI.Button(new Rect(bx, y - 2, 84, 28), "Explore")) Scouts.Order(z, ScoutState.Explore, Vector3.zero);
                 // Entering targeting opens the world map and drops the building selection, which
                 // closes this panel while the player picks a spot.
                 if (UI.Button(new Rect(bx + 88, y - 2, 84, 28), "Send…")) { scoutTargeting = z; mapOpen = true; selBuildings.Clear(); }
-                if (UI.Button(new Rect(bx + 176, y - 2, 86, 28), "Recall")) Scouts.Order(z, 0, Vector3.zero);
+                if (UI.Button(new Rect(bx + 176, y - 2, 86, 28), "Recall")) Scouts.Order(z, ScoutState.Home, Vector3.zero);
                 y += 34;
             }
 
             if (wait > 0)
             {
                 UI.Text(new Rect(x, y, 200, 18), "Training (" + wait + " waiting)", UI.Small);
-                // The timer is divided by the same 20 seconds the tooltip quotes as the training
-                // time, so the bar runs from 0 to 1 over one scout.
-                UI.Bar(new Rect(x + 200, y + 4, cw - 210, 11), b.ProdTimer / 20f);
+                // The timer is divided by the training time the tooltip quotes, so the bar runs
+                // from 0 to 1 over one scout.
+                UI.Bar(new Rect(x + 200, y + 4, cw - 210, 11), b.ProdTimer / Scouts.TrainSeconds);
                 y += 26;
             }
 
@@ -88,7 +88,7 @@ namespace ValheimAnno
             // needed.
             bool canTrain = DevTools.FreeBuild || (mine.Count + wait) < Scouts.PerLodgeOf(b) && free > 0 && Economy.Has(Scouts.TrainCost);
             if (UI.Button(tb, "Train", false, canTrain)) Toast(Scouts.Train(b) ?? "Scout in training");
-            if (UI.Hover(tb)) tip = "<b>Train a scout</b>\nTakes " + Mathf.RoundToInt(20f) + " s. Scouts run into the fog on their own and uncover the land. Send them somewhere with the world map.";
+            if (UI.Hover(tb)) tip = "<b>Train a scout</b>\nTakes " + Mathf.RoundToInt(Scouts.TrainSeconds) + " s. Scouts run into the fog on their own and uncover the land. Send them somewhere with the world map.";
             y += 38;
         }
 
@@ -114,7 +114,7 @@ namespace ValheimAnno
             y += 40;
         }
 
-        // Discovered site names floating in the world - icon + label.
+        // Plates over discovered sites and nearby expeditions.
         void DrawSiteLabels(Camera cam)
         {
             // Discovered sites first, then any active expeditions.
@@ -151,7 +151,7 @@ namespace ValheimAnno
                 Vector3 p = new Vector3(e.X, 0, e.Z);
                 Vector3 ef = p - Focus; ef.y = 0;
                 if (ef.magnitude > 500f) continue;
-                if (!ToScreen(cam, new Vector3(p.x, AnnoWorld.Height(p) + 5, p.z), out Vector2 sp)) continue;
+                if (!ToScreen(cam, new Vector3(p.x, AnnoWorld.Height(p) + 5, p.z), out _)) continue;
                 // Expedition kind 1 is drawn red as hostile; every other kind is drawn light blue.
                 // The minimap uses the same split.
                 bool hostile = e.Kind == 1;
@@ -180,8 +180,8 @@ namespace ValheimAnno
         readonly List<Soldier> selSoldiers = new List<Soldier>();
         string bpSearch = "";
         /// <summary>
-        /// Each entry pairs a float with a cached int per key; the float is presumably compared
-        /// before the int is reused.
+        /// Per building instance id: the time a value was worked out and the value, the age
+        /// (AgeCached, kept 5 s) or the count in range (NearCached, kept 1 s).
         /// </summary>
         readonly Dictionary<int, KeyValuePair<float, int>> ageCache = new Dictionary<int, KeyValuePair<float, int>>();
         readonly Dictionary<int, KeyValuePair<float, int>> nearCache = new Dictionary<int, KeyValuePair<float, int>>();
@@ -200,7 +200,7 @@ namespace ValheimAnno
         Vector3 rangeAt = Vector3.positiveInfinity;
         Vector3 coastAt = new Vector3(float.NaN, 0, 0);
 
-        // Which of a site's officers chosen soldiers were pulled from. Keyed by building bid.
+        // Barracks (by bid) picked for the next attack.
         readonly HashSet<int> attackPick = new HashSet<int>();
         static readonly string[] SiteTabs = { "Overview", "Trade", "Diplomacy", "Attack" };
 
@@ -251,7 +251,7 @@ namespace ValheimAnno
             public bool Move, OnRoadGrid;
             public readonly List<ClipItem> Items = new List<ClipItem>();
             /// <summary>
-            /// Road cells are kept as grid coordinates paired with an int value, separate from the
+            /// Road cells are kept as grid coordinates paired with their road kind, separate from the
             /// building items.
             /// </summary>
             public List<KeyValuePair<Vector2Int, int>> Roads = new List<KeyValuePair<Vector2Int, int>>();

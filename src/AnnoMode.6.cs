@@ -133,10 +133,10 @@ namespace ValheimAnno
         public string RemotePaste(Vector3 p, float y)
         {
             if (clip == null) return "no clip";
-            // The clip is kept in c2 so the description still works if DoPaste ends the paste and
+            // The clip is kept in pasted so the description still works if DoPaste ends the paste and
             // clears clip.
-            pastePivot = clip.OnRoadGrid ? Roads.Snap(p) : p; pasteYaw = y; pasteLastYaw = y; Clip c2 = clip; DoPaste();
-            return "pasted " + Describe(c2) + " blocked=" + pasteBlocked;
+            pastePivot = clip.OnRoadGrid ? Roads.Snap(p) : p; pasteYaw = y; pasteLastYaw = y; Clip pasted = clip; DoPaste();
+            return "pasted " + Describe(pasted) + " blocked=" + pasteBlocked;
         }
         public void RemoteEndTool() => SetTool(Tool.None);
 
@@ -152,13 +152,13 @@ namespace ValheimAnno
             // one the first.
             Blueprint bp = ch.Count > 0 ? ch[Mathf.Clamp(index, 0, ch.Count - 1)].Plan : HouseGen.Make(d, 12345);
             Quaternion rot = Quaternion.Euler(0, yaw, 0);
-            float jy = 0;
+            float jettyLen = 0;
             if (d.Coastal)
             {
-                // On the coast the found heading replaces the yaw passed in, and jy is kept for
+                // On the coast the found heading replaces the yaw passed in, and jettyLen is kept for
                 // the dock.
-                if (!Coast.Find(p, bp, d, false, out float fy, out jy, out string miss)) return "coast: " + miss;
-                rot = Quaternion.Euler(0, fy, 0);
+                if (!Coast.Find(p, bp, d, false, out float foundYaw, out jettyLen, out string miss)) return "coast: " + miss;
+                rot = Quaternion.Euler(0, foundYaw, 0);
             }
             Vector3 c = new Vector3(p.x, d.Coastal ? Coast.Height(p, rot, bp) : HouseGen.TargetHeight(p, rot, bp), p.z);
             if (Blocked(bp, c, rot)) return "blocked";
@@ -166,9 +166,9 @@ namespace ValheimAnno
             if (near != null) return "too close to " + near;
             // The dock is added only after the blocked and distance checks, so those checks test
             // the building alone.
-            if (d.Coastal) bp = Coast.WithDock(bp, d, jy);
+            if (d.Coastal) bp = Coast.WithDock(bp, d, jettyLen);
             StartCoroutine(HouseGen.Build(bp, c, rot, d.Name, d));
-            if (d.Coastal) Plugin.Log("[Kueste] " + d.Name + " yaw " + rot.eulerAngles.y.ToString("F0") + " Steg " + jy + " m, Hoehe " + c.y.ToString("F1"));
+            if (d.Coastal) Plugin.Log("[Kueste] " + d.Name + " yaw " + rot.eulerAngles.y.ToString("F0") + " Steg " + jettyLen + " m, Hoehe " + c.y.ToString("F1"));
             return "building " + d.Name + " (" + bp.Parts.Count + " parts, " + (ch.Count > 0 ? ch[Mathf.Clamp(index, 0, ch.Count - 1)].Label : "generated") + ", " + ch.Count + " choices)";
         }
 
@@ -235,9 +235,9 @@ namespace ValheimAnno
                 Vector3 at; float atYaw;
                 try { bp = HouseGen.Capture(b, move, out at, out atYaw); }
                 catch (Exception e) { Plugin.Warn("Copy: " + e.Message); continue; }
-                // a copied house at level 3 or more takes the first import plan for its age
-                if (!move && Levels.Upgradeable(b.Def) && Levels.Of(b) >= 3)
-                { List<Imports.Choice> hm = Imports.Choices(b.Def, Ages.ForBuilding(b.Def)); if (hm.Count > 0) bp = hm[0].Plan; }
+                // a copied workplace at its top level takes the first import plan for its age
+                if (!move && Levels.Upgradeable(b.Def) && Levels.Of(b) >= Levels.Max)
+                { List<Imports.Choice> choices = Imports.Choices(b.Def, Ages.ForBuilding(b.Def)); if (choices.Count > 0) bp = choices[0].Plan; }
                 if (bp.Parts.Count == 0) continue;
                 // A building with HalfW 4, HalfD 6 and a field of 10 reaches 6 + 11 = 17 m from
                 // its middle.
@@ -263,8 +263,8 @@ namespace ValheimAnno
             // The pivot is rounded to whole road cells of two metres so road offsets stay integers
             // and land on the grid when pasted; a middle at x 13.4 gives pcx 7 and a pivot at x
             // 14.
-            int pcx = Mathf.RoundToInt((co.x) / 2f), pcz = Mathf.RoundToInt((co.z) / 2f);   // whole cells, so pasting keeps them
-            Vector3 pivot = c.OnRoadGrid ? new Vector3(pcx * 2f, 0, pcz * 2f) : co;
+            int pcx = Mathf.RoundToInt((co.x) / Roads.Cell), pcz = Mathf.RoundToInt((co.z) / Roads.Cell);   // whole cells, so pasting keeps them
+            Vector3 pivot = c.OnRoadGrid ? new Vector3(pcx * Roads.Cell, 0, pcz * Roads.Cell) : co;
 
             foreach (var kv in got)
             {
@@ -289,8 +289,8 @@ namespace ValheimAnno
             }
             if (withRoads && !move)                              // roads are only copied, never moved
             {
-                float bigPad = area != null ? 0f : 3f;           // without an area, roads just outside the buildings come along
-                foreach (var rc in Roads.CellsIn(x0 - bigPad, x1 + bigPad, z0 - bigPad, z1 + bigPad))
+                float roadPad = area != null ? 0f : 3f;           // without an area, roads just outside the buildings come along
+                foreach (var rc in Roads.CellsIn(x0 - roadPad, x1 + roadPad, z0 - roadPad, z1 + roadPad))
                     c.Roads.Add(new KeyValuePair<Vector2Int, int>(new Vector2Int(rc.Key.x - pcx, rc.Key.y - pcz), rc.Value));
             }
             // Every item may have been skipped for its age, so the clip is checked again before
@@ -312,7 +312,7 @@ namespace ValheimAnno
             return s;
         }
 
-        /// <summary>Drag a rectangle of ground to copy everything in it, roads and all.</summary>
+        /// <summary>Two clicks mark a rectangle of ground to copy everything in it, roads and all.</summary>
         void EnterCopyArea()
         {
             areaStarted = false;
@@ -448,8 +448,7 @@ namespace ValheimAnno
                 foreach (Material m in r.materials)
                     if (m.HasProperty("_Color"))
                     {
-                        Color c = bad ? new Color(1f, 0.35f, 0.3f, 0.55f) : new Color(1f, 1f, 1f, 0.55f);
-                        m.color = c;
+                        m.color = bad ? new Color(1f, 0.35f, 0.3f, 0.55f) : new Color(1f, 1f, 1f, 0.55f);
                     }
         }
 
@@ -466,7 +465,7 @@ namespace ValheimAnno
             mouse = clip.OnRoadGrid ? Roads.Snap(mouse) : Snap(mouse);
             if (clip.OnRoadGrid) GridOverlay.Show(mouse);
             pasteRecheck -= Time.unscaledDeltaTime;              // the ghost is placed again when the pivot or the turn moves, and now and then
-            // 1e-4 squared is a move of 1 cm.
+            // A squared distance of 1e-4 is a move of 1 cm.
             if ((mouse - pastePivot).sqrMagnitude > 1e-4f || pasteYaw != pasteLastYaw || pasteRecheck <= 0)
             {
                 // The recheck timer runs on unscaled time, so it keeps going while game time is

@@ -41,11 +41,11 @@ public partial class AnnoMode : MonoBehaviour
         // Roads sit on a 2-unit cell grid, so the pivot is snapped to its nearest cell; e.g. a
         // pivot at x = 7.2 gives cell 4, centred at x = 8. Each road offset is then rotated and
         // added to that cell.
-        int pcx = Mathf.RoundToInt(pastePivot.x / 2f), pcz = Mathf.RoundToInt(pastePivot.z / 2f);
+        int pcx = Mathf.RoundToInt(pastePivot.x / Roads.Cell), pcz = Mathf.RoundToInt(pastePivot.z / Roads.Cell);
         for (int i = 0; i < clip.Roads.Count; i++)
         {
             var d = RotCell(clip.Roads[i].Key, pasteYaw);
-            var pos = new Vector3((pcx + d.x) * 2f, 0, (pcz + d.y) * 2f);
+            var pos = new Vector3((pcx + d.x) * Roads.Cell, 0, (pcz + d.y) * Roads.Cell);
             // Road ghosts are lifted a little above the ground so they do not flicker into the
             // terrain.
             pos.y = Util.Ground(pos) + 0.14f;
@@ -73,7 +73,7 @@ public partial class AnnoMode : MonoBehaviour
         var tot = new Dictionary<string, int>();
         foreach (var item in clip.Items)
             foreach (var kv in item.Cost) { tot.TryGetValue(kv.Key, out int n); tot[kv.Key] = n + kv.Value; }
-        int pcx = Mathf.RoundToInt(pastePivot.x / 2f), pcz = Mathf.RoundToInt(pastePivot.z / 2f);
+        int pcx = Mathf.RoundToInt(pastePivot.x / Roads.Cell), pcz = Mathf.RoundToInt(pastePivot.z / Roads.Cell);
         cells = clip.Roads.Select(r => { var d = RotCell(r.Key, pasteYaw); return new KeyValuePair<Vector2Int, int>(new Vector2Int(pcx + d.x, pcz + d.y), r.Value); }).ToList();
         foreach (var kv in Roads.CellCost(cells)) { tot.TryGetValue(kv.Key, out int o); tot[kv.Key] = o + kv.Value; }
         return tot;
@@ -186,7 +186,7 @@ public partial class AnnoMode : MonoBehaviour
             : why ?? "No house is ready to upgrade");
     }
 
-    // ---------- rust-style range display for plots, watchtowers and facilities ----------
+    // ---------- work-radius ring for gathering workplaces ----------
     static float RangeOf(Job j) => Plugin.WorkRadius.Value * (j == Job.Jagd ? 1.8f : 1f);
 
     /// <summary>
@@ -344,7 +344,7 @@ public partial class AnnoMode : MonoBehaviour
         // this count show "…" instead of staying empty.
         int made = Roster.Soldiers(b.Bid);                                // everyone who ever earned their place here
         var bow = Icons.Item(Vikings.Tool(Job.Archer)) ?? Icons.Item("Bow");
-        for (int i = 0; i < 2; i++)
+        for (int i = 0; i < Towers.Archers; i++)
         {
             var s = new Rect(x + i * 60f, y, 52f, 52f);
             bool has = i < squad.Count;
@@ -365,9 +365,8 @@ public partial class AnnoMode : MonoBehaviour
 
         Section(x, ref y, cw, "Watch");
         UI.Text(new Rect(x, y, cw, 22f), string.IsNullOrEmpty(b.Status) ? "On watch" : b.Status, UI.Small);
-        // 12 seconds is taken as the full length of the watch timer, so the bar fills in
-        // proportion to it.
-        if (b.ProdTimer > 0) UI.Bar(new Rect(x, y + 24f, cw - 10f, 8f), b.ProdTimer / 12f, UI.FillGreen);
+        // The bar fills over the archer recruiting time.
+        if (b.ProdTimer > 0) UI.Bar(new Rect(x, y + 24f, cw - 10f, 8f), b.ProdTimer / Towers.RecruitSeconds, UI.FillGreen);
         y += 40f;
         var threat = Towers.Nearest(b.transform.position, Towers.Range);
         UI.Text(new Rect(x, y, cw, 22f), threat != null ? "<color=#ff7a62>Enemy in range: " + Military.NameOf(threat) + "</color>"

@@ -26,11 +26,11 @@ namespace ValheimAnno
                 Shader sh = Shader.Find("Sprites/Default"); var r = dockGhost.GetComponent<Renderer>();
                 if (sh != null && r != null) r.material = new Material(sh);
             }
-            bool s = selected != null && selected.Type == BType.Fischer;
+            bool fisher = selected != null && selected.Type == BType.Fischer;
             // With no coast measured, the cube uses a fallback length of 8 and turns red. A
             // positive coastLen turns it blue.
             float cl = coastLen > 0 ? coastLen : 8f;
-            dockGhost.transform.localScale = new Vector3(s ? 2f : 4f, 0.15f, cl);
+            dockGhost.transform.localScale = new Vector3(fisher ? 2f : 4f, 0.15f, cl);
             // Moves the cube forward by half its length, so it starts one unit inside the
             // footprint edge at HalfD and reaches out over the water.
             dockGhost.transform.localPosition = new Vector3(0f, 0.1f, plan.HalfD - 1f + cl / 2f);
@@ -38,8 +38,6 @@ namespace ValheimAnno
             if (rr != null) rr.material.color = coastLen > 0 ? new Color(.55f, .85f, 1f, .45f)
                                                             : new Color(1f, .35f, .30f, .45f);
         }
-
-        // Walz: zwei Klicks ziehen eine Reihe Mauerstuecke am Anno 1800 Strassenwerkzeug entlang
 
         // ===== Toasts oben, mit Knöpfen drunter wenn die Meldung sie hat =====
         public static void Notify(string text, string label, Action act)
@@ -53,7 +51,7 @@ namespace ValheimAnno
             while (notes.Count > 6) notes.RemoveAt(0);
         }
 
-        /// <summary>Zentriert die Weltkarte auf einen Punkt und zoomt ein.</summary>
+        /// <summary>Moves the camera to a point on the ground and closes the world map.</summary>
         public static void LookAt(Vector3 p)
         {
             focusTarget = new Vector3(p.x, Util.Ground(p), p.z);
@@ -167,7 +165,7 @@ namespace ValheimAnno
             var q = AnnoWorld.Data.ShipQueue;
             if (q.Count == 0)
             {
-                UI.Text(new Rect(x, y, cw, 22), "<color=#b3b0a3>Nothing ordered  ·  fleet " + Ships.All.Count + " / " + 8 + "</color>", UI.Small);
+                UI.Text(new Rect(x, y, cw, 22), "<color=#b3b0a3>Nothing ordered  ·  fleet " + Ships.All.Count + " / " + Ships.Fleet + "</color>", UI.Small);
             }
             else
             {
@@ -253,10 +251,10 @@ namespace ValheimAnno
             {
                 GoodRow(s, s.Export, true, cur, rx, ref ry, rw, locked);
                 GoodRow(s, s.Import, false, cur, rx, ref ry, rw, locked);
-                float @trip = Ships.TripSeconds(s);
+                float trip = Ships.TripSeconds(s);
                 string blocked = Ships.Partners(cur);
                 UI.Text(new Rect(rx, ry, rw, 20), blocked != null ? "<color=#ff7a62>" + blocked + "</color>"
-                    : (@trip > 0 ? "<color=#b3b0a3>Round trip about " + Mathf.CeilToInt(@trip / 60f) + " min</color>" : "<color=#b3b0a3>The course is charted when the route starts</color>"), UI.Tiny);
+                    : (trip > 0 ? "<color=#b3b0a3>Round trip about " + Mathf.CeilToInt(trip / 60f) + " min</color>" : "<color=#b3b0a3>The course is charted when the route starts</color>"), UI.Tiny);
             }
             float by = r.yMax - 52f;
             var go = new Rect(r.xMax - 224f, by, 200f, 34f); Name("btn:route", go);
@@ -342,6 +340,7 @@ namespace ValheimAnno
             if (s != null) hoverText = s.Name + " (" + Ships.Kind(s.Kind).Name + ")  ·  " + Ships.StatusText(s);
         }
 
+        // Walz: zwei Klicks ziehen eine Reihe Mauerstuecke am Anno 1800 Strassenwerkzeug entlang
         private void SelectWall(Walls.WDef d)
         {
             SetTool(Tool.None); CancelPlacement(); ClearSelection();

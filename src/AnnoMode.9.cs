@@ -73,7 +73,7 @@ namespace ValheimAnno
             // Zoom 1 shows 5120 m per side; the clamp below lets zoom drop to 0.23809524, where
             // span is 5120 / 0.238 = 21504 m, the width of the overview texture drawn at the
             // origin.
-            float span = 5120f / mapZoom;           // metres per side at the current zoom (zoom goes below 1: full overview = 0.238)
+            float span = WorldMap.Span / mapZoom;           // metres per side at the current zoom (zoom goes below 1: full overview = 0.238)
             if (UI.Repaint)
             {
                 UI.Tex(mr, UI.White, new Color(0.11f, 0.20f, 0.29f));   // sea
@@ -84,18 +84,18 @@ namespace ValheimAnno
                 // The exploration layer is skipped until its origin has been set, because a NaN
                 // origin would put every texel at NaN.
                 if (WorldMap.Tex != null && !float.IsNaN(WorldMap.Origin.x))
-                    WorldMap.DrawLayer(mr, WorldMap.Tex, WorldMap.Origin, 5120f, mapCenter, span);   // exploration, on top
+                    WorldMap.DrawLayer(mr, WorldMap.Tex, WorldMap.Origin, WorldMap.Span, mapCenter, span);   // exploration, on top
             }
 
             // conversions
             Func<Vector3, Vector2> toS = wp => {
                 // Both axes scale by mr.width, so one metre is the same number of pixels
                 // horizontally and vertically even when the map rect is not square.
-                float sw = (wp.x - mapCenter.x) / span * mr.width + mr.center.x;
+                float sx = (wp.x - mapCenter.x) / span * mr.width + mr.center.x;
                 // World z grows northwards while GUI y grows downwards, so the offset is
                 // subtracted from the centre here.
-                float su = mr.center.y - (wp.z - mapCenter.y) / span * mr.width;
-                return new Vector2(sw, su); };
+                float sy = mr.center.y - (wp.z - mapCenter.y) / span * mr.width;
+                return new Vector2(sx, sy); };
             // Exact inverse of toS: it takes rect-space screen points (mouse positions), not the
             // clipped coordinates used while drawing.
             Func<Vector2, Vector3> toW = sp => new Vector3(mapCenter.x + (sp.x - mr.center.x) / mr.width * span, 0,
@@ -122,9 +122,9 @@ namespace ValheimAnno
                 // second so the division below can't blow up.
                 float dur = Mathf.Max(1f, Sites.TravelSeconds(s) * (d.Item == "Coins" ? 2f : 1f));
                 // Fraction done, from 0 at dispatch to 1 when due. With Due 30 s away and dur 120
-                // s, f2 = 1 - 30/120 = 0.75.
-                float f2 = Mathf.Clamp01(1f - (d.Due - AnnoWorld.Data.Clock) / dur);
-                var wp = Vector3.Lerp(Sites.Pos(s), home, d.Item == "Coins" ? 1f - Mathf.PingPong(f2 * 2f, 1f) : f2);
+                // s, done = 1 - 30/120 = 0.75.
+                float done = Mathf.Clamp01(1f - (d.Due - AnnoWorld.Data.Clock) / dur);
+                var wp = Vector3.Lerp(Sites.Pos(s), home, d.Item == "Coins" ? 1f - Mathf.PingPong(done * 2f, 1f) : done);
                 var sp = toS(wp) - off;
                 UI.Tex(new Rect(sp.x - 4, sp.y - 4, 8, 8), UI.Dot, UI.Gold);
             }

@@ -13,7 +13,7 @@ namespace ValheimAnno
     {
         /// <summary>Kind numbers: the cargo ship, and the first kind that carries troops.</summary>
         public const int Merchant = 0, Karve = 1;
-        const int Fleet = 8;
+        public const int Fleet = 8;
         /// <summary>Seconds a ship spends loading, trading or unloading.</summary>
         const float Stay = 15f;
 
