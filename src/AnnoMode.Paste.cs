@@ -8,8 +8,8 @@ using UnityEngine;
 
 namespace ValheimAnno;
 
-/// <summary>The idle half of the Anno mode: building controls, the UI panels, the colony,
-/// trader, expeditions and layouts.</summary>
+/// <summary>The Anno mode's paste, upgrade-all, work ranges and layouts, the watchtower and
+/// merchant panels, alerts and the event line.</summary>
 public partial class AnnoMode : MonoBehaviour
 {
     // ---------- clipboard: copy a group of buildings (and roads) and place it elsewhere ----------

@@ -6,8 +6,8 @@ using UnityEngine.InputSystem;
 
 namespace ValheimAnno
 {
-    /// <summary>The Anno mode itself: HUD, side bar and the build palette.
-    /// Sidebar and HUD are drawn with hand made 9-slice graphics (see UI.cs).
+    /// <summary>The Anno mode's dock ghost, notes with buttons, map zoom, the harbor, shipyard
+    /// and ship panels and the wall tool.
     /// </summary>
     public partial class AnnoMode : MonoBehaviour
     {
