@@ -47,8 +47,7 @@ namespace ValheimAnno
 
         static string Dump(TerrainOp.Settings s)
         {
-            return string.Join(", ", Enumerable.ToArray(Enumerable.Select(
-                typeof(TerrainOp.Settings).GetFields(InstanceMembers), f => f.Name + "=" + f.GetValue(s))));
+            return string.Join(", ", typeof(TerrainOp.Settings).GetFields(InstanceMembers).Select(f => f.Name + "=" + f.GetValue(s)));
         }
 
         // Copies a legacy modifier's settings into TerrainOp settings.
